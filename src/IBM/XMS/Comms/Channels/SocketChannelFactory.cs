@@ -1,0 +1,165 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using IBM.XMS.Util;
+using IBM.XMS;
+
+namespace IBM.XMS.Comms.Channels
+{
+    /// <summary>
+    /// A SocketChannelFactory
+    /// </summary>
+    internal class SocketChannelFactory : ChannelFactory
+    {
+        private static readonly TraceComponent tc = Tr.Register(typeof(SocketChannelFactory), "XmsComms", "IBM.XMS.CWSICMessages");
+
+        private ConnectionTarget target;
+        private string localAddress;
+
+        /// <summary>
+        /// Construct a SocketChannelFactory which can be used to generate Channels based on ordinary Sockets
+        /// </summary>
+        /// <param name="target">the target address/port</param>
+        public SocketChannelFactory(ConnectionTarget target)
+        {
+            this.target = target;
+        }
+
+        /// <summary>
+        /// Construct a SocketChannelFactory which can be used to generate Channels based on ordinary Sockets
+        /// </summary>
+        /// <param name="target">the target address/port</param>
+        /// <param name="localAddress">the local address to bind to</param>
+        public SocketChannelFactory(ConnectionTarget target, String localAddress)
+        {
+            this.target = target;
+            this.localAddress = localAddress;
+        }
+
+        /// <summary>
+        /// Create a SocketBasedChannel
+        /// </summary>
+        /// <returns></returns>
+        public override IChannel CreateChannel()
+        {
+            return new SocketBasedChannel(MakeSocket(target));
+        }
+
+        /// <summary>
+        /// Create a Socket connected to the current target
+        /// </summary>
+        /// <param name="target"></param>
+        /// <returns></returns>
+        private ISocket MakeSocket(ConnectionTarget target)
+        {
+            if (target == null)
+            {
+                if (tc.DebugEnabled)
+                {
+                    Tr.Debug(tc, "Connect() : target is null!");
+                }
+                throw new ArgumentNullException("target");
+            }
+
+            if (tc.DebugEnabled)
+            {
+                Tr.Debug(tc, "Connect() : Establishing socket connection to " + target.ToString());
+            }
+
+            ISocket socket = SocketFactory.CreateSocket(target.host.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+
+            try 
+            {
+                if (localAddress != null) 
+                {
+                    int local_port_lower = 0;
+                    int local_port_upper = 0;
+                    String[] Breakdown = localAddress.Split('(', ',', ')');
+                    int Local_PORT = 0;
+                    IPAddress ipAddress = null;
+                    string strHostName = Breakdown.GetValue(0).ToString().Trim();
+
+                    if (Breakdown.Length > 1 && (Breakdown.GetValue(1).ToString().Trim() != ""))
+                    {
+                        local_port_lower = int.Parse(Breakdown.GetValue(1).ToString());
+                    }
+                    if (Breakdown.Length > 2 && (Breakdown.GetValue(2).ToString().Trim() != ""))
+                    {
+                        local_port_upper = Int32.Parse(Breakdown.GetValue(2).ToString());
+                    }
+
+                    IPHostEntry hostEntry = new IPHostEntry();
+                    hostEntry = Dns.GetHostEntry(strHostName);
+
+                    for (int i = 0; i < hostEntry.AddressList.Length; i++)
+                    {
+                        if (hostEntry.AddressList[i].AddressFamily == target.host.AddressFamily)
+                        {
+                            ipAddress = hostEntry.AddressList[i];
+                        }
+                    }
+
+                    if (local_port_lower > 0)
+                    {
+                        Local_PORT = local_port_lower;
+                    } 
+                    else if (local_port_upper > 0) 
+                    {
+                        Local_PORT = local_port_upper;
+                    }
+                    if (local_port_upper > 0 && local_port_lower > 0)
+                    {
+                        while (Local_PORT <= local_port_upper)
+                        {
+                            try
+                            {
+                                socket.Bind(new IPEndPoint(ipAddress, Local_PORT));
+                                break;
+                            } 
+                            catch (Exception ce)
+                            {
+                                Local_PORT++;
+                                // is the upper end of LOCAL_PORT range reached? 
+                                if (Local_PORT > local_port_upper)
+                                {
+                                    throw ce;
+                                }
+                            } // try end 
+                        } //end while
+                    }
+                    else 
+                    {
+                        socket.Bind(new IPEndPoint(ipAddress, Local_PORT));
+                    }
+                }
+                socket.Connect(target.host);
+            }
+            catch (SocketException se)
+            {
+                throw se;
+            }
+            catch (SecurityException se)
+            {
+                FFDCFilter.ProcessException(se,
+                                "IBM.XMS.Comms.Channels.SocketChannelFactory.MakeSocket",
+                                "XMS_COMMS_9", this);
+                throw se;
+            }
+            catch (Exception e)
+            {
+                FFDCFilter.ProcessException(e,
+                                "IBM.XMS.Comms.Channels.SocketChannelFactory.MakeSocket",
+                                "XMS_COMMS_10", this);
+                throw e;
+            }
+            // Guard against a Connect that silently failed, so callers never get an unconnected socket
+            if (!socket.Connected)
+            {
+                throw new System.Exception("Server not found.");
+            }
+
+            return socket;
+        }
+
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using IBM.XMS.Core;
+
+namespace IBM.XMS.Core
+{
+  /// <summary>
+  /// This exception is thrown when an error occurs in WebSphere MQ classes for MicroSoft .NET.
+  /// It is used to wrap the underlying exception thrown.
+  /// </summary>
+  public class SIErrorException : Exception
+  {
+    /// <summary>
+    /// Constructs a SIErrorException with no information given.
+    /// </summary>
+    public SIErrorException()
+      : base()
+    { }
+
+    /// <summary>
+    /// Constructs a SIErrorException with the given String.
+    /// </summary>
+    /// <param name="msg">The given String</param>
+    public SIErrorException(string msg)
+      : base(msg)
+    { }
+
+    /// <summary>
+    /// Constructs a SIErrorException with a nested exception.
+    /// </summary>
+    /// <param name="exception">The nested exception</param>
+    public SIErrorException(Exception exception)
+      : base("No information given.", exception)
+    { }
+
+    /// <summary>
+    /// Constructs a SIErrorException with a given String and nested exception.
+    /// </summary>
+    /// <param name="msg">The given String</param>
+    /// <param name="exception">The nested exception</param>
+    public SIErrorException(string msg, Exception exception)
+      : base(msg, exception)
+    { }
+
+     public virtual int ExceptionReason
+    {
+      get
+      {
+        return 1;
+      }
+    }
+
+    public virtual string[] ExceptionInserts
+    {
+      get
+      {
+        string[] array = new string[0];
+        return array;
+      }
+    }
+  }
+}

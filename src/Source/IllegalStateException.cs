@@ -1,0 +1,26 @@
+namespace IBM.XMS
+{
+    public class IllegalStateException : XMSException
+    {
+        #region Constructors
+        /// <summary>
+        /// Constructor with message and error code
+        /// </summary>
+        /// <param name="reason"> An exception message.</param>
+        /// <param name="errorCode">An error code</param>
+        public IllegalStateException(string reason, string errorCode)
+            : base(reason, errorCode)
+        {
+        }
+
+        /// <summary>
+        /// Constructor with message
+        /// </summary>
+        /// <param name="reason"> An exception message.</param>
+        public IllegalStateException(string reason)
+            : base(reason)
+        {
+        }
+        #endregion
+    }//public class IllegalStateException
+}

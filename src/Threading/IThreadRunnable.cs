@@ -1,0 +1,7 @@
+namespace IBM.XMS.Util
+{
+    internal interface IThreadRunnable
+    {
+        void Run();
+    }
+}

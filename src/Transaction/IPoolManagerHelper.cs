@@ -1,0 +1,7 @@
+namespace IBM.XMS.Util
+{
+   public interface IPoolManagerHelper
+    {
+        short PoolId { get; set;}
+    }
+}

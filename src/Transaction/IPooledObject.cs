@@ -1,0 +1,8 @@
+namespace IBM.XMS.Util
+{
+    public interface IPooledObject
+    {
+        void AttemptToPoolNotication();
+        void RemovedFromPoolNotification();
+    }
+}

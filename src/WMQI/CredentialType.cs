@@ -1,0 +1,4 @@
+namespace IBM.XMS.WMQI
+{
+    internal enum CredentialType {Unknown, UserIdPasswd}
+}

@@ -1,0 +1,7 @@
+namespace IBM.XMS.WMQI
+{
+    internal interface Security
+    {
+        int Authorize(IConversation conversation, Credentials credentials, long timeout);
+    }
+}

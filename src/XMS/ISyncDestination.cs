@@ -1,0 +1,7 @@
+namespace IBM.XMS.Util
+{
+    public interface ISyncDestination
+    {
+        IDestination SynchronisedDestination {get; set;}
+    }
+}

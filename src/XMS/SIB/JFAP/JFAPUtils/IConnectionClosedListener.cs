@@ -1,0 +1,9 @@
+using System;
+
+namespace IBM.XMS.SIB.JFAP
+{
+    internal interface IConnectionClosedListener
+    {
+        void ConnectionClosed(Object linkLevelAttachment);
+    }
+}

@@ -1,0 +1,7 @@
+namespace IBM.XMS.SIB.JFAP
+{
+    internal interface ILinkLevelState
+    {
+        IHandshakeProperties HandshakeProperties { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using IBM.XMS.Comms;
+
+namespace IBM.XMS.SIB.JFAP
+{
+    internal interface ISenderFactory
+    {
+        ISender Make(IConnection connection);
+    }
+}

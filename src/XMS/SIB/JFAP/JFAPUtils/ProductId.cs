@@ -1,0 +1,9 @@
+namespace IBM.XMS.SIB.JFAP
+{
+    internal enum ProductId
+    {
+        Jetstream     = 1,
+        WebsphereMQ   = 2,
+        DotNet        = 3
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace IBM.XMS.Match
+{
+  [Serializable]
+  public class QuerySyntaxException : Exception
+  {
+    public QuerySyntaxException(System.String msg) :
+      base(msg)
+    {
+    }
+  }
+}

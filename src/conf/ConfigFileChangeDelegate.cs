@@ -1,0 +1,4 @@
+namespace IBM.XMS.Util
+{
+    public delegate void ConfigFileChangeDelegate();
+}
