@@ -5,9 +5,8 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
 	using IBM.XMS.Core;
 	using IBM.XMS.Formats.MFP;
 	using IBM.XMS.SIB.JFAP;
-	using IBM.XMS.SIB.JFAP.ClientEvents;
 	using IBM.XMS.Util;
-	using JFAPClientCommunicator = IBM.XMS.SIB.Comms.Client.Impl.JFAPClientCommunicator;
+	using JFAPClientCommunicator = IBM.XMS.SIB.Comms.Client.JFAPClientCommunicator;
 
 	internal sealed class ConversationHelperImpl : JFAPClientCommunicator, IConversationHelper
 	{
@@ -120,14 +119,14 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
 			{
 				// We're deleting without a transaction.
 				Send(sendData,
-						JFAPSegmentType.DeleteSet,
+						JFAPSegmentType.DeleteSetNoReply,
 						priority,
 						true);
 			}
 			else
 			{
 			    ReplyData reply = RequestReplyExchange(sendData,
-														JFAPSegmentType.DeleteSetReply,
+														JFAPSegmentType.DeleteSet,
 														priority,
 														true);
 				try
@@ -467,7 +466,7 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
 			// We're unlocking as a subsequence within a transaction, so we don't need
 			// to wait for a reply.
 			Send(sendData,
-					JFAPSegmentType.UnlockSet,
+					JFAPSegmentType.UnlockSetNoReply,
 					MessagePriority.Medium,
 					true);
 			if (tc.EntryEnabled) { Tr.Exit(tc, "UnlockSet()"); }

@@ -139,39 +139,7 @@ namespace IBM.XMS
             Exception e = null;
             try
             {
-                Assembly utilAsm = Assembly.Load(XMS_UTIL_ASSEMBLY + ",PublicKeyToken=d2666ab12fca862b,Version=9.4.4.0,Culture=Neutral");
-                if (utilAsm == null)
-                {
-                    throw new Exception("Could not load assembly " + XMS_UTIL_ASSEMBLY);
-                }
-
-                Type exHelperType = utilAsm.GetType("IBM.XMS.Util.ExceptionHelper", true);
-
-                Type[] paramTypes = new Type[] { 
-                typeof(Type), 
-                typeof(string), 
-                typeof(object[]), 
-                typeof(string), 
-                typeof(object), 
-                typeof(Exception), 
-                typeof(string) };
-
-                MethodInfo createMethod = exHelperType.GetMethod("Create", paramTypes);
-                if (createMethod == null)
-                {
-                    throw new Exception("Could not find required method in assembly " + XMS_UTIL_ASSEMBLY);
-                }
-
-                object[] param = new object[]{
-                classType,
-                messageName,
-                messageParams,
-                XMS_API_RESOURCE_BUNDLE,
-                caller,
-                caughtException,
-                probeId};
-
-                e = (System.Exception)createMethod.Invoke(null, param);
+                e = IBM.XMS.Util.ExceptionHelper.Create(classType, messageName, messageParams, IBM.XMS.Util.Tr.Register(typeof(XMSFactoryFactory), "XmsExternal", XMS_API_RESOURCE_BUNDLE).NLSHelper, caller, caughtException, probeId);
             }
             catch (Exception ex)
             {

@@ -1,6 +1,6 @@
 namespace IBM.XMS.Util
 {
-    public enum ByteOrder { BigEndian, LittleEndian }
+    public enum ByteOrder { BigEndian, LittleEndian, BIG_ENDIAN = BigEndian }
 
     public interface IByteBuffer
     {

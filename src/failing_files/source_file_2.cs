@@ -1,6 +1,5 @@
 using System;
 using IBM.XMS.Core;
-using IBM.XMS.Connection;
 
 namespace IBM.XMS.Core
 {

@@ -52,7 +52,7 @@ namespace IBM.XMS.SIB.JFAP
             receiveBufferPoolManager_ = new PoolManager(NUM_RECEIVE_BUFFER_POOLS, new CreatePoolHandler(CreateReceiveBufferPool), null, typeof(ReceiveBuffer), null, "ReceiveBufferPoolManager");
         }
 
-        public JFAPConnection(IConnection connection, ISenderFactory senderFactory)
+        public JFAPConnection(IBM.XMS.Comms.IConnection connection, ISenderFactory senderFactory)
         {
             if (Tr.isEntryEnabled(tc))
                 Tr.Entry(tc, "ctor ");
@@ -1493,7 +1493,7 @@ namespace IBM.XMS.SIB.JFAP
 
         // Connection object that is wrapped by this JFAP connection
         // to provide communication with another JFAP endpoint.
-        private IConnection connection_;
+        private IBM.XMS.Comms.IConnection connection_;
 
         // Object to handle send throughput.
         private ISender sender_;

@@ -14,7 +14,9 @@ namespace IBM.XMS.SIB.JFAP.Packets
             PooledStorage = 0x1000,
             TransmissionCapicityControl = 0x2000,
             Exchange = 0x4000,
-            Reserved = 0x8FF0
+            Reserved = 0x8FF0,
+            NONE = 0,
+            POOLED_STORAGE = PooledStorage
         }
 
         private const uint priorityMask_ = 0x000F;

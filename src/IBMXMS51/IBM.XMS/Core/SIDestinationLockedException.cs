@@ -1,8 +1,6 @@
 using System;
 using IBM.XMS.Util;
-using IBM.XMS.Message;
 using IBM.XMS.Core.Impl;
-using IBM.XMS.Connection;
 
 namespace IBM.XMS.Core
 {

@@ -1,6 +1,5 @@
 using System;
 using IBM.XMS.Util;
-using IBM.XMS.Message;
 using IBM.XMS.Core.Impl;
 
 namespace IBM.XMS.Core

@@ -1,5 +1,4 @@
 using System;
-using IBM.XMS.Connection;
 
 namespace IBM.XMS.Core
 {

@@ -1,6 +1,5 @@
 using System;
 using IBM.XMS.Util;
-using IBM.XMS.Connection;
 
 namespace IBM.XMS.Core
 {

@@ -9,7 +9,6 @@ using IBM.XMS.SIB.Comms.Client;
 using IBM.XMS.SIB.Comms.Client.ProxyQueue;
 using IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl;
 using IBM.XMS.SIB.Comms.Client.ProxyQueue.Queue;
-using IBM.XMS.SIB.Comms.Common;
 using IBM.XMS.SIB.JFAP;
 using IBM.XMS.Util;
 

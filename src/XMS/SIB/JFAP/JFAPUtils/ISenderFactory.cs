@@ -4,6 +4,6 @@ namespace IBM.XMS.SIB.JFAP
 {
     internal interface ISenderFactory
     {
-        ISender Make(IConnection connection);
+        ISender Make(IBM.XMS.Comms.IConnection connection);
     }
 }

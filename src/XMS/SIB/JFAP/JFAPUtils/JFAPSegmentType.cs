@@ -107,6 +107,21 @@ namespace IBM.XMS.SIB.JFAP
         RequestSchema                    = 110,
         RequestSchemaReply               = 240,
         MulticastMessage                 = 241,
-        PhysicalClose                    = 255
+        PhysicalClose                    = 255,
+        Auth                             = UserIdentity,
+        TopologyBrowse                   = TopologyInformation,
+        MessageFormatBrowse              = MessageFormatInformation,
+        MessageFormatCreate              = SendSchemaNoReply,
+        LocalTransactionBegin            = CreateUCTransaction,
+        Message                          = SendConnMessageNoReply,
+        SendSessMsgSync                  = SendSessMsg,
+        StartSess                        = StartSession,
+        SendMessagesRequest              = RequestMsgs,
+        CloseConsumerSession             = CloseConsumerSess,
+        CloseConsumerSessionDiscriminator = CloseConsumerSess,
+        DeleteSetDiscriminator           = DeleteSet,
+        ReadSetDiscriminator             = ReadSet,
+        ReadAndDeleteSetDiscriminator    = ReadAndDeleteSet,
+        UnlockSetDiscriminator           = UnlockSet
     }
 }

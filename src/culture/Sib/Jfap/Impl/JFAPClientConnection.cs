@@ -31,7 +31,7 @@ namespace IBM.XMS.SIB.JFAP
     /// <param name="connection">Underlying connection.</param>
     /// <param name="senderFactory">Sender allocator to be used by conversations.</param>
     /// <param name="metaData">The meta data common to all conversations established over this connection.</param>
-    public JFAPClientConnection(IConnection connection,
+    public JFAPClientConnection(IBM.XMS.Comms.IConnection connection,
                                 ISenderFactory senderFactory,
                                 IConversationMetaData metaData)
                                   : base(connection, senderFactory)

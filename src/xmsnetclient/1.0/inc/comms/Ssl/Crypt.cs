@@ -294,7 +294,7 @@ namespace IBM.XMS.Comms.SSL
         //Acquire a handle containing the credentials we will use.
         uint status = SSPI.AcquireCredentialsHandleW(null,
                                                      SchannelConstants.UNISP_NAME,
-                                                     SSPI.SECPKG_CRED_OUTBOUND,
+                                                     SSPIConstants.SECPKG_CRED_OUTBOUND,
                                                      IntPtr.Zero,
                                                      schannelCredPtr,
                                                      IntPtr.Zero,
@@ -420,7 +420,7 @@ namespace IBM.XMS.Comms.SSL
 
                 status = SSPI.AcquireCredentialsHandleW(null,
                                                        SchannelConstants.UNISP_NAME,
-                                                       SSPI.SECPKG_CRED_OUTBOUND,
+                                                       SSPIConstants.SECPKG_CRED_OUTBOUND,
                                                        IntPtr.Zero,
                                                        schannelCredentialPtr,
                                                        IntPtr.Zero,
@@ -610,7 +610,7 @@ namespace IBM.XMS.Comms.SSL
                                                                                 ref findFlags);
                 errorValue = Marshal.GetLastWin32Error();
 
-                if (errorValue == unchecked((int)WinCrypt.CRYPT_E_SELF_SIGNED))
+                if (errorValue == unchecked((int)WinError.CRYPT_E_SELF_SIGNED))
                 {
                     // if a self signed peer certificate is returned, then we need to see if we 
                     // trust it explicity. The only way to do that is with the

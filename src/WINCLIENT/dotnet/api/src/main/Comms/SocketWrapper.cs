@@ -46,6 +46,11 @@ namespace IBM.XMS.Comms
       "Listen",          "BeginConnect",      "EndConnect",
       "Connect",         "BeginReceive",      "EndReceive",
       "BeginSend",       "EndSend",           "Close" };
+    private Type[][] notOverloadedMethodTypes = {
+      new Type[] { typeof(AsyncCallback), typeof(object) }, new Type[] { typeof(IAsyncResult) }, Type.EmptyTypes, new Type[] { typeof(EndPoint) },
+      new Type[] { typeof(int) }, new Type[] { typeof(EndPoint), typeof(AsyncCallback), typeof(object) }, new Type[] { typeof(IAsyncResult) },
+      new Type[] { typeof(EndPoint) }, new Type[] { typeof(byte[]), typeof(int), typeof(int), typeof(SocketFlags), typeof(AsyncCallback), typeof(object) }, new Type[] { typeof(IAsyncResult) },
+      new Type[] { typeof(byte[]), typeof(int), typeof(int), typeof(SocketFlags), typeof(AsyncCallback), typeof(object) }, new Type[] { typeof(IAsyncResult) }, Type.EmptyTypes };
 
 
     /// <summary>
@@ -65,7 +70,7 @@ namespace IBM.XMS.Comms
       for (int i=0; i<notOverloadedMethods.Length; i++) 
       {
         this.socketMethods.Add(notOverloadedMethods[i], 
-	                       socketClass.GetMethod(notOverloadedMethods[i]));
+	                       socketClass.GetMethod(notOverloadedMethods[i], notOverloadedMethodTypes[i]));
       }
 
       this.socketMethods.Add("Send_1", socketClass.GetMethod("Send", 

@@ -72,7 +72,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 ClientConversationFactory.Instance.Connect(cp.EndPoint,
                 new ProxyReceiveListener(), cp.Transport, siProps);
 
-                int serviceUtilPort = ConfigFileDefs.GetServiceUtilPort();
+                string serviceUtilPort = ConfigFileDefs.GetServiceUtilPort();
 
                 Conversation = initialConversation;
 

@@ -13,7 +13,7 @@ namespace IBM.XMS.SIB.Comms.Client
     ///
     /// Has been called on the Conversation.
     /// </summary>
-    internal class ConnectionMetaDataImpl : IConnectionMetaData
+    internal class ConnectionMetaDataImpl : IBM.XMS.Comms.IConnectionMetaData
     {
         private IConversationMetaData conversationMetaData_;
         private CATHandshakeProperties handshakeProperties_;

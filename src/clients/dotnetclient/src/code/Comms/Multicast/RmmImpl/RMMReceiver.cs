@@ -17,7 +17,7 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
     /// Implements the IMulticastReceiver interface (half a RMM message stream) by wrapping the
     /// RMM TopicR class.
     /// </summary>
-    class RMMReceiver : IMulticastReceiver, MessageListener
+    class RMMReceiver : IMulticastReceiver, com.ibm.rmm.receiver.MessageListener
     {
 
         static IByteBufferFactory bufferFactory_                   = null;

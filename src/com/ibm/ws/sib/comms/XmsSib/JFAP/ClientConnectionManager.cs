@@ -46,7 +46,7 @@ namespace IBM.XMS.SIB.JFAP
 				encrypted = true;
 			}
 
-			IConnection conn = ConnectionFactory.NewConnection(ChannelFactory.CreateOutboundChannel(target,localAddress));
+			IBM.XMS.Comms.IConnection conn = ConnectionFactory.NewConnection(ChannelFactory.CreateOutboundChannel(target,localAddress));
 			IConversationMetaData convMetaData = new ConversationMetaDataImpl(target.chain, false, encrypted, httpTunnel);
 			JFAPClientConnection jfapConn = new JFAPClientConnection(conn, Sender_InterlockedFactory.Instance, convMetaData);
 			connToTargetTable.Add(jfapConn,target);

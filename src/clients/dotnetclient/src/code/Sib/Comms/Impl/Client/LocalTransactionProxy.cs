@@ -83,7 +83,7 @@ namespace IBM.XMS.SIB.Comms.Client
 
                          // Build rollback message
                          buff = ByteBufferFactory.Instance.Make(6);
-                         buff.WriteShort(ConnectionObjectId);
+                         buff.WriteShort((short)ConnectionObjectId);
                          buff.WriteInt(TransactionId);
                          buff.Flip();
 
@@ -148,7 +148,7 @@ namespace IBM.XMS.SIB.Comms.Client
 
                     // Build commit message.
                     buff = ByteBufferFactory.Instance.Make(6);
-                    buff.WriteShort(ConnectionObjectId);
+                    buff.WriteShort((short)ConnectionObjectId);
                     buff.WriteInt(TransactionId);
                     buff.Flip();
 

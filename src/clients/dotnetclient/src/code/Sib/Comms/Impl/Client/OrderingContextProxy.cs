@@ -152,7 +152,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 Tr.Entry(tc, "Create");
 
             IByteBuffer buffer = GetByteBuffer(2);
-            buffer.WriteShort(ConnectionObjectId);
+            buffer.WriteShort((short)ConnectionObjectId);
             buffer.Flip();
 
             /*
@@ -206,7 +206,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 Tr.Entry(tc, "Close");
 
             IByteBuffer buffer = GetByteBuffer(4);
-            buffer.WriteShort(ConnectionObjectId);
+            buffer.WriteShort((short)ConnectionObjectId);
             buffer.WriteShort(ProxyId);
             buffer.Flip();
 

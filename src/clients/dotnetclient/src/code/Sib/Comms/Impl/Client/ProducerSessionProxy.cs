@@ -173,7 +173,7 @@ namespace IBM.XMS.SIB.Comms.Client
 
                         // Build close message
                         IByteBuffer buf = GetByteBuffer(10);
-                        buf.WriteShort(ConnectionObjectId); /* Connx Id   */
+                        buf.WriteShort((short)ConnectionObjectId); /* Connx Id   */
                         buf.WriteShort(ProxyId);    /* Msg Produce Id */
                         buf.Flip();
 
@@ -270,7 +270,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 IByteBuffer produceMessage = GetByteBuffer(4  /* conn / prod id */
                     + 4  /* Transaction. */
                     + 8);         /* Message length. */
-                produceMessage.WriteShort(ConnectionObjectId);    // Id of the connection
+                produceMessage.WriteShort((short)ConnectionObjectId);    // Id of the connection
                 produceMessage.WriteShort(ProxyId);       // Id of message producer
 
                 if (transaction != null)
@@ -310,7 +310,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 {
                     Send(
                         buffers,
-                        JFAPSegmentType.SendSessMsg,
+                        JFAPSegmentType.SendSessMsgNoReply,
                         realPri,
                         false);
 

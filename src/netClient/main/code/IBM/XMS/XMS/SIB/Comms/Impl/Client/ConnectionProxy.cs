@@ -9,8 +9,6 @@ using IBM.XMS.SIB.JFAP;
 using IBM.XMS.SIB.Comms.Client.ProxyQueue;
 using IBM.XMS.Util;
 using IBM.XMS.Formats.MFP;
-using IBM.XMS.SIB.JFAP.CAT.Internal;
-using IBM.XMS.SIB.JFAP.MS;
 
 namespace IBM.XMS.SIB.Comms.Client
 {

@@ -1,0 +1,11 @@
+using System;
+
+namespace IBM.XMS.Core
+{
+  /// <summary>
+  /// A transaction.
+  /// </summary>
+  public interface ISITransaction
+  {
+  }
+} // Namespace IBM.XMS.Core

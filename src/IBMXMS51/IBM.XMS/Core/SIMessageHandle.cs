@@ -1,0 +1,11 @@
+using System;
+
+namespace IBM.XMS.Core
+{
+  /// <summary>
+  /// The handle of a message.
+  /// </summary>
+  public interface SIMessageHandle
+  {
+  }
+} // Namespace IBM.XMS.Core

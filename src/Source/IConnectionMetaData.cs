@@ -1,0 +1,9 @@
+namespace IBM.XMS
+{
+    /// <summary>
+    /// Information about a connection.
+    /// </summary>
+    public interface IConnectionMetaData
+    {
+    }
+}

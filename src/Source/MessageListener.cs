@@ -1,0 +1,7 @@
+namespace IBM.XMS
+{
+    /// <summary>
+    /// Receives messages delivered asynchronously.
+    /// </summary>
+    public delegate void MessageListener(IMessage message);
+}

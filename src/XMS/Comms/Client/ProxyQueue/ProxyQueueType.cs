@@ -1,0 +1,12 @@
+namespace IBM.XMS.SIB.Comms.Client.ProxyQueue
+{
+  /// <summary>
+  /// The kinds of proxy queue.
+  /// </summary>
+  internal enum ProxyQueueType
+  {
+    Asynch,
+    ReadAhead,
+    Ordered
+  }
+}

@@ -1,0 +1,4 @@
+namespace IBM.XMS.SIB.JFAP
+{
+    internal delegate void CloseConversationEventHandler(object sender, ConversationEventArgs args);
+}

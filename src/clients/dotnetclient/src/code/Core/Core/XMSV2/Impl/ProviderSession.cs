@@ -1,0 +1,6 @@
+namespace IBM.XMS.Provider
+{
+  public interface ProviderSession
+  {
+  }
+}
