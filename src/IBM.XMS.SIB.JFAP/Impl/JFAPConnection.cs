@@ -1422,7 +1422,10 @@ namespace IBM.XMS.SIB.JFAP
                         // cover all bases, we will call close on all the conversations that were in the connection.
 
                         ((ConversationImpl)((ConversationTableEntry) all_conversations_list[x]).conversation).Invalidate(exception);
-                        ClientConversationFactory.Instance.tracker_.CloseConversationHandler(this, null);
+                        if (this is JFAPClientConnection)
+                        {
+                            ClientConversationFactory.Instance.tracker_.CloseConversationHandler(this, null);
+                        }
                     }
                     conversations_.Clear();
                 }

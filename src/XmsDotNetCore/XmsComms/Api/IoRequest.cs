@@ -367,8 +367,9 @@ namespace IBM.XMS.Comms
 
             try
             {
-                for(IoRequest req = next_; req != null; req = req.next_)
+                for(IoRequest req = next_, nextReq = null; req != null; req = nextReq)
                 {                
+                    nextReq = req.next_;
                     req.StartIo();
                     numPosted++;
                 }

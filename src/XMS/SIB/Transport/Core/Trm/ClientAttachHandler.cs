@@ -108,6 +108,7 @@ namespace IBM.XMS.SIB.Trm
       {
         FFDCFilter.ProcessException(
                       exception, "IBM.XMS.SIB.Trm.ClientAttachHandler.Connect", "XMS_TRM_1", this);
+        AuthenticationException = exception.InnerException as IBM.XMS.Core.SIAuthenticationException;
         success = false;
       }
 

@@ -80,7 +80,7 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
             {
               // SECURITY:
               // This is safe because this in stance is locked above
-              Monitor.Wait(this, (int)timeout);
+              Monitor.Wait(this, timeout == 0 ? Timeout.Infinite : (int)timeout);
             }
             catch (ThreadInterruptedException)
             {

@@ -764,7 +764,14 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
       // increment the batch number we are looking for and throw away anything in our queue
       currentBatchNumber_++;
 
-      queue_.Purge(id_);
+      if (readAhead_)
+      {
+        queue_.UnlockAll();
+      }
+      else
+      {
+        queue_.Purge(id_);
+      }
       convHelper_.UnlockAll();
 
       if (tc.EntryEnabled) Tr.Exit(tc, "UnlockAll");

@@ -1426,12 +1426,12 @@ namespace IBM.XMS.SIB.Comms.Client
                 {
                   throw new SINotPossibleInCurrentStateException(nls_.FormatResString("TRANSACTION_COMPLETE_SICO1022"));
                 }
-                returnMessage = ReceiveInternal(transaction, unrecoverableReliability, destinationAddress, destinationType, criteria, reliability, 0,  alternateUser);
+                returnMessage = ReceiveInternal(transaction, unrecoverableReliability, destinationAddress, destinationType, criteria, reliability, -1,  alternateUser);
               }
             }
             else
             {
-              returnMessage = ReceiveInternal(null, unrecoverableReliability, destinationAddress, destinationType, criteria, reliability, 0, alternateUser);
+              returnMessage = ReceiveInternal(null, unrecoverableReliability, destinationAddress, destinationType, criteria, reliability, -1, alternateUser);
             }
           }
           finally 
@@ -1495,7 +1495,7 @@ namespace IBM.XMS.SIB.Comms.Client
       sendBuffer.WriteShort((short)ConnectionObjectId);
       if (transaction != null)
       {
-        sendBuffer.WriteInt((int)((LocalTransactionProxy)transaction).ProxyId);
+        sendBuffer.WriteInt(((LocalTransactionProxy)transaction).TransactionId);
       }
       else
       {

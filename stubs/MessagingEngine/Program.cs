@@ -1,0 +1,31 @@
+// Stand-in for a SIB messaging engine: the command line entry. Usage:
+//   MessagingEngine.exe <port> <busName> <meName> <userId> <password> [redirect]
+// With "redirect" the bootstrap port answers with a redirect to a second port of the engine.
+using System;
+
+namespace IBM.XMS.Stubs
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length < 5)
+            {
+                Console.Error.WriteLine("usage: MessagingEngine.exe <port> <busName> <meName> <userId> <password> [redirect]");
+                return 2;
+            }
+
+            MessagingEngine engine = new MessagingEngine(args[1], args[2], args[3], args[4]);
+            engine.Redirect = args.Length > 5 && args[5] == "redirect";
+            engine.Start(int.Parse(args[0]));
+            Console.WriteLine("Messaging engine " + args[2] + " of bus " + args[1] + " listening on 127.0.0.1:" + engine.Port
+                              + " (attach port " + engine.AttachPort + "). Press Enter to stop.");
+            if (Console.ReadLine() == null)
+            {
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            }
+            engine.Stop();
+            return 0;
+        }
+    }
+}
