@@ -26,6 +26,23 @@ namespace IBM.XMS.Formats.MFP
             return new CommsString(buffer).String;
         }
 
+        internal static byte[] EncodeStrings(short type, string[] fields)
+        {
+            int length = 2;
+            foreach (string field in fields)
+            {
+                length += StringLength(field);
+            }
+
+            IByteBuffer buffer = ByteBufferFactory.Instance.Make(length);
+            buffer.WriteShort(type);
+            foreach (string field in fields)
+            {
+                WriteString(buffer, field);
+            }
+            return buffer.ByteArray;
+        }
+
         internal static int BytesLength(byte[] value)
         {
             return 4 + (value == null ? 0 : value.Length);

@@ -54,19 +54,7 @@ namespace IBM.XMS.Formats.MFP.SIB.TRM
         public byte[] Encode(ICommsConnection connection)
         {
             string[] fields = new string[] { busName_, userId_, password_, credentialType_, meName_, subnetName_ };
-            int length = 2;
-            foreach (string field in fields)
-            {
-                length += MfpCodec.StringLength(field);
-            }
-
-            IByteBuffer buffer = ByteBufferFactory.Instance.Make(length);
-            buffer.WriteShort((short)TrmFirstContactMessageType.ClientAttachRequest);
-            foreach (string field in fields)
-            {
-                MfpCodec.WriteString(buffer, field);
-            }
-            return buffer.ByteArray;
+            return MfpCodec.EncodeStrings((short)TrmFirstContactMessageType.ClientAttachRequest, fields);
         }
 
         internal static TrmClientAttachRequestImpl Decode(IByteBuffer buffer)

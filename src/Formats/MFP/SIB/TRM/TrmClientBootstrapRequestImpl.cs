@@ -90,19 +90,7 @@ namespace IBM.XMS.Formats.MFP.SIB.TRM
         {
             string[] fields = new string[] { busName_, userId_, password_, credentialType_, targetGroupName_, targetGroupType_,
                 targetSignificance_, connectionProximity_, connectionMode_, targetTransportChain_, bootstrapTransportChain_ };
-            int length = 2;
-            foreach (string field in fields)
-            {
-                length += MfpCodec.StringLength(field);
-            }
-
-            IByteBuffer buffer = ByteBufferFactory.Instance.Make(length);
-            buffer.WriteShort((short)TrmFirstContactMessageType.ClientBootstrapRequest);
-            foreach (string field in fields)
-            {
-                MfpCodec.WriteString(buffer, field);
-            }
-            return buffer.ByteArray;
+            return MfpCodec.EncodeStrings((short)TrmFirstContactMessageType.ClientBootstrapRequest, fields);
         }
 
         internal static TrmClientBootstrapRequestImpl Decode(IByteBuffer buffer)
