@@ -58,7 +58,8 @@ namespace IBM.XMS.Stubs
             {
                 if (!OneWay(segmentType))
                 {
-                    SendException(requestNumber, e.GetType().Name + ": " + e.Message, CompletionCode.IncorrectCallException);
+                    SendException(requestNumber, e.GetType().Name + ": " + e.Message, e is SISelectorSyntaxException
+                        ? CompletionCode.SelectorSyntaxException : CompletionCode.IncorrectCallException);
                 }
             }
         }
@@ -371,6 +372,7 @@ namespace IBM.XMS.Stubs
             session.Destination = store_.Lookup(ReadAddress(data), type);
             data.ReadShort();
             session.Discriminator = new CommsString(data).String;
+            session.Selector = Selection.Parse(new CommsString(data).String);
             session.ReadAhead = (flags & 0x0001) != 0;
             store_.AttachConsumer(session);
             store_.AddSession(session);
@@ -400,6 +402,7 @@ namespace IBM.XMS.Stubs
             pending.Session = session;
             pending.Source = session.Source;
             pending.Discriminator = session.Discriminator;
+            pending.Selector = session.Selector;
             pending.Transaction = link_.Transaction(data.ReadInt());
             pending.Reply = delegate (StoredMessage stored)
             {
@@ -428,6 +431,7 @@ namespace IBM.XMS.Stubs
             pending.Source = store_.Lookup(ReadAddress(data), type).Messages;
             data.ReadShort();
             pending.Discriminator = new CommsString(data).String;
+            pending.Selector = Selection.Parse(new CommsString(data).String);
             pending.Reply = delegate (StoredMessage stored)
             {
                 byte[] message = stored == null ? null : store_.Encode(stored);
@@ -442,7 +446,7 @@ namespace IBM.XMS.Stubs
         private void Receive(PendingReceive pending, long timeout)
         {
             StoredMessage stored = pending.Session == null || pending.Session.Started
-                ? store_.FirstAvailable(pending.Source, pending.Discriminator) : null;
+                ? store_.FirstAvailable(pending.Source, pending.Discriminator, pending.Selector) : null;
             if (stored != null)
             {
                 pending.Reply(stored);
@@ -524,7 +528,7 @@ namespace IBM.XMS.Stubs
             {
                 foreach (StoredMessage stored in session.Source)
                 {
-                    if (stored.Value > session.BrowseCursor)
+                    if (stored.Value > session.BrowseCursor && Selection.Accepts(session.Selector, stored.Message))
                     {
                         session.BrowseCursor = stored.Value;
                         PushMessage(session, stored);
@@ -534,7 +538,7 @@ namespace IBM.XMS.Stubs
             }
             else
             {
-                StoredMessage stored = store_.FirstAvailable(session.Source, session.Discriminator);
+                StoredMessage stored = store_.FirstAvailable(session.Source, session.Discriminator, session.Selector);
                 if (stored != null)
                 {
                     store_.PushReadAhead(session, stored);

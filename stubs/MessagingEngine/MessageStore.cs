@@ -8,6 +8,7 @@ using System.Threading;
 using IBM.XMS.Core;
 using IBM.XMS.Formats.MFP;
 using IBM.XMS.Formats.MFP.SIB;
+using IBM.XMS.Match;
 using IBM.XMS.Util;
 
 namespace IBM.XMS.Stubs
@@ -58,6 +59,7 @@ namespace IBM.XMS.Stubs
         public int MaxBatch;
         public bool BatchRequested;
         public long BrowseCursor;
+        public ISelector Selector;
     }
 
     internal sealed class PendingReceive
@@ -66,6 +68,7 @@ namespace IBM.XMS.Stubs
         public ConsumerSession Session;
         public List<StoredMessage> Source;
         public string Discriminator;
+        public ISelector Selector;
         public Transaction Transaction;
         public Action<StoredMessage> Reply;
         public Timer Timer;
@@ -209,7 +212,7 @@ namespace IBM.XMS.Stubs
                 {
                     ConsumerSession consumer = session as ConsumerSession;
                     if (consumer != null && !consumer.Browser && consumer.Destination == destination
-                        && Matches(consumer.Discriminator, discriminator))
+                        && Matches(consumer.Discriminator, discriminator) && Selection.Accepts(consumer.Selector, message))
                     {
                         Add(consumer.Source, message, discriminator);
                     }
@@ -237,11 +240,11 @@ namespace IBM.XMS.Stubs
             return string.IsNullOrEmpty(wanted) || wanted == discriminator;
         }
 
-        public StoredMessage FirstAvailable(List<StoredMessage> source, string discriminator)
+        public StoredMessage FirstAvailable(List<StoredMessage> source, string discriminator, ISelector selector)
         {
             foreach (StoredMessage stored in source)
             {
-                if (stored.Owner == null && Matches(discriminator, stored.Discriminator))
+                if (stored.Owner == null && Matches(discriminator, stored.Discriminator) && Selection.Accepts(selector, stored.Message))
                 {
                     return stored;
                 }
@@ -351,7 +354,7 @@ namespace IBM.XMS.Stubs
                 {
                     continue;
                 }
-                StoredMessage stored = FirstAvailable(pending.Source, pending.Discriminator);
+                StoredMessage stored = FirstAvailable(pending.Source, pending.Discriminator, pending.Selector);
                 if (stored != null)
                 {
                     pending_.Remove(pending);
@@ -378,7 +381,7 @@ namespace IBM.XMS.Stubs
                         List<StoredMessage> batch = new List<StoredMessage>();
                         StoredMessage stored;
                         while (batch.Count < Math.Max(1, consumer.MaxBatch)
-                               && (stored = FirstAvailable(consumer.Source, consumer.Discriminator)) != null)
+                               && (stored = FirstAvailable(consumer.Source, consumer.Discriminator, consumer.Selector)) != null)
                         {
                             stored.Owner = consumer;
                             batch.Add(stored);
@@ -397,7 +400,7 @@ namespace IBM.XMS.Stubs
                 {
                     StoredMessage stored;
                     while (consumer.SentSinceRequest < consumer.Window
-                           && (stored = FirstAvailable(consumer.Source, consumer.Discriminator)) != null)
+                           && (stored = FirstAvailable(consumer.Source, consumer.Discriminator, consumer.Selector)) != null)
                     {
                         PushReadAhead(consumer, stored);
                     }

@@ -22,7 +22,7 @@ namespace IBM.XMS.Tests
         private const string User = "user";
         private const string Password = "secret";
 
-        private static void Within(Action<MessagingEngine> job, bool redirect = false)
+        internal static void Within(Action<MessagingEngine> job, bool redirect = false)
         {
             MessagingEngine engine = new MessagingEngine(Bus, ME, User, Password);
             engine.Redirect = redirect;
@@ -38,12 +38,12 @@ namespace IBM.XMS.Tests
             }
         }
 
-        private static string EndPoint(int port)
+        internal static string EndPoint(int port)
         {
             return "127.0.0.1:" + port + ":BootstrapBasicMessaging";
         }
 
-        private static ISICoreConnection Connect(string endPoints, string password = Password)
+        internal static ISICoreConnection Connect(string endPoints, string password = Password)
         {
             Hashtable props = new Hashtable();
             props["XMSC_CONNECTION_TYPE"] = 3;
@@ -53,7 +53,7 @@ namespace IBM.XMS.Tests
             return ConnectionFactoryFactory.GetFactory(3).CreateConnection(User, password, siProps);
         }
 
-        private static ISIDestinationAddress Queue(string name)
+        internal static ISIDestinationAddress Queue(string name)
         {
             return SIDestinationAddressFactory.Instance.CreateSIDestinationAddress(name, false);
         }
@@ -68,7 +68,7 @@ namespace IBM.XMS.Tests
             producer.Close();
         }
 
-        private static IConsumerSession Consumer(ISICoreConnection conn, ISIDestinationAddress queue, bool readAhead)
+        internal static IConsumerSession Consumer(ISICoreConnection conn, ISIDestinationAddress queue, bool readAhead)
         {
             IConsumerSession consumer = conn.CreateConsumerSession(queue, CoreDestinationType.Queue, null, Reliability.AssuredPersistent,
                                                                    readAhead, false, Reliability.NotSpecified, false, null);
@@ -76,7 +76,7 @@ namespace IBM.XMS.Tests
             return consumer;
         }
 
-        private static string Text(ISIBusMessage message)
+        internal static string Text(ISIBusMessage message)
         {
             return message == null ? null : ((IJsJmsMessage)message).Text;
         }

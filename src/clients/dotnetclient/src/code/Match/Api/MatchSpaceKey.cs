@@ -9,7 +9,7 @@ namespace IBM.XMS.Match
   // Returns the Java base object for the value of an identifier given
   // an identifier and the position->value map. Returns null
   // if id == null or the value is not set.
-  internal interface IMatchSpaceKey
+  public interface IMatchSpaceKey
   {
     object GetIdentifierValue(Identifier id, bool ignoreType);
   }
