@@ -2,6 +2,7 @@
 // the message store and answers with the reply segment the client waits for (none for one-way requests).
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Text;
 using IBM.XMS.Core;
 using IBM.XMS.Formats.MFP;
@@ -14,12 +15,16 @@ namespace IBM.XMS.Stubs
     internal sealed class EngineConversation : IConversationReceiveListener
     {
         private const IoPriority Priority = IoPriority.MsgMedium;
+        private const int DefaultPriority = 4;
+        private const int MaxFailedDeliveries = 5;
 
         private readonly MessagingEngine engine_;
         private readonly EngineLink link_;
         private readonly IConversation conversation_;
         private readonly MessageStore store_;
+        private readonly HashSet<short> orderingContexts_ = new HashSet<short>();
         private short connectionObjectId_;
+        private short nextOrderingContext_;
 
         public EngineConversation(MessagingEngine engine, EngineLink link, IConversation conversation)
         {
@@ -27,6 +32,11 @@ namespace IBM.XMS.Stubs
             link_ = link;
             conversation_ = conversation;
             store_ = engine.Store;
+        }
+
+        internal bool Connected
+        {
+            get { return connectionObjectId_ != 0; }
         }
 
         public IByteBuffer OnBadEyeCatcherReceived()
@@ -41,6 +51,7 @@ namespace IBM.XMS.Stubs
             {
                 store_.CloseConversation(this);
                 link_.RollbackAll();
+                engine_.Forget(link_);
             }
         }
 
@@ -58,8 +69,9 @@ namespace IBM.XMS.Stubs
             {
                 if (!OneWay(segmentType))
                 {
-                    SendException(requestNumber, e.GetType().Name + ": " + e.Message, e is SISelectorSyntaxException
-                        ? CompletionCode.SelectorSyntaxException : CompletionCode.IncorrectCallException);
+                    EngineException refusal = e as EngineException;
+                    SendException(requestNumber, refusal != null ? e.Message : e.GetType().Name + ": " + e.Message,
+                                  refusal != null ? refusal.Code : CompletionCode.IncorrectCallException);
                 }
             }
         }
@@ -94,7 +106,13 @@ namespace IBM.XMS.Stubs
                 case JFAPSegmentType.CloseConnection:
                     data.ReadShort();
                     store_.CloseConversation(this);
+                    connectionObjectId_ = 0;
                     SendSegment(Buffer(0), JFAPSegmentType.CloseConnectionReply, rn);
+                    break;
+                case JFAPSegmentType.CreateCloneConnection:
+                    data.ReadShort();
+                    connectionObjectId_ = engine_.NextConnectionObjectId();
+                    SendSegment(Buffer(2).WriteShort(connectionObjectId_), JFAPSegmentType.CreateCloneConnectionReply, rn);
                     break;
                 case JFAPSegmentType.GetUniqueId:
                     SendSegment(UniqueId(), JFAPSegmentType.GetUniqueIdReply, rn);
@@ -116,7 +134,11 @@ namespace IBM.XMS.Stubs
                     break;
                 case JFAPSegmentType.CreateConsumerSess:
                 case JFAPSegmentType.CreateBrowserSession:
+                case JFAPSegmentType.CreateConsumerForDurableSub:
                     CreateConsumer(data, segmentType, rn);
+                    break;
+                case JFAPSegmentType.CreateBifurcatedSession:
+                    CreateBifurcated(data, rn);
                     break;
                 case JFAPSegmentType.ReceiveSessMsg:
                     SessionReceive(data, rn);
@@ -142,6 +164,8 @@ namespace IBM.XMS.Stubs
                 case JFAPSegmentType.UnlockSetNoReply:
                 case JFAPSegmentType.DeleteSet:
                 case JFAPSegmentType.DeleteSetNoReply:
+                case JFAPSegmentType.ReadSet:
+                case JFAPSegmentType.ReadAndDeleteSet:
                     HandleSet(data, segmentType, rn);
                     break;
                 case JFAPSegmentType.CreateUCTransaction:
@@ -162,6 +186,31 @@ namespace IBM.XMS.Stubs
                     data.ReadShort();
                     store_.DeleteDestination(ReadAddress(data));
                     SendSegment(Buffer(0), JFAPSegmentType.DeleteTempDestinationResponse, rn);
+                    break;
+                case JFAPSegmentType.CreateDurableSub:
+                    CreateSubscription(data, rn);
+                    break;
+                case JFAPSegmentType.DeleteDurableSub:
+                    data.ReadShort();
+                    store_.DeleteSubscription(new CommsString(data).String);
+                    SendSegment(Buffer(0), JFAPSegmentType.DeleteDurableSubResponse, rn);
+                    break;
+                case JFAPSegmentType.GetDestinationConfig:
+                    data.ReadShort();
+                    DestinationConfiguration(store_.Known(ReadAddress(data)), rn);
+                    break;
+                case JFAPSegmentType.SendToExceptionDestination:
+                    SendToExceptionDestination(data, rn);
+                    break;
+                case JFAPSegmentType.CreateOrderContext:
+                    data.ReadShort();
+                    orderingContexts_.Add(++nextOrderingContext_);
+                    SendSegment(Buffer(2).WriteShort(nextOrderingContext_), JFAPSegmentType.CreateOrderContextReply, rn);
+                    break;
+                case JFAPSegmentType.CloseOrderContext:
+                    data.ReadShort();
+                    CheckOrderingContext(data.ReadShort(), true);
+                    SendSegment(Buffer(0), JFAPSegmentType.CloseOrderContextReply, rn);
                     break;
                 default:
                     throw new NotSupportedException("The messaging engine stand-in does not serve segment " + segmentType);
@@ -288,7 +337,7 @@ namespace IBM.XMS.Stubs
         private void CreateProducer(IByteBuffer data, ushort rn)
         {
             data.ReadShort();
-            data.ReadShort();
+            CheckOrderingContext(data.ReadShort(), false);
             CoreDestinationType type = (CoreDestinationType)data.ReadShort();
             string name = ReadAddress(data);
             Session session = new Session();
@@ -330,7 +379,7 @@ namespace IBM.XMS.Stubs
         private void ConnectionSend(IByteBuffer data, JFAPSegmentType segmentType, ushort rn)
         {
             data.ReadShort();
-            data.ReadShort();
+            CheckOrderingContext(data.ReadShort(), false);
             Transaction transaction = link_.Transaction(data.ReadInt());
             CoreDestinationType type = (CoreDestinationType)data.ReadShort();
             new CommsString(data);
@@ -351,10 +400,13 @@ namespace IBM.XMS.Stubs
 
         // Consumer: [co][pq][i16 flags][i16 reliability][i32 high queue bytes][i16 destination type]
         //           [i16 unrecoverable reliability][address][criteria][alternate user]
+        // Durable:  [co][pq][i16 flags][i16 reliability][i32 high queue bytes][i16 unrecoverable reliability]
+        //           [address][subscription name][home][criteria][alternate user]
         // Browser:  [co][pq][i32 high queue bytes][i16 destination type][address][criteria][alternate user]
         private void CreateConsumer(IByteBuffer data, JFAPSegmentType segmentType, ushort rn)
         {
             bool browser = segmentType == JFAPSegmentType.CreateBrowserSession;
+            bool durable = segmentType == JFAPSegmentType.CreateConsumerForDurableSub;
             ConsumerSession session = new ConsumerSession();
             session.Conversation = this;
             session.Browser = browser;
@@ -367,9 +419,14 @@ namespace IBM.XMS.Stubs
                 data.ReadShort();
             }
             session.Window = data.ReadInt();
-            CoreDestinationType type = (CoreDestinationType)data.ReadShort();
+            CoreDestinationType type = durable ? CoreDestinationType.TopicSpace : (CoreDestinationType)data.ReadShort();
             session.Unrecoverable = browser ? Reliability.None : (Reliability)data.ReadShort();
             session.Destination = store_.Lookup(ReadAddress(data), type);
+            if (durable)
+            {
+                session.Subscription = store_.FindSubscription(new CommsString(data).String);
+                new CommsString(data);
+            }
             data.ReadShort();
             session.Discriminator = new CommsString(data).String;
             session.Selector = Selection.Parse(new CommsString(data).String);
@@ -385,9 +442,12 @@ namespace IBM.XMS.Stubs
             {
                 IByteBuffer reply = Buffer(12);
                 reply.WriteLong(session.Id);
-                reply.WriteShort((short)(flags & ~0x0010));
+                if (!durable)
+                {
+                    reply.WriteShort((short)(flags & ~0x0010));
+                }
                 reply.WriteShort(session.Id);
-                SendSegment(reply, JFAPSegmentType.CreateConsumerSessReply, rn);
+                SendSegment(reply, durable ? JFAPSegmentType.CreateConsumerForDurableSubReply : JFAPSegmentType.CreateConsumerSessReply, rn);
                 store_.Pump();
             }
         }
@@ -552,7 +612,7 @@ namespace IBM.XMS.Stubs
         {
             data.ReadShort();
             ConsumerSession session = store_.FindSession<ConsumerSession>(data.ReadShort());
-            data.ReadShort();
+            CheckOrderingContext(data.ReadShort(), false);
             session.ProxyQueueId = data.ReadShort();
             data.ReadInt();
             data.ReadLong();
@@ -573,15 +633,22 @@ namespace IBM.XMS.Stubs
             store_.Pump();
         }
 
-        // Unlock: [co][sid][i32 n][n handles]; delete: [co][sid][i32 transaction][i32 n][n handles].
-        // A handle is [i64 system message value][8 byte ME uuid].
+        // Unlock, read: [co][sid][i32 n][n handles]; delete, read and delete: [co][sid][i32 transaction][i32 n][n handles].
+        // A handle is [i64 system message value][8 byte ME uuid]. A bifurcated session acts on its consumer's locks.
+        // Reads are answered with [i32 n][n x (i64 length + message)].
         private void HandleSet(IByteBuffer data, JFAPSegmentType segmentType, ushort rn)
         {
-            bool delete = segmentType == JFAPSegmentType.DeleteSet || segmentType == JFAPSegmentType.DeleteSetNoReply;
+            bool read = segmentType == JFAPSegmentType.ReadSet || segmentType == JFAPSegmentType.ReadAndDeleteSet;
+            bool delete = segmentType == JFAPSegmentType.DeleteSet || segmentType == JFAPSegmentType.DeleteSetNoReply
+                || segmentType == JFAPSegmentType.ReadAndDeleteSet;
             data.ReadShort();
-            ConsumerSession session = store_.FindSession<ConsumerSession>(data.ReadShort());
+            short id = data.ReadShort();
+            BifurcatedSession bifurcated = store_.FindSession<BifurcatedSession>(id);
+            ConsumerSession session = bifurcated != null ? bifurcated.Consumer : store_.FindSession<ConsumerSession>(id);
             Transaction transaction = delete ? link_.Transaction(data.ReadInt()) : null;
             int count = data.ReadInt();
+            List<byte[]> messages = new List<byte[]>();
+            int length = 4;
             for (int i = 0; i < count; i++)
             {
                 long value = data.ReadLong();
@@ -591,17 +658,23 @@ namespace IBM.XMS.Stubs
                 {
                     continue;
                 }
-                if (!delete)
+                if (read)
                 {
-                    store_.Unlock(stored);
+                    byte[] message = store_.Encode(stored);
+                    messages.Add(message);
+                    length += 8 + message.Length;
                 }
-                else if (transaction == null)
+                if (delete && transaction == null)
                 {
                     stored.Source.Remove(stored);
                 }
-                else
+                else if (delete)
                 {
                     store_.LockFor(stored, transaction);
+                }
+                else if (!read)
+                {
+                    store_.Unlock(stored);
                 }
             }
             if (segmentType == JFAPSegmentType.DeleteSet)
@@ -612,7 +685,96 @@ namespace IBM.XMS.Stubs
             {
                 SendSegment(Buffer(0), JFAPSegmentType.UnlockSetReply, rn);
             }
+            else if (read)
+            {
+                IByteBuffer reply = Buffer(length);
+                reply.WriteInt(messages.Count);
+                foreach (byte[] message in messages)
+                {
+                    WriteMessage(reply, message);
+                }
+                SendSegment(reply, segmentType == JFAPSegmentType.ReadSet ? JFAPSegmentType.ReadSetReply : JFAPSegmentType.ReadAndDeleteSetReply, rn);
+            }
             store_.Pump();
+        }
+
+        // [co][i64 consumer id] -> [sid]
+        private void CreateBifurcated(IByteBuffer data, ushort rn)
+        {
+            data.ReadShort();
+            long id = data.ReadLong();
+            BifurcatedSession session = new BifurcatedSession();
+            session.Conversation = this;
+            session.Consumer = store_.FindSession<ConsumerSession>((short)id);
+            if (session.Consumer == null)
+            {
+                throw new EngineException(CompletionCode.SessionUnavailableException, "Consumer session " + id + " not found");
+            }
+            store_.AddSession(session);
+            SendSegment(Buffer(2).WriteShort(session.Id), JFAPSegmentType.CreateBifurcatedSessionReply, rn);
+        }
+
+        // [co][i16 flags][address][subscription name][home][criteria][alternate user]
+        private void CreateSubscription(IByteBuffer data, ushort rn)
+        {
+            data.ReadShort();
+            data.ReadShort();
+            Destination destination = store_.Lookup(ReadAddress(data), CoreDestinationType.TopicSpace);
+            string name = new CommsString(data).String;
+            new CommsString(data);
+            data.ReadShort();
+            store_.CreateSubscription(name, destination, new CommsString(data).String);
+            SendSegment(Buffer(0), JFAPSegmentType.CreateDurableSubResponse, rn);
+        }
+
+        // [i32 default priority][i32 max failed deliveries][i16 default reliability][i16 max reliability][i16 type]
+        // [i16 flags: 2 receive allowed, 8 send allowed][uuid][description][exception destination][name]
+        // [reply address: none][i16 context entries][i16 forward routing path entries]
+        private void DestinationConfiguration(Destination destination, ushort rn)
+        {
+            CommsString uuid = new CommsString(store_.MeUuid.ToString());
+            CommsString none = new CommsString();
+            CommsString exception = new CommsString(destination.ExceptionDestination);
+            CommsString name = new CommsString(destination.Name);
+            IByteBuffer reply = Buffer(16 + uuid.EncodingLength + exception.EncodingLength + name.EncodingLength + 3 * none.EncodingLength + 6);
+            reply.WriteInt(DefaultPriority);
+            reply.WriteInt(MaxFailedDeliveries);
+            reply.WriteShort((short)Reliability.AssuredPersistent);
+            reply.WriteShort((short)Reliability.AssuredPersistent);
+            reply.WriteShort((short)(destination.IsTopicSpace ? CoreDestinationType.TopicSpace : CoreDestinationType.Queue));
+            reply.WriteShort(0x0A);
+            uuid.Encode(reply);
+            none.Encode(reply);
+            exception.Encode(reply);
+            name.Encode(reply);
+            reply.WriteShort(0);
+            none.Encode(reply);
+            none.Encode(reply);
+            reply.WriteShort(0);
+            reply.WriteShort(0);
+            SendSegment(reply, JFAPSegmentType.GetDestinationConfigReply, rn);
+        }
+
+        // [co][i32 transaction][address][i32 reason][alternate user][i64 length][message][i16 n][n inserts]
+        private void SendToExceptionDestination(IByteBuffer data, ushort rn)
+        {
+            data.ReadShort();
+            Transaction transaction = link_.Transaction(data.ReadInt());
+            Destination destination = store_.Lookup(store_.Known(ReadAddress(data)).ExceptionDestination, CoreDestinationType.Queue);
+            data.ReadInt();
+            new CommsString(data);
+            IJsMessage message = MessageStore.Decode(data, data.ReadLong());
+            store_.Put(destination, message, Discriminator(message), transaction);
+            SendSegment(Buffer(0), JFAPSegmentType.SendToExceptionDestinationReply, rn);
+        }
+
+        // An ordering context that a producer or consumer names, or that is closed, must be open on this connection (0 is none).
+        private void CheckOrderingContext(short id, bool close)
+        {
+            if (id != 0 && !(close ? orderingContexts_.Remove(id) : orderingContexts_.Contains(id)))
+            {
+                throw new EngineException(CompletionCode.IncorrectCallException, "Ordering context " + id + " is not open");
+            }
         }
 
         // [co][i16 distribution][prefix] -> [i16 uuid length][uuid][name][bus name]
@@ -658,6 +820,27 @@ namespace IBM.XMS.Stubs
             SendSegment(push, JFAPSegmentType.AsyncMessage, 0);
         }
 
+        // Event: [co][i16 event id]; an asynchronous exception adds [pq][exception block].
+        internal void SendEvent(EventId eventId, ConsumerSession session, string text)
+        {
+            CommsString message = new CommsString(text);
+            IByteBuffer push = Buffer(14 + message.EncodingLength);
+            push.WriteShort(connectionObjectId_);
+            push.WriteShort((short)eventId);
+            if (session != null)
+            {
+                push.WriteShort(session.ProxyQueueId);
+                WriteException(push, message, CompletionCode.SessionDroppedException);
+            }
+            try
+            {
+                SendSegment(push, JFAPSegmentType.EventOccurred, 0);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
         // Address: [i16 uuid length][uuid][destination name][bus name]; the name is all the engine keys on.
         private static string ReadAddress(IByteBuffer data)
         {
@@ -668,16 +851,21 @@ namespace IBM.XMS.Stubs
             return name;
         }
 
-        // Exception reply: [i16 1][i16 completion code][i16 1 field][i16 Message][message]
+        // Exception block: [i16 1][i16 completion code][i16 1 field][i16 Message][message]
+        private static void WriteException(IByteBuffer buffer, CommsString message, CompletionCode code)
+        {
+            buffer.WriteShort(1);
+            buffer.WriteShort((short)code);
+            buffer.WriteShort(1);
+            buffer.WriteShort((short)DataId.Message);
+            message.Encode(buffer);
+        }
+
         private void SendException(ushort rn, string text, CompletionCode code)
         {
             CommsString message = new CommsString(text.Length > 4000 ? text.Substring(0, 4000) : text);
             IByteBuffer reply = Buffer(8 + message.EncodingLength);
-            reply.WriteShort(1);
-            reply.WriteShort((short)code);
-            reply.WriteShort(1);
-            reply.WriteShort((short)DataId.Message);
-            message.Encode(reply);
+            WriteException(reply, message, code);
             try
             {
                 SendSegment(reply, JFAPSegmentType.Exception, rn);

@@ -1,6 +1,7 @@
-// Stand-in for a SIB messaging engine: the destinations and messages it holds in memory, its sessions and
-// its local transactions. A queue delivers each message once; a topic space copies each message to every
-// consumer present when it arrives. One lock guards it all.
+// Stand-in for a SIB messaging engine: the destinations and messages it holds in memory, its durable
+// subscriptions, its sessions and its local transactions. A queue delivers each message once; a topic space
+// copies each message to every consumer present when it arrives and to every durable subscription on it.
+// One lock guards it all.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,6 +9,7 @@ using System.Threading;
 using IBM.XMS.Core;
 using IBM.XMS.Formats.MFP;
 using IBM.XMS.Formats.MFP.SIB;
+using IBM.XMS.SIB.JFAP;
 using IBM.XMS.Match;
 using IBM.XMS.Util;
 
@@ -27,6 +29,14 @@ namespace IBM.XMS.Stubs
     {
         public string Name;
         public bool IsTopicSpace;
+        public string ExceptionDestination;
+        public readonly List<StoredMessage> Messages = new List<StoredMessage>();
+    }
+
+    internal sealed class Subscription
+    {
+        public Destination Destination;
+        public string Discriminator;
         public readonly List<StoredMessage> Messages = new List<StoredMessage>();
     }
 
@@ -47,6 +57,7 @@ namespace IBM.XMS.Stubs
     internal sealed class ConsumerSession : Session
     {
         public List<StoredMessage> Source;
+        public Subscription Subscription;
         public short ProxyQueueId;
         public bool ReadAhead;
         public bool Browser;
@@ -60,6 +71,22 @@ namespace IBM.XMS.Stubs
         public bool BatchRequested;
         public long BrowseCursor;
         public ISelector Selector;
+    }
+
+    internal sealed class BifurcatedSession : Session
+    {
+        public ConsumerSession Consumer;
+    }
+
+    // A request the engine refuses, answered with the exception reply of its completion code.
+    internal sealed class EngineException : Exception
+    {
+        public readonly CompletionCode Code;
+
+        public EngineException(CompletionCode code, string message) : base(message)
+        {
+            Code = code;
+        }
     }
 
     internal sealed class PendingReceive
@@ -77,16 +104,20 @@ namespace IBM.XMS.Stubs
     internal sealed class MessageStore
     {
         private readonly Dictionary<string, Destination> destinations_ = new Dictionary<string, Destination>();
+        private readonly Dictionary<string, Subscription> subscriptions_ = new Dictionary<string, Subscription>();
         private readonly Dictionary<short, Session> sessions_ = new Dictionary<short, Session>();
         private readonly List<PendingReceive> pending_ = new List<PendingReceive>();
         private readonly SIBUuid8 meUuid_;
+        private readonly string exceptionDestination_;
         private short nextSessionId_;
         private long nextValue_;
         private int nextTemporary_;
 
-        public MessageStore(SIBUuid8 meUuid)
+        public MessageStore(SIBUuid8 meUuid, string exceptionDestination)
         {
             meUuid_ = meUuid;
+            exceptionDestination_ = exceptionDestination;
+            Lookup(exceptionDestination, CoreDestinationType.Queue);
         }
 
         public object Lock
@@ -107,9 +138,57 @@ namespace IBM.XMS.Stubs
                 destination = new Destination();
                 destination.Name = name;
                 destination.IsTopicSpace = type == CoreDestinationType.TopicSpace;
+                destination.ExceptionDestination = exceptionDestination_;
                 destinations_[name] = destination;
             }
             return destination;
+        }
+
+        // A destination the engine holds; an unknown one is refused.
+        public Destination Known(string name)
+        {
+            Destination destination;
+            if (!destinations_.TryGetValue(name, out destination))
+            {
+                throw new EngineException(CompletionCode.NotPossibleInCurrentConfigurationException, "Destination " + name + " not found");
+            }
+            return destination;
+        }
+
+        public void CreateSubscription(string name, Destination destination, string discriminator)
+        {
+            if (subscriptions_.ContainsKey(name))
+            {
+                throw new EngineException(CompletionCode.DurableSubscriptionAlreadyExistsException, "Durable subscription " + name + " already exists");
+            }
+            Subscription subscription = new Subscription();
+            subscription.Destination = destination;
+            subscription.Discriminator = discriminator;
+            subscriptions_[name] = subscription;
+        }
+
+        public Subscription FindSubscription(string name)
+        {
+            Subscription subscription;
+            if (!subscriptions_.TryGetValue(name, out subscription))
+            {
+                throw new EngineException(CompletionCode.DurableSubscriptionNotFoundException, "Durable subscription " + name + " not found");
+            }
+            return subscription;
+        }
+
+        public void DeleteSubscription(string name)
+        {
+            Subscription subscription = FindSubscription(name);
+            foreach (Session session in sessions_.Values)
+            {
+                ConsumerSession consumer = session as ConsumerSession;
+                if (consumer != null && consumer.Subscription == subscription)
+                {
+                    throw new EngineException(CompletionCode.DestinationLockedException, "Durable subscription " + name + " has a consumer");
+                }
+            }
+            subscriptions_.Remove(name);
         }
 
         public string CreateTemporary(bool topicSpace, string prefix)
@@ -143,11 +222,11 @@ namespace IBM.XMS.Stubs
             return session as T;
         }
 
-        // Consumer sessions on a topic space get their own list of messages.
+        // Consumer sessions on a topic space get their own list of messages, those of a durable subscription its list.
         public void AttachConsumer(ConsumerSession session)
         {
-            session.Source = session.Destination.IsTopicSpace && !session.Browser
-                ? new List<StoredMessage>() : session.Destination.Messages;
+            session.Source = session.Subscription != null ? session.Subscription.Messages
+                : session.Destination.IsTopicSpace && !session.Browser ? new List<StoredMessage>() : session.Destination.Messages;
         }
 
         public void CloseSession(Session session)
@@ -185,6 +264,20 @@ namespace IBM.XMS.Stubs
             CancelPending(p => p.Conversation == conversation);
         }
 
+        // When the engine terminates: each asynchronous consumer is told that its session is dropped.
+        public void DropAsynchronousConsumers(string reason)
+        {
+            foreach (Session session in new List<Session>(sessions_.Values))
+            {
+                ConsumerSession consumer = session as ConsumerSession;
+                if (consumer != null && consumer.Async)
+                {
+                    consumer.Conversation.SendEvent(EventId.AsyncException, consumer, reason);
+                    CloseSession(consumer);
+                }
+            }
+        }
+
         private void CancelPending(Predicate<PendingReceive> match)
         {
             foreach (PendingReceive pending in pending_.FindAll(match))
@@ -211,10 +304,17 @@ namespace IBM.XMS.Stubs
                 foreach (Session session in sessions_.Values)
                 {
                     ConsumerSession consumer = session as ConsumerSession;
-                    if (consumer != null && !consumer.Browser && consumer.Destination == destination
+                    if (consumer != null && !consumer.Browser && consumer.Subscription == null && consumer.Destination == destination
                         && Matches(consumer.Discriminator, discriminator) && Selection.Accepts(consumer.Selector, message))
                     {
                         Add(consumer.Source, message, discriminator);
+                    }
+                }
+                foreach (Subscription subscription in subscriptions_.Values)
+                {
+                    if (subscription.Destination == destination && Matches(subscription.Discriminator, discriminator))
+                    {
+                        Add(subscription.Messages, message, discriminator);
                     }
                 }
             }

@@ -15,7 +15,7 @@ namespace IBM.XMS.Stubs
     /// <summary>
     /// A loopback messaging engine of one bus. It listens on a bootstrap port and on an attach port;
     /// with Redirect set, bootstrap requests are redirected to the attach port. Clients must present
-    /// the user id and password it was given.
+    /// the user id and password it was given. Quiesce and Terminate send the engine's events to its clients.
     /// </summary>
     public class MessagingEngine
     {
@@ -26,6 +26,7 @@ namespace IBM.XMS.Stubs
         private readonly MessageStore store_;
         private readonly List<ISocket> listeners_ = new List<ISocket>();
         private readonly List<ISocket> accepted_ = new List<ISocket>();
+        private readonly List<EngineLink> links_ = new List<EngineLink>();
         private int port_;
         private int attachPort_;
         private int nextConnectionObjectId_;
@@ -38,7 +39,7 @@ namespace IBM.XMS.Stubs
             password_ = password;
             byte[] uuid = new byte[8];
             new Random().NextBytes(uuid);
-            store_ = new MessageStore(new SIBUuid8(uuid));
+            store_ = new MessageStore(new SIBUuid8(uuid), "_SYSTEM.Exception.Destination." + meName);
         }
 
         /// <summary>Whether bootstrap requests are answered with a redirect to the attach port.</summary>
@@ -102,6 +103,42 @@ namespace IBM.XMS.Stubs
             }
         }
 
+        /// <summary>Tells every client link that the engine is quiescing.</summary>
+        public void Quiesce()
+        {
+            lock (store_.Lock)
+            {
+                Notify(EventId.MEQuiescing);
+            }
+        }
+
+        /// <summary>
+        /// Drops the sessions of the asynchronous consumers, each told with an exception event, and tells
+        /// every client link that the engine has terminated.
+        /// </summary>
+        public void Terminate()
+        {
+            lock (store_.Lock)
+            {
+                store_.DropAsynchronousConsumers("Messaging engine " + meName_ + " terminated");
+                Notify(EventId.METerminated);
+            }
+        }
+
+        private void Notify(EventId eventId)
+        {
+            foreach (EngineLink link in links_.ToArray())
+            {
+                link.Notify(eventId);
+            }
+        }
+
+        // Called with the store locked, when a link is lost.
+        internal void Forget(EngineLink link)
+        {
+            links_.Remove(link);
+        }
+
         // The failure reason (message key and inserts) a bootstrap or attach to an unknown bus is refused with, or null.
         internal IList Refusal(string busName)
         {
@@ -161,6 +198,10 @@ namespace IBM.XMS.Stubs
                 JFAPServerConnection jfap = new JFAPServerConnection(connection, Sender_InterlockedFactory.Instance,
                                                                      new ConversationMetaDataImpl(TransportChain.TCP, true, false, false));
                 EngineLink link = new EngineLink(this, bootstrap);
+                lock (store_.Lock)
+                {
+                    links_.Add(link);
+                }
                 jfap.NewConversationEvent += link.OnNewConversation;
                 jfap.StartReceive();
             }
@@ -174,6 +215,7 @@ namespace IBM.XMS.Stubs
     {
         private readonly MessagingEngine engine_;
         private readonly bool bootstrap_;
+        private readonly List<EngineConversation> conversations_ = new List<EngineConversation>();
         private readonly Dictionary<int, Transaction> transactions_ = new Dictionary<int, Transaction>();
 
         public EngineLink(MessagingEngine engine, bool bootstrap)
@@ -189,7 +231,23 @@ namespace IBM.XMS.Stubs
 
         public void OnNewConversation(object sender, ConversationEventArgs args)
         {
-            args.conversation.RegisterDefaultReceiveListener(new EngineConversation(engine_, this, args.conversation));
+            EngineConversation conversation = new EngineConversation(engine_, this, args.conversation);
+            lock (engine_.Store.Lock)
+            {
+                conversations_.Add(conversation);
+            }
+            args.conversation.RegisterDefaultReceiveListener(conversation);
+        }
+
+        // Called with the store locked: the event goes on one connection of the link, and the client
+        // passes it on to every connection of the link.
+        public void Notify(EventId eventId)
+        {
+            EngineConversation conversation = conversations_.Find(c => c.Connected);
+            if (conversation != null)
+            {
+                conversation.SendEvent(eventId, null, null);
+            }
         }
 
         // Called with the store locked.

@@ -1,6 +1,7 @@
 // Stand-in for a SIB messaging engine: the command line entry. Usage:
 //   MessagingEngine.exe <port> <busName> <meName> <userId> <password> [redirect]
 // With "redirect" the bootstrap port answers with a redirect to a second port of the engine.
+// Console lines: "quiesce" and "terminate" tell the clients so; an empty line (Enter) stops the engine.
 using System;
 
 namespace IBM.XMS.Stubs
@@ -19,8 +20,24 @@ namespace IBM.XMS.Stubs
             engine.Redirect = args.Length > 5 && args[5] == "redirect";
             engine.Start(int.Parse(args[0]));
             Console.WriteLine("Messaging engine " + args[2] + " of bus " + args[1] + " listening on 127.0.0.1:" + engine.Port
-                              + " (attach port " + engine.AttachPort + "). Press Enter to stop.");
-            if (Console.ReadLine() == null)
+                              + " (attach port " + engine.AttachPort + "). Type quiesce or terminate; press Enter to stop.");
+            string line;
+            while ((line = Console.ReadLine()) != null && (line = line.Trim()).Length > 0)
+            {
+                if (line == "quiesce")
+                {
+                    engine.Quiesce();
+                }
+                else if (line == "terminate")
+                {
+                    engine.Terminate();
+                }
+                else
+                {
+                    Console.WriteLine("Commands: quiesce, terminate; Enter stops.");
+                }
+            }
+            if (line == null)
             {
                 System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }

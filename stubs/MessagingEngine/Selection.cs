@@ -4,6 +4,7 @@ using System;
 using IBM.XMS.Core;
 using IBM.XMS.Formats.MFP;
 using IBM.XMS.Match;
+using IBM.XMS.SIB.JFAP;
 
 namespace IBM.XMS.Stubs
 {
@@ -31,7 +32,7 @@ namespace IBM.XMS.Stubs
             ISelector parsed = Matching.Instance.PrimeMatchParser(null, selector, false).Selector;
             if (parsed.Type == SelectorConstants.INVALID)
             {
-                throw new SISelectorSyntaxException("SELECTOR_INVALID: " + selector);
+                throw new EngineException(CompletionCode.SelectorSyntaxException, "SELECTOR_INVALID: " + selector);
             }
             return parsed;
         }

@@ -18,7 +18,7 @@ namespace IBM.XMS.Tests
     public class SibJobsTests
     {
         private const string Bus = "testBus";
-        private const string ME = "testME";
+        internal const string ME = "testME";
         private const string User = "user";
         private const string Password = "secret";
 
@@ -58,7 +58,7 @@ namespace IBM.XMS.Tests
             return SIDestinationAddressFactory.Instance.CreateSIDestinationAddress(name, false);
         }
 
-        private static void Send(ISICoreConnection conn, ISIDestinationAddress queue, ISITransaction tran, params string[] texts)
+        internal static void Send(ISICoreConnection conn, ISIDestinationAddress queue, ISITransaction tran, params string[] texts)
         {
             IProducerSession producer = conn.CreateProducerSession(queue, CoreDestinationType.Queue, null, null);
             foreach (string text in texts)

@@ -139,6 +139,7 @@ namespace IBM.XMS.SIB.Comms.Client
       // Request a new Conversation to be allocated by calling the JFAP API layer.
       ProxyReceiveListener prl = new ProxyReceiveListener();
       IConversation newConv = Conversation.Clone(prl);
+      newConv.Activate();
 
       // Create a ConnectionProxy to represent the new connection
       cloneCp = new ConnectionProxy(newConv);
