@@ -93,6 +93,7 @@ namespace IBM.XMS.Admin
                         name = "CN=" + name;
 
                     DirectoryEntry newEntry = currentEntry.Children.Find(name);
+                    if (newEntry == null) return o;
                     newEntry.AuthenticationType = AuthenticationTypes.None;
                     PropertyCollection attrs = newEntry.Properties;
                     PropertyValueCollection attr = attrs["javaClassName"];

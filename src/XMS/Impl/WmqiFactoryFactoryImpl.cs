@@ -1,6 +1,7 @@
 using System;
 
 using IBM.XMS;
+using IBM.XMS.Admin;
 
 namespace IBM.XMS.Impl
 {
@@ -19,6 +20,20 @@ namespace IBM.XMS.Impl
         public static WmqiFactoryFactoryImpl Instance
         {
             get { return instance_; }
+        }
+
+        /// <summary>
+        /// The object of a WebSphere MQ JMS topic, or of a connection factory with the direct (broker) transport, else null.
+        /// </summary>
+        public static object GetObject(Reference reference)
+        {
+            string className = reference.ClassName;
+            bool directFactory = className.EndsWith("ConnectionFactory") && "2".Equals(reference.Properties["TRAN"]);
+            if (!className.StartsWith("com.ibm.mq.jms.") || !(directFactory || className.EndsWith("Topic")))
+            {
+                return null;
+            }
+            return instance_.CreateAdministeredObject(reference);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 
 using IBM.XMS;
+using IBM.XMS.Admin;
 
 namespace IBM.XMS.Impl
 {
@@ -19,6 +20,18 @@ namespace IBM.XMS.Impl
         public static WpmFactoryFactoryImpl Instance
         {
             get { return instance_; }
+        }
+
+        /// <summary>
+        /// The object of an administered object of the WebSphere default messaging provider (SIB JMS), else null.
+        /// </summary>
+        public static object GetObject(Reference reference)
+        {
+            if (!reference.ClassName.StartsWith("com.ibm.websphere.sib.") && !reference.ClassName.StartsWith("com.ibm.ws.sib."))
+            {
+                return null;
+            }
+            return instance_.CreateAdministeredObject(reference);
         }
     }
 }
