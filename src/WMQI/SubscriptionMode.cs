@@ -9,6 +9,8 @@ namespace IBM.XMS.WMQI
         BestEffort = 1,
         JmsCompliant = 2,
         Guaranteed = 3,
-        Durable = 4
+        Durable = 4,
+        NonDurable = JmsCompliant,
+        Default = JmsCompliant
     }
 }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Text;
 
 using IBM.XMS.Core;
+using IBM.XMS.Formats.MFP.WMQI;
 using IBM.XMS.Util;
 
 namespace IBM.XMS.Formats.MFP
@@ -15,8 +16,9 @@ namespace IBM.XMS.Formats.MFP
     ///         [i32 property count] then per property [name][u8 type][value];
     /// body:   [u8 body type][i32 length, -1 for none][text as UTF-8, or bytes].
     /// Strings and destination addresses are written as MfpCodec describes.
+    /// Sent over a WMQI connection it is a WMQI normal message, as WmqiMessageFactory describes.
     /// </summary>
-    internal class JsMessageImpl : IJsJmsMessage
+    internal class JsMessageImpl : IJsJmsMessage, IWmqiNormalMessage
     {
         private static readonly TraceComponent tc = Tr.Register(typeof(JsMessageImpl), "XmsSibMfp", "IBM.XMS.CWSIFMessages");
 
@@ -52,6 +54,9 @@ namespace IBM.XMS.Formats.MFP
         private JsBodyType bodyType_;
         private string text_;
         private byte[] bytes_;
+        private int tid_ = -1;
+        private long pubendId_;
+        private byte[] apiMessageId_;
 
         internal JsMessageImpl(JsBodyType bodyType)
         {
@@ -67,6 +72,11 @@ namespace IBM.XMS.Formats.MFP
             {
                 parts.Add(EncodeHeader());
                 parts.Add(EncodeBody());
+                if (connection is IBM.XMS.WMQI.IClientConnection)
+                {
+                    byte[] mid = ((IBM.XMS.WMQI.IClientConnection)connection).CoreConnection.CreateUniqueId();
+                    parts = new ArrayList { WmqiMessageFactory.Segment(this, new object[] { tid_, pubendId_, mid }, parts) };
+                }
             }
             catch (Exception e)
             {
@@ -313,6 +323,36 @@ namespace IBM.XMS.Formats.MFP
         {
             get { return priority_; }
             set { priority_ = value; }
+        }
+
+        public bool Persistent
+        {
+            get { return JmsDeliveryMode == PersistenceType.Persistent; }
+        }
+
+        public int Tid
+        {
+            get { return tid_; }
+        }
+
+        public long PubendId
+        {
+            get { return pubendId_; }
+        }
+
+        public byte[] ApiMessageIdAsBytes
+        {
+            get { return apiMessageId_; }
+        }
+
+        internal object[] WmqiFields
+        {
+            set
+            {
+                tid_ = (int)value[0];
+                pubendId_ = (long)value[1];
+                apiMessageId_ = (byte[])value[2];
+            }
         }
 
         public Reliability Reliability

@@ -184,6 +184,7 @@ namespace IBM.XMS.WMQI
           // mark our local consumers appropriately before we take them down.
           if (connectionDropped)
           {
+            connectionDropped = false;
             rttOutgoing.Disconnect();
           }
     
@@ -670,6 +671,7 @@ namespace IBM.XMS.WMQI
 
         // Only store the first exception that comes along
         bool firstEx = false;
+        bool close = false;
         lock (this)
         {
           if (lastException == null) 
@@ -690,9 +692,11 @@ namespace IBM.XMS.WMQI
                   multicastSupport.DeregisterAllTopics((SubscriptionInfo)item);
               }
             }
-            Close();
+            close = true;
           }
         }
+        if (close)
+          Close();
     }
     
       internal void GotConnection(IWmqiConnGrantMessage connGrantMsg)

@@ -282,7 +282,7 @@ namespace IBM.XMS.WMQI
 			// Create a new Consumer Session object
 			//
 			ConsumerSession consSession = new ConsumerSession(this, destAddr,
-				criteria.Discriminator,
+				criteria.Discriminator ?? destAddr.DestinationName,
 				criteria.SelectorString,
 				nolocal,
 				destAddr.MulticastEnabled,

@@ -69,6 +69,8 @@ namespace IBM.XMS.WMQI
 			// JMS messages are sent non-persistently
 			if(message is IJsJmsMessage)
 				((IJsJmsMessage) message).JmsDeliveryMode = PersistenceType.NonPersistent;
+			if(message is IJsJmsMessage)
+				((IJsJmsMessage) message).Discriminator = discriminator ?? ((IJsJmsMessage) message).Discriminator ?? destinationAddr.DestinationName;
 
 			// Encode the message into packets for the connection
 			IList packets = ((IJsMessage)message).Encode(connection.ClientConnection);

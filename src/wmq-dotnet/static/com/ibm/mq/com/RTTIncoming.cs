@@ -508,7 +508,7 @@ namespace IBM.XMS.WMQI
 				RTTMessage rttMessage = new RTTMessage(jsJmsMessage);
 				if (match.DoesThisMatch(connection, subInfo, rttMessage))
 				{
-					if (subInfo.GetCatchup(pubendId))
+					if (subInfo.subMode == SubscriptionMode.Durable && subInfo.GetCatchup(pubendId))
 					{
 						// Highly unlikely
 						throw new SILimitExceededException ( nls.FormatResString("UNKNOWN_ERR_CWSWI0093",

@@ -53,9 +53,10 @@ namespace IBM.XMS.WMQI
         if(!isClosed)
         {
           channel.Close();
-          if (listenerThread != null && listenerThread.IsAlive)
+          Thread listener = listenerThread;
+          if (listener != null && listener.IsAlive && listener != Thread.CurrentThread)
           {
-            listenerThread.Join(); // ensure that no more callbacks occur
+            listener.Join(); // ensure that no more callbacks occur
           }
           isClosed = true;
         }

@@ -73,8 +73,8 @@ namespace IBM.XMS.WMQI
            nextSendTime       = 0;
 
       // values are in milliseconds
-      int pingInterval = baseConfig.clientPingInterval * 1000;
-      int pingMinSleepTime = baseConfig.pingMinSleepTime * 1000;
+      long pingInterval = baseConfig.clientPingInterval * TimeSpan.TicksPerMillisecond;
+      long pingMinSleepTime = baseConfig.pingMinSleepTime * TimeSpan.TicksPerMillisecond;
       int pingTimeoutMultiple = baseConfig.pingTimeoutMultiple;
 
       while(!die)

@@ -175,7 +175,7 @@ namespace IBM.XMS.WMQI
     {
       if(tc.EntryEnabled)  Tr.Entry(tc, "RegisterAsynchConsumerCallback");
 
-      dispatcher = (SessionDispatcher) extendedMessageOrderingContext;
+      dispatcher = (SessionDispatcher) (extendedMessageOrderingContext ?? connection.CreateOrderingContext());
       sessionDispatchQueue = dispatcher.MessageQueue;
 
       lock(dispatcher)

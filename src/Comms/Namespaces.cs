@@ -1,0 +1,7 @@
+namespace IBM.XMS.Comms.Matching
+{
+}
+
+namespace IBM.XMS.Comms.XmsExceptions
+{
+}
