@@ -811,6 +811,7 @@ namespace IBM.XMS.SIB.JFAP
       private IByteBuffer[] BuildPacket(PacketNumberGenerator packetNumGen)
       {
          byte packetNumber = packetNumGen.Next();
+         headerBuffer_ = ByteBufferFactory.Instance.Make(headerBuffer_.Capacity);
 
          switch (layout_)
          {

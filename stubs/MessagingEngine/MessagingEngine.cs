@@ -29,6 +29,8 @@ namespace IBM.XMS.Stubs
         private readonly List<EngineLink> links_ = new List<EngineLink>();
         private int port_;
         private int attachPort_;
+        private HttpTunnelServer tunnel_;
+        private int tunnelPort_;
         private int nextConnectionObjectId_;
 
         public MessagingEngine(string busName, string meName, string userId, string password)
@@ -57,6 +59,12 @@ namespace IBM.XMS.Stubs
             get { return attachPort_; }
         }
 
+        /// <summary>The HTTP tunnel port (see StartTunnel).</summary>
+        public int TunnelPort
+        {
+            get { return tunnelPort_; }
+        }
+
         internal string BusName
         {
             get { return busName_; }
@@ -79,9 +87,20 @@ namespace IBM.XMS.Stubs
             attachPort_ = Listen(0, false);
         }
 
+        /// <summary>Serves the HTTP tunnel on a further port too; port 0 picks a free port (see TunnelPort).</summary>
+        public void StartTunnel(int port)
+        {
+            tunnel_ = new HttpTunnelServer(this);
+            tunnelPort_ = tunnel_.Start(port);
+        }
+
         /// <summary>Stops listening and drops every connection.</summary>
         public void Stop()
         {
+            if (tunnel_ != null)
+            {
+                tunnel_.Stop();
+            }
             lock (listeners_)
             {
                 foreach (ISocket socket in listeners_)
@@ -194,17 +213,22 @@ namespace IBM.XMS.Stubs
                 }
 
                 IChannel channel = ChannelFactory.CreateSocketChannel(TransportChain.TCP, socket);
-                IBM.XMS.Comms.IConnection connection = ConnectionFactory.NewConnection(channel);
-                JFAPServerConnection jfap = new JFAPServerConnection(connection, Sender_InterlockedFactory.Instance,
-                                                                     new ConversationMetaDataImpl(TransportChain.TCP, true, false, false));
-                EngineLink link = new EngineLink(this, bootstrap);
-                lock (store_.Lock)
-                {
-                    links_.Add(link);
-                }
-                jfap.NewConversationEvent += link.OnNewConversation;
-                jfap.StartReceive();
+                Serve(channel, new ConversationMetaDataImpl(TransportChain.TCP, true, false, false), bootstrap);
             }
+        }
+
+        // Serves a client link on the channel with the JFAP service.
+        internal void Serve(IChannel channel, ConversationMetaDataImpl metaData, bool bootstrap)
+        {
+            IBM.XMS.Comms.IConnection connection = ConnectionFactory.NewConnection(channel);
+            JFAPServerConnection jfap = new JFAPServerConnection(connection, Sender_InterlockedFactory.Instance, metaData);
+            EngineLink link = new EngineLink(this, bootstrap);
+            lock (store_.Lock)
+            {
+                links_.Add(link);
+            }
+            jfap.NewConversationEvent += link.OnNewConversation;
+            jfap.StartReceive();
         }
     }
 

@@ -56,7 +56,7 @@ namespace IBM.XMS.Comms.Channels
         IByteBuffer saved = activeSend.SendBuffer;
         activeSend.DelegateAsyncResult = sendDelegate.BeginInvoke(saved.ByteArray,
                                                                   saved.Position,
-                                                                  saved.Limit,
+                                                                  saved.NumberRemaining,
                                                                   new AsyncCallback(SendCompleteCallback),
                                                                   activeSend);
       }
