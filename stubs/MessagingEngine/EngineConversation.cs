@@ -440,11 +440,15 @@ namespace IBM.XMS.Stubs
             }
             else
             {
-                IByteBuffer reply = Buffer(12);
-                reply.WriteLong(session.Id);
-                if (!durable)
+                IByteBuffer reply;
+                if (durable)
                 {
-                    reply.WriteShort((short)(flags & ~0x0010));
+                    reply = Buffer(12);
+                    reply.WriteLong(session.Id);
+                }
+                else
+                {
+                    reply = store_.ConsumerReply(session, flags);
                 }
                 reply.WriteShort(session.Id);
                 SendSegment(reply, durable ? JFAPSegmentType.CreateConsumerForDurableSubReply : JFAPSegmentType.CreateConsumerSessReply, rn);

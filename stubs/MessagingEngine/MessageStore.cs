@@ -70,6 +70,7 @@ namespace IBM.XMS.Stubs
         public int MaxBatch;
         public bool BatchRequested;
         public long BrowseCursor;
+        public string Stream;
         public ISelector Selector;
     }
 
@@ -101,7 +102,7 @@ namespace IBM.XMS.Stubs
         public Timer Timer;
     }
 
-    internal sealed class MessageStore
+    internal sealed partial class MessageStore
     {
         private readonly Dictionary<string, Destination> destinations_ = new Dictionary<string, Destination>();
         private readonly Dictionary<string, Subscription> subscriptions_ = new Dictionary<string, Subscription>();
@@ -305,7 +306,8 @@ namespace IBM.XMS.Stubs
                 {
                     ConsumerSession consumer = session as ConsumerSession;
                     if (consumer != null && !consumer.Browser && consumer.Subscription == null && consumer.Destination == destination
-                        && Matches(consumer.Discriminator, discriminator) && Selection.Accepts(consumer.Selector, message))
+                        && Matches(consumer.Discriminator, discriminator) && Selection.Accepts(consumer.Selector, message)
+                        && !SentMulticast(consumer, message))
                     {
                         Add(consumer.Source, message, discriminator);
                     }

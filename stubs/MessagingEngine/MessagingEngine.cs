@@ -17,7 +17,7 @@ namespace IBM.XMS.Stubs
     /// with Redirect set, bootstrap requests are redirected to the attach port. Clients must present
     /// the user id and password it was given. Quiesce and Terminate send the engine's events to its clients.
     /// </summary>
-    public class MessagingEngine
+    public partial class MessagingEngine
     {
         private readonly string busName_;
         private readonly string meName_;
@@ -85,6 +85,7 @@ namespace IBM.XMS.Stubs
         {
             port_ = Listen(port, true);
             attachPort_ = Listen(0, false);
+            StartMulticast();
         }
 
         /// <summary>Serves the HTTP tunnel on a further port too; port 0 picks a free port (see TunnelPort).</summary>
@@ -120,6 +121,7 @@ namespace IBM.XMS.Stubs
                 }
                 accepted_.Clear();
             }
+            StopMulticast();
         }
 
         /// <summary>Tells every client link that the engine is quiescing.</summary>

@@ -1,7 +1,9 @@
 // Stand-in for a SIB messaging engine: the command line entry. Usage:
 //   MessagingEngine.exe <port> <busName> <meName> <userId> <password> [redirect] [tunnel=<tunnelPort>]
+//     [multicastGroup=<group>] [multicastPort=<port>] [multicastInterface=<address>]
 // With "redirect" the bootstrap port answers with a redirect to a second port of the engine.
 // With "tunnel=<tunnelPort>" the engine also serves the HTTP tunnel on that port.
+// With "multicastGroup=<address in 239.0.0.0/8>" it serves multicast consumers.
 // Console lines: "quiesce" and "terminate" tell the clients so; an empty line (Enter) stops the engine.
 using System;
 
@@ -19,14 +21,20 @@ namespace IBM.XMS.Stubs
 
             MessagingEngine engine = new MessagingEngine(args[1], args[2], args[3], args[4]);
             engine.Redirect = args.Length > 5 && args[5] == "redirect";
+            engine.ReadMulticastOptions(args);
             engine.Start(int.Parse(args[0]));
-            if (args[args.Length - 1].StartsWith("tunnel="))
+            string tunnel = Array.Find(args, a => a.StartsWith("tunnel="));
+            if (tunnel != null)
             {
-                engine.StartTunnel(int.Parse(args[args.Length - 1].Substring(7)));
+                engine.StartTunnel(int.Parse(tunnel.Substring(7)));
                 Console.WriteLine("HTTP tunnel on 127.0.0.1:" + engine.TunnelPort + ".");
             }
             Console.WriteLine("Messaging engine " + args[2] + " of bus " + args[1] + " listening on 127.0.0.1:" + engine.Port
                               + " (attach port " + engine.AttachPort + "). Type quiesce or terminate; press Enter to stop.");
+            if (engine.MulticastGroup != null)
+            {
+                Console.WriteLine("Multicast consumers: group " + engine.MulticastGroup + ", port " + engine.MulticastPort + ", interface " + engine.MulticastInterface + ".");
+            }
             string line;
             while ((line = Console.ReadLine()) != null && (line = line.Trim()).Length > 0)
             {

@@ -1,11 +1,13 @@
 // Stand-in for an RTT publish/subscribe broker (WMQI real-time transport): listens on 127.0.0.1, does the
-// RTT handshake, then reads and writes segments with the project's WMQI message-format classes.
+// RTT handshake, then reads and writes segments with the project's WMQI message-format classes. With a multicast
+// group it offers the MULTICAST feature and sends publications to multicast subscriptions over UDP.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using com.ibm.rmm.receiver;
 using IBM.XMS.Formats.MFP.WMQI;
 using IBM.XMS.Util;
 using IBM.XMS.WMQI;
@@ -16,6 +18,8 @@ namespace IBM.XMS.Stubs
     /// A loopback RTT broker. Clients must present the user id and password it was given. Each published
     /// message is forwarded once to every connection with a subscription whose pattern matches its topic: targeted
     /// at that subscription when only one of the connection's subscriptions matches, else untargeted.
+    /// A multicast subscription's topic is its pattern: each published message is sent once on the stream of every
+    /// such topic that matches it, to the multicast group.
     /// </summary>
     public class RttBroker
     {
@@ -26,12 +30,23 @@ namespace IBM.XMS.Stubs
         private int nextClient_;
         private int pingsAnswered_;
         private int pingRepliesReceived_;
+        private Socket multicast_;
+        private readonly Dictionary<string, long> sequences_ = new Dictionary<string, long>();
 
         public RttBroker(string userId, string password)
         {
             userId_ = userId;
             password_ = password;
         }
+
+        /// <summary>The multicast group (e.g. 239.1.2.3) it sends to; null (the default): no multicast.</summary>
+        public string MulticastGroup { get; set; }
+
+        /// <summary>The UDP port of the group; 0 (the default) picks a free port at Start.</summary>
+        public int MulticastPort { get; set; }
+
+        /// <summary>The interface it sends from, which the clients also receive on.</summary>
+        public string MulticastInterface { get; set; } = "127.0.0.1";
 
         /// <summary>The port it listens on.</summary>
         public int Port
@@ -68,6 +83,14 @@ namespace IBM.XMS.Stubs
         {
             listener_ = new TcpListener(IPAddress.Loopback, port);
             listener_.Start();
+            if (MulticastGroup != null)
+            {
+                IPAddress address = IPAddress.Parse(MulticastInterface);
+                multicast_ = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                multicast_.Bind(new IPEndPoint(address, MulticastPort));
+                multicast_.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, address.GetAddressBytes());
+                MulticastPort = ((IPEndPoint)multicast_.LocalEndPoint).Port;
+            }
             Thread thread = new Thread(Accept);
             thread.IsBackground = true;
             thread.Start();
@@ -77,6 +100,10 @@ namespace IBM.XMS.Stubs
         public void Stop()
         {
             listener_.Stop();
+            if (multicast_ != null)
+            {
+                multicast_.Close();
+            }
             foreach (BrokerConnection connection in Snapshot())
             {
                 connection.Close();
@@ -126,9 +153,37 @@ namespace IBM.XMS.Stubs
 
         internal void Publish(IWmqiNormalMessage message)
         {
+            HashSet<string> topics = new HashSet<string>();
             foreach (BrokerConnection connection in Snapshot())
             {
-                connection.Forward(message);
+                connection.Forward(message, topics);
+            }
+            if (topics.Count == 0)
+            {
+                return;
+            }
+            byte[] payload = WmqiMessageFactory.Segment(message, new object[] { -1, message.PubendId, message.ApiMessageIdAsBytes }, message.Encode(null));
+            IPEndPoint group = new IPEndPoint(IPAddress.Parse(MulticastGroup), MulticastPort);
+            lock (sequences_)
+            {
+                foreach (string topic in topics)
+                {
+                    long sequence;
+                    sequences_.TryGetValue(topic, out sequence);
+                    sequences_[topic] = ++sequence;
+                    multicast_.SendTo(StreamPacket.Encode(topic, sequence, payload), group);
+                }
+            }
+        }
+
+        /// <summary>The MULTICAST feature: the settings a client's receiver needs; none without a group.</summary>
+        internal void AddFeatures(IWmqiTable features)
+        {
+            if (MulticastGroup != null)
+            {
+                features.AddRow(new object[] { "MULTICAST", "MULTICAST_ENABLED", "true" });
+                features.AddRow(new object[] { "MULTICAST", "MULTICAST_DATA_PORT", MulticastPort.ToString() });
+                features.AddRow(new object[] { "MULTICAST", "MULTICAST_MULTICAST_INTERFACE", MulticastInterface });
             }
         }
 
@@ -174,6 +229,8 @@ namespace IBM.XMS.Stubs
         private readonly TcpClient client_;
         private readonly Stream stream_;
         private readonly Dictionary<int, object[][]> patterns_ = new Dictionary<int, object[][]>();
+        private readonly Dictionary<string, object[][]> multicastPatterns_ = new Dictionary<string, object[][]>();
+        private int subscriptions_;
 
         public BrokerConnection(RttBroker broker, TcpClient client)
         {
@@ -249,7 +306,9 @@ namespace IBM.XMS.Stubs
             {
                 if (((WmqiFeatureExchangeMessageImpl)message).Query)
                 {
-                    Send(new WmqiFeatureExchangeMessageImpl());
+                    WmqiFeatureExchangeMessageImpl reply = new WmqiFeatureExchangeMessageImpl();
+                    broker_.AddFeatures(reply.Features);
+                    Send(reply);
                 }
             }
             else if (message is WmqiPingRequestImpl)
@@ -287,10 +346,20 @@ namespace IBM.XMS.Stubs
             try
             {
                 TopicHandler.CheckTopicSyntax(request.Subject, '/', '+', '#');
+                object[][] pattern = TopicHandler.ParsePattern(request.Subject, '+', '#');
                 lock (patterns_)
                 {
-                    reply.Id = patterns_.Count + 1;
-                    patterns_[reply.Id] = TopicHandler.ParsePattern(request.Subject, '+', '#');
+                    reply.Id = ++subscriptions_;
+                    if (request.MulticastEnabled && broker_.MulticastGroup != null)
+                    {
+                        multicastPatterns_[request.Subject] = pattern;
+                        reply.MulticastEnabled = true;
+                        reply.TopicsTable.AddRow(new object[] { request.Subject, null, broker_.MulticastGroup, true, false, (byte)1, null, 0L });
+                    }
+                    else
+                    {
+                        patterns_[reply.Id] = pattern;
+                    }
                 }
             }
             catch (Exception)
@@ -300,12 +369,20 @@ namespace IBM.XMS.Stubs
             Send(reply);
         }
 
-        public void Forward(IWmqiNormalMessage message)
+        // Also adds to topics the multicast topics that match.
+        public void Forward(IWmqiNormalMessage message, HashSet<string> topics)
         {
             int target = 0;
             int matches = 0;
             lock (patterns_)
             {
+                foreach (KeyValuePair<string, object[][]> pattern in multicastPatterns_)
+                {
+                    if (TopicHandler.TopicMatch(pattern.Value, message.Discriminator, '/'))
+                    {
+                        topics.Add(pattern.Key);
+                    }
+                }
                 foreach (KeyValuePair<int, object[][]> pattern in patterns_)
                 {
                     if (TopicHandler.TopicMatch(pattern.Value, message.Discriminator, '/'))

@@ -4,7 +4,7 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
     using System.Collections;
     using System.Net;
     using System.Text;
-    using com_ibm_rmm_receiver;
+    using com.ibm.rmm.receiver;
 
     using IBM.XMS.Util;
     /// <summary>
@@ -55,7 +55,7 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
         /// as it happened with applications using subscribers with noLocal flag on.
         /// see defect d636082.
         /// </summary>
-        protected object[] listenersCopy;
+        protected object[] listenersCopy = new object[0];
 
         /// <summary>
         /// Used to track the number of times a listener is added.

@@ -5,7 +5,7 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
     using System.Net;
     using System.Text;
     using System.Threading;
-    using com_ibm_rmm_receiver;
+    using com.ibm.rmm.receiver;
 
     using IBM.XMS.Util;
     /// <summary>

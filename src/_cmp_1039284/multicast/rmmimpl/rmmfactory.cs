@@ -147,7 +147,7 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
                 protocolClass = "none";
             }
             RMMStreamReceiver receiver = (RMMStreamReceiver) streamReceivers_[protocolClass];
-            if (receiver == null)
+            if (receiver == null || receiver.UsageCount == 0)
             {
                 receiver = new RMMStreamReceiver(properties);
                 streamReceivers_[protocolClass] = receiver;

@@ -1,7 +1,7 @@
 namespace IBM.XMS.Comms.Multicast.RmmImpl
 {
     using System;
-	using com_ibm_rmm_receiver;
+	using com.ibm.rmm.receiver;
     using IBM.XMS.Util;
 	/// <summary>
 	/// This class implements the LogEventListener interface for RMM, to

@@ -283,6 +283,11 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
             ++usageCount;
         }
 
+        internal int UsageCount
+        {
+            get { return usageCount; }
+        }
+
 
         /// <summary> Joins a multicast group, or increments its usage count if already joined.<br><br>
         /// </summary>

@@ -2193,6 +2193,10 @@ namespace IBM.XMS.SIB.Comms.Client
               {
                 if (tc.DebugEnabled) Tr.Debug(tc, "The server does not support multicast");
                 ClientConversationState ccs = (ClientConversationState)this.Conversation.Attachment;
+                if (proxyQueue != null)
+                {
+                  ccs.ProxyQueueConversationHGroup.Bury(proxyQueue);
+                }
                 throw new SIException(nls_.FormatResString("MULTICAST_NOT_AVAILABLE_SICO2031", 
                   ccs.ISICoreConnection.MEName, null ));
               }

@@ -252,6 +252,8 @@ namespace IBM.XMS.SIB.Comms.Multicast
                 Tr.Entry(tc, "Closed()");
             }
 
+            childListener_.Closed(this, exception);
+
             if (tc.EntryEnabled)
             {
                 Tr.Exit(tc, "Closed()");
