@@ -40,19 +40,11 @@ namespace IBM.XMS.Tests
 
         private static void Within(string group, Action<MessagingEngine> job)
         {
-            MessagingEngine engine = new MessagingEngine("testBus", "testME", null, null);
-            engine.MulticastGroup = group;
-            engine.MulticastPort = DataPort;
-            engine.Start(0);
-            try
+            SibJobsTests.Within(job, engine =>
             {
-                Task task = Task.Run(() => job(engine));
-                Assert.True(task.Wait(TimeSpan.FromSeconds(30)), "the job did not finish in time");
-            }
-            finally
-            {
-                engine.Stop();
-            }
+                engine.MulticastGroup = group;
+                engine.MulticastPort = DataPort;
+            });
         }
 
         private static ISICoreConnection Connect(MessagingEngine engine, int multicast)
@@ -64,7 +56,7 @@ namespace IBM.XMS.Tests
             props["XMSC_WPM_MULTICAST_INTERFACE"] = "127.0.0.1";
             props["multicast"] = multicast;
             SICoreConnectionProperties siProps = PropertyMapper.XmsToSIConnectionFactoryProperties(props);
-            return ConnectionFactoryFactory.GetFactory(3).CreateConnection(null, null, siProps);
+            return ConnectionFactoryFactory.GetFactory(3).CreateConnection(SibJobsTests.User, SibJobsTests.Password, siProps);
         }
 
         private static IConsumerSession Subscribe(ISICoreConnection conn, ISIDestinationAddress topics, string topic)
@@ -247,29 +239,12 @@ namespace IBM.XMS.Tests
 
         private static void WithinBroker(string group, Action<ISICoreConnection> job)
         {
-            RttBroker broker = new RttBroker("user", "secret");
-            broker.MulticastGroup = group;
-            broker.Start(0);
-            try
+            WmqiTests.Within(broker =>
             {
-                Hashtable props = new Hashtable();
-                props[XMSC.CONNECTION_TYPE] = XMSC.CT_RTT;
-                props[XMSC.RTT_CONNECTION_PROTOCOL] = XMSC.RTT_CP_TCP;
-                props[XMSC.RTT_HOST_NAME] = "127.0.0.1";
-                props[XMSC.RTT_PORT] = broker.Port;
-                SICoreConnectionProperties siProps = PropertyMapper.XmsToSIConnectionFactoryProperties(props);
-                Task task = Task.Run(() =>
-                {
-                    ISICoreConnection conn = ConnectionFactoryFactory.GetFactory(2).CreateConnection("user", "secret", siProps);
-                    job(conn);
-                    conn.Close();
-                });
-                Assert.True(task.Wait(TimeSpan.FromSeconds(30)), "the job did not finish in time");
-            }
-            finally
-            {
-                broker.Stop();
-            }
+                ISICoreConnection conn = WmqiTests.Connect(broker.Port);
+                job(conn);
+                conn.Close();
+            }, broker => broker.MulticastGroup = group);
         }
 
         private static IConsumerSession WmqiSubscribe(ISICoreConnection conn, string topic, bool multicast)

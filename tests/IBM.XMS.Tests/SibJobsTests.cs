@@ -19,13 +19,13 @@ namespace IBM.XMS.Tests
     {
         private const string Bus = "testBus";
         internal const string ME = "testME";
-        private const string User = "user";
-        private const string Password = "secret";
+        internal const string User = "user";
+        internal const string Password = "secret";
 
-        internal static void Within(Action<MessagingEngine> job, bool redirect = false)
+        internal static void Within(Action<MessagingEngine> job, Action<MessagingEngine> configure = null)
         {
             MessagingEngine engine = new MessagingEngine(Bus, ME, User, Password);
-            engine.Redirect = redirect;
+            configure?.Invoke(engine);
             engine.Start(0);
             try
             {
@@ -108,7 +108,7 @@ namespace IBM.XMS.Tests
                 Assert.Equal(ME, conn.MEName);
                 Assert.NotNull(conn.CreateUniqueId());
                 conn.Close();
-            }, true);
+            }, engine => engine.Redirect = true);
         }
 
         [Fact]
@@ -125,7 +125,7 @@ namespace IBM.XMS.Tests
             {
                 SIAuthenticationException e = Assert.Throws<SIAuthenticationException>(() => Connect(EndPoint(engine.Port), "wrong"));
                 Assert.Contains("AUTHENTICATION_FAILED_CWSIT0016", e.Message);
-            }, true);
+            }, engine => engine.Redirect = true);
         }
 
         [Fact]

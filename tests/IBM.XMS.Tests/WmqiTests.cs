@@ -21,9 +21,10 @@ namespace IBM.XMS.Tests
         private const string User = "user";
         private const string Password = "secret";
 
-        private static void Within(Action<RttBroker> job)
+        internal static void Within(Action<RttBroker> job, Action<RttBroker> configure = null)
         {
             RttBroker broker = new RttBroker(User, Password);
+            configure?.Invoke(broker);
             broker.Start(0);
             try
             {
@@ -57,7 +58,7 @@ namespace IBM.XMS.Tests
             return props;
         }
 
-        private static ISICoreConnection Connect(int port, string password = Password, int pingInterval = 0)
+        internal static ISICoreConnection Connect(int port, string password = Password, int pingInterval = 0)
         {
             SICoreConnectionProperties siProps = PropertyMapper.XmsToSIConnectionFactoryProperties(Properties(port, pingInterval));
             return ConnectionFactoryFactory.GetFactory(2).CreateConnection(User, password, siProps);
