@@ -3,25 +3,15 @@
 using System;
 using IBM.XMS.Core;
 using IBM.XMS.Formats.MFP;
+using IBM.XMS.Formats.MFP.WMQI;
 using IBM.XMS.Match;
 using IBM.XMS.SIB.JFAP;
+using IBM.XMS.WMQI;
 
 namespace IBM.XMS.Stubs
 {
-    internal sealed class Selection : IMatchSpaceKey
+    internal static class Selection
     {
-        private readonly IJsJmsMessage message_;
-
-        private Selection(IJsJmsMessage message)
-        {
-            message_ = message;
-        }
-
-        public object GetIdentifierValue(Identifier id, bool ignoreType)
-        {
-            return message_ == null ? null : message_.GetUserProperty(id.Name);
-        }
-
         // The parsed selector of a consumer's criteria, or null when it has none.
         public static ISelector Parse(string selector)
         {
@@ -38,9 +28,10 @@ namespace IBM.XMS.Stubs
         }
 
         // Whether a message is for a consumer with the selector: a selector that is false or unknown keeps it away.
+        // The message's user properties come through RTTMessage, the library's match-space key of a JMS message.
         public static bool Accepts(ISelector selector, IJsMessage message)
         {
-            return selector == null || true.Equals(Matching.Evaluator.Eval(selector, new Selection(message as IJsJmsMessage),
+            return selector == null || true.Equals(Matching.Evaluator.Eval(selector, new RTTMessage(message as IWmqiMessage),
                                                                            Matching.Instance.CreateEvalCache(), false));
         }
     }
