@@ -3,9 +3,7 @@
 // the messages for it go out as UDP datagrams to the group (RMM stream packets of the RMM stand-in) instead of
 // over its connection.
 using System;
-using System.Collections.Generic;
 using System.Net;
-using System.Net.Sockets;
 using com.ibm.rmm.receiver;
 using IBM.XMS.Formats.MFP;
 using IBM.XMS.SIB.JFAP;
@@ -127,34 +125,25 @@ namespace IBM.XMS.Stubs
     {
         private const int HeaderLength = 18;
 
-        private readonly Socket socket_;
-        private readonly IPEndPoint group_;
-        private readonly Dictionary<string, long> sequences_ = new Dictionary<string, long>();
+        private readonly StreamSender streams_;
 
         public MulticastSender(IPAddress group, int port, IPAddress multicastInterface)
         {
-            socket_ = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            socket_.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            socket_.Bind(new IPEndPoint(multicastInterface, port));
-            socket_.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, multicastInterface.GetAddressBytes());
-            group_ = new IPEndPoint(group, ((IPEndPoint)socket_.LocalEndPoint).Port);
+            streams_ = new StreamSender(group, port, multicastInterface);
         }
 
         public string Group
         {
-            get { return group_.Address.ToString(); }
+            get { return streams_.Group.Address.ToString(); }
         }
 
         public int Port
         {
-            get { return group_.Port; }
+            get { return streams_.Group.Port; }
         }
 
         public void Send(string stream, byte[] message)
         {
-            long sequence;
-            sequences_.TryGetValue(stream, out sequence);
-            sequences_[stream] = ++sequence;
             IByteBuffer frame = ByteBufferFactory.Instance.Make(HeaderLength + message.Length);
             frame.Write(unchecked((byte)0xBE));
             frame.Write(unchecked((byte)0xEF));
@@ -164,12 +153,12 @@ namespace IBM.XMS.Stubs
             frame.Write((byte)JFAPSegmentType.MulticastMessage);
             frame.WriteLong(message.Length);
             frame.Write(message);
-            socket_.SendTo(StreamPacket.Encode(stream, sequence, frame.ByteArray), group_);
+            streams_.Send(stream, frame.ByteArray);
         }
 
         public void Close()
         {
-            socket_.Close();
+            streams_.Close();
         }
     }
 }

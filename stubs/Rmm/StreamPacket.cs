@@ -2,6 +2,9 @@
 // layout, which the stand-ins' senders use too. One packet is one UDP datagram, big-endian:
 // [i16 tag length][stream tag, UTF-8][i64 sequence number, from 1 in each stream][payload].
 using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 
 namespace com.ibm.rmm.receiver
@@ -45,6 +48,46 @@ namespace com.ibm.rmm.receiver
             payload = new byte[length - HeaderLength - tagLength];
             Buffer.BlockCopy(packet, HeaderLength + tagLength, payload, 0, payload.Length);
             return true;
+        }
+    }
+
+    // The sending side of the streams, for the stand-ins: a socket bound to the interface, which sends each
+    // payload to the group as the next packet of its stream.
+    public sealed class StreamSender
+    {
+        private readonly Socket socket_;
+        private readonly IPEndPoint group_;
+        private readonly Dictionary<string, long> sequences_ = new Dictionary<string, long>();
+
+        // Port 0 picks a free port; the group is sent to on the port the socket is bound to.
+        public StreamSender(IPAddress group, int port, IPAddress multicastInterface)
+        {
+            socket_ = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket_.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            socket_.Bind(new IPEndPoint(multicastInterface, port));
+            socket_.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, multicastInterface.GetAddressBytes());
+            group_ = new IPEndPoint(group, ((IPEndPoint)socket_.LocalEndPoint).Port);
+        }
+
+        public IPEndPoint Group
+        {
+            get { return group_; }
+        }
+
+        public void Send(string streamTag, byte[] payload)
+        {
+            lock (sequences_)
+            {
+                long sequence;
+                sequences_.TryGetValue(streamTag, out sequence);
+                sequences_[streamTag] = ++sequence;
+                socket_.SendTo(StreamPacket.Encode(streamTag, sequence, payload), group_);
+            }
+        }
+
+        public void Close()
+        {
+            socket_.Close();
         }
     }
 }

@@ -30,8 +30,7 @@ namespace IBM.XMS.Stubs
         private int nextClient_;
         private int pingsAnswered_;
         private int pingRepliesReceived_;
-        private Socket multicast_;
-        private readonly Dictionary<string, long> sequences_ = new Dictionary<string, long>();
+        private StreamSender multicast_;
 
         public RttBroker(string userId, string password)
         {
@@ -85,11 +84,8 @@ namespace IBM.XMS.Stubs
             listener_.Start();
             if (MulticastGroup != null)
             {
-                IPAddress address = IPAddress.Parse(MulticastInterface);
-                multicast_ = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                multicast_.Bind(new IPEndPoint(address, MulticastPort));
-                multicast_.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, address.GetAddressBytes());
-                MulticastPort = ((IPEndPoint)multicast_.LocalEndPoint).Port;
+                multicast_ = new StreamSender(IPAddress.Parse(MulticastGroup), MulticastPort, IPAddress.Parse(MulticastInterface));
+                MulticastPort = multicast_.Group.Port;
             }
             Thread thread = new Thread(Accept);
             thread.IsBackground = true;
@@ -163,16 +159,9 @@ namespace IBM.XMS.Stubs
                 return;
             }
             byte[] payload = WmqiMessageFactory.Segment(message, new object[] { -1, message.PubendId, message.ApiMessageIdAsBytes }, message.Encode(null));
-            IPEndPoint group = new IPEndPoint(IPAddress.Parse(MulticastGroup), MulticastPort);
-            lock (sequences_)
+            foreach (string topic in topics)
             {
-                foreach (string topic in topics)
-                {
-                    long sequence;
-                    sequences_.TryGetValue(topic, out sequence);
-                    sequences_[topic] = ++sequence;
-                    multicast_.SendTo(StreamPacket.Encode(topic, sequence, payload), group);
-                }
+                multicast_.Send(topic, payload);
             }
         }
 
