@@ -355,6 +355,29 @@ namespace IBM.XMS.Tests
         }
 
         [Fact]
+        public void RequestorOnATopicGetsTheReplyAtItsTemporaryTopic()
+        {
+            Within(broker =>
+            {
+                IConnection connection = XmsConnect(broker.Port);
+                ISession session = connection.CreateSession(false, AcknowledgeMode.AutoAcknowledge);
+                connection.Start();
+                IDestination service = session.CreateTopic("topic://service/time");
+                DestinationType replyType = DestinationType.Queue;
+                session.CreateConsumer(service).MessageListener = request =>
+                {
+                    replyType = request.JMSReplyTo.TypeId;
+                    session.CreateProducer(request.JMSReplyTo).Send(session.CreateTextMessage("noon"));
+                };
+
+                IMessage reply = new Requestor(session, service).Request(session.CreateTextMessage("time?"));
+                Assert.Equal("noon", ((ITextMessage)reply).Text);
+                Assert.Equal(DestinationType.Topic, replyType);
+                connection.Close();
+            });
+        }
+
+        [Fact]
         public void MessagesRoundTripThroughTheWmqiFormats()
         {
             IJsJmsMessage sent = JsMessageFactory.Instance.CreateNewJsTextMessage("hello");

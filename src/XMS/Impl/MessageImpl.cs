@@ -58,13 +58,13 @@ namespace IBM.XMS.Impl
                     return null;
                 }
                 DestinationType type = (jsMessage_.ReplyDiscriminator != null) ? DestinationType.Topic : DestinationType.Queue;
-                return new DestinationImpl(type, jsMessage_.ReplyTo, jsMessage_.ReplyDiscriminator, null);
+                return new DestinationImpl(type, jsMessage_.ReplyTo, (jsMessage_.ReplyDiscriminator == "") ? null : jsMessage_.ReplyDiscriminator, null);
             }
             set
             {
                 DestinationImpl destination = (DestinationImpl)value;
                 jsMessage_.ReplyTo = (destination != null) ? (IJsDestinationAddress)destination.Address : null;
-                jsMessage_.ReplyDiscriminator = (destination != null) ? destination.Discriminator : null;
+                jsMessage_.ReplyDiscriminator = (destination != null && destination.TypeId == DestinationType.Topic) ? destination.Discriminator ?? "" : null;
             }
         }
     }
