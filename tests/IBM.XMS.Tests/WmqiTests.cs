@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -375,6 +376,25 @@ namespace IBM.XMS.Tests
                 Assert.Equal(DestinationType.Topic, replyType);
                 connection.Close();
             });
+        }
+
+        [Fact]
+        public void ConnectionsClosingAtTheSameTimeAllEnd()
+        {
+            Within(broker => Task.WaitAll(Enumerable.Range(0, 16).Select(thread => Task.Factory.StartNew(() =>
+            {
+                for (int cycle = 0; cycle < 20; cycle++)
+                {
+                    IConnection connection = XmsConnect(broker.Port);
+                    ISession session = connection.CreateSession(false, AcknowledgeMode.AutoAcknowledge);
+                    connection.Start();
+                    IDestination topic = session.CreateTopic("topic://load/" + thread);
+                    IMessageConsumer consumer = session.CreateConsumer(topic);
+                    session.CreateProducer(topic).Send(session.CreateTextMessage("m" + cycle));
+                    Assert.Equal("m" + cycle, ((ITextMessage)consumer.Receive(10000)).Text);
+                    connection.Close();
+                }
+            }, TaskCreationOptions.LongRunning)).ToArray()));
         }
 
         [Fact]

@@ -107,6 +107,19 @@ namespace IBM.XMS.Comms.Channels
             Dispose();
         }
 
+        public void Shutdown()
+        {
+            ThrowIfDisposed();
+            try
+            {
+                socket_.Shutdown(SocketShutdown.Both);
+            }
+            catch (SocketException)
+            {
+                // the peer has already dropped the connection, so the receive ends anyway
+            }
+        }
+
         public void Dispose()
         {
             // shortcuts away if the object has already been Disposed

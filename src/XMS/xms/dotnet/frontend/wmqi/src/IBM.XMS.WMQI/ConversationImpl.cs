@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Threading;
 using IBM.XMS.Comms;
+using IBM.XMS.Comms.Channels;
 using IBM.XMS.Core;
 using IBM.XMS.Util;
 
@@ -52,12 +53,14 @@ namespace IBM.XMS.WMQI
       {
         if(!isClosed)
         {
-          channel.Close();
+          SocketBasedChannel socketChannel = channel as SocketBasedChannel;
+          if (socketChannel != null) socketChannel.Shutdown(); else channel.Close();
           Thread listener = listenerThread;
           if (listener != null && listener.IsAlive && listener != Thread.CurrentThread)
           {
             listener.Join(); // ensure that no more callbacks occur
           }
+          channel.Close();
           isClosed = true;
         }
       }
