@@ -887,7 +887,7 @@ namespace IBM.XMS.Stubs
         private void SendSegment(IByteBuffer buffer, JFAPSegmentType segmentType, ushort rn)
         {
             buffer.Flip();
-            conversation_.Send(buffer, segmentType, rn, Priority, false, null, null, null);
+            link_.Send(() => conversation_.Send(buffer, segmentType, rn, Priority, false, null, null, null));
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using IBM.XMS.Comms;
 using IBM.XMS.SIB.JFAP;
 using IBM.XMS.Util;
@@ -243,6 +244,8 @@ namespace IBM.XMS.Stubs
         private readonly bool bootstrap_;
         private readonly List<EngineConversation> conversations_ = new List<EngineConversation>();
         private readonly Dictionary<int, Transaction> transactions_ = new Dictionary<int, Transaction>();
+        private readonly object sendLock_ = new object();
+        private Task sends_ = Task.CompletedTask;
 
         public EngineLink(MessagingEngine engine, bool bootstrap)
         {
@@ -263,6 +266,16 @@ namespace IBM.XMS.Stubs
                 conversations_.Add(conversation);
             }
             args.conversation.RegisterDefaultReceiveListener(conversation);
+        }
+
+        // Sends go out in order on a pool thread, so that the thread that reads the link's requests never waits
+        // for a send to complete (on Mono that needs a free pool thread, which the link's readers can use up).
+        public void Send(Action send)
+        {
+            lock (sendLock_)
+            {
+                sends_ = sends_.ContinueWith(previous => send());
+            }
         }
 
         // Called with the store locked: the event goes on one connection of the link, and the client

@@ -94,6 +94,30 @@ namespace IBM.XMS.Tests
         }
 
         [Fact]
+        public void ConnectionsCreatedAtTheSameTimeOnSeveralThreads()
+        {
+            Barrier start = new Barrier(8);
+            Task[] threads = new Task[8];
+            for (int i = 0; i < threads.Length; i++)
+            {
+                string name = "queue://Thread" + i;
+                threads[i] = Task.Factory.StartNew(delegate
+                {
+                    start.SignalAndWait();
+                    IConnection connection = Connect(Password);
+                    ISession session = connection.CreateSession(false, AcknowledgeMode.AutoAcknowledge);
+                    connection.Start();
+                    IDestination queue = session.CreateQueue(name);
+                    IMessageConsumer consumer = session.CreateConsumer(queue);
+                    session.CreateProducer(queue).Send(session.CreateTextMessage(name));
+                    Assert.Equal(name, ((ITextMessage)consumer.Receive(Timeout)).Text);
+                    connection.Close();
+                }, TaskCreationOptions.LongRunning);
+            }
+            Assert.True(Task.WaitAll(threads, Timeout), "timed out");
+        }
+
+        [Fact]
         public void ReceiveOnAnEmptyQueueGivesNull()
         {
             WithSession(session =>

@@ -37,6 +37,8 @@ namespace IBM.XMS.SIB.JFAP
         private int timerDueTime_ = DEFAULT_TIMER_DUETIME;
         // Controls creation of new conversation when there are zero.
         private readonly object convCreateLock_ = new object();
+        // Set when the first conversation has done the link's handshake; the other conversations wait for it.
+        internal readonly ManualResetEvent handshakeComplete_ = new ManualResetEvent(false);
         // State of JFAPConnection
         private ConnectionState state_ = ConnectionState.Open;
 

@@ -258,6 +258,10 @@ namespace IBM.XMS.SIB.JFAP
     /// </summary>
     public void HandshakeComplete()
     {
+      if (first_)
+      {
+        conn_.handshakeComplete_.Set();
+      }
       lock (stateChangeMonitor_)
       {
         if (state_ != ConversationState.Open)

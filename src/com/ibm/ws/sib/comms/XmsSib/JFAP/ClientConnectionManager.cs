@@ -62,6 +62,7 @@ namespace IBM.XMS.SIB.JFAP
 
 			ConnectionData conn = null;
 			ConnectionTarget connTarget = null;
+			IConversation newConv = null;
 
 			lock (connTable)
 			{
@@ -109,11 +110,15 @@ namespace IBM.XMS.SIB.JFAP
 					throw conn.except;
 				}
 
-				IConversation newConv = conn.conn.NewConversation(convRecvListener);
+				newConv = conn.conn.NewConversation(convRecvListener);
 				newConv.Activate();
 				conn.conn.StartReceive();
-				return newConv;
 			}
+			if (!newConv.First)
+			{
+				conn.conn.handshakeComplete_.WaitOne();
+			}
+			return newConv;
 		}
 
 		internal void CloseConversationHandler(Object sender, ConversationEventArgs args)
