@@ -59,7 +59,8 @@ namespace IBM.XMS.Example
                     delivered.Set();
                 };
 
-                session.CreateProducer(topic).Send(session.CreateTextMessage("Hello, subscribers"));
+                ISession publishSession = connection.CreateSession(false, AcknowledgeMode.AutoAcknowledge);
+                publishSession.CreateProducer(topic).Send(publishSession.CreateTextMessage("Hello, subscribers"));
                 Console.WriteLine("published to " + topic);
                 if (!delivered.WaitOne(Timeout))
                 {
