@@ -402,7 +402,15 @@ namespace IBM.XMS.Comms.SSL
                     if (activeReceive == null)
                     {
                         activeReceive = receiveResult;
-                        DoReceive(receiveResult);
+                        try
+                        {
+                            DoReceive(receiveResult);
+                        }
+                        catch (Exception)
+                        {
+                            activeReceive = null;
+                            throw;
+                        }
                     }
                     // else add this read for later processing.
                     else
@@ -511,7 +519,16 @@ namespace IBM.XMS.Comms.SSL
                 {
                     AsyncResult nextRead = (AsyncResult)pendingReceives.Dequeue();
                     activeReceive = nextRead;
-                    DoReceive(nextRead);
+                    try
+                    {
+                        DoReceive(nextRead);
+                    }
+                    catch (Exception e)
+                    {
+                        nextRead.Exception = e;
+                        StartNextReceive();
+                        nextRead.Set();
+                    }
                 }
                 else
                     activeReceive = null;
@@ -632,6 +649,7 @@ namespace IBM.XMS.Comms.SSL
             catch (Exception e)
             {
                 receiveResult.Exception = e;
+                StartNextReceive();
                 receiveResult.Set();
             }
 
