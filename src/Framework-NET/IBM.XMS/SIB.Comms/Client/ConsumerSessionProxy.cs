@@ -1321,7 +1321,10 @@ namespace IBM.XMS.SIB.Comms.Client
                 // Put them all in reverse order which means that the
                 // final order will be correct...
                 for (int i = handles.Length - 1; i >= 0; i--)
+                {
                     UnlockMulticastMessage(q, handles[i]);
+                    DiscardMessage(handles[i]);
+                }
 
                 proxyQueue_.Nudge();
             }
