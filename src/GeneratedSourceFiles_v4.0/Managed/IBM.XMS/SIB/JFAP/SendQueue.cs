@@ -242,15 +242,17 @@ namespace IBM.XMS.SIB.JFAP
       {
         state_ = State.Closing;
         // If queue is empty, flip to Closed
-        lock (this)
+        if (Empty)
         {
-          if (Empty)
-          {
-            state_ = State.Closed;
-          }
+          state_ = State.Closed;
         }
       }
       stateLock_.ReleaseWriterLock();
+
+      lock (closeWaitersMonitor_)
+      {
+        Monitor.PulseAll(closeWaitersMonitor_);
+      }
     }
 
 
@@ -263,15 +265,15 @@ namespace IBM.XMS.SIB.JFAP
       bool closedOrNot = false;
       do
       {
-        stateLock_.AcquireReaderLock(Timeout.Infinite);
-        closedOrNot = (state_ == State.Closed);
-        stateLock_.ReleaseReaderLock();
-        // Check that we are not already closed before we wait
-        if (!closedOrNot)
+        lock (closeWaitersMonitor_)
         {
-          // Block until a pulse is received - during which we will receive the monitor
-          lock (closeWaitersMonitor_)
+          stateLock_.AcquireReaderLock(Timeout.Infinite);
+          closedOrNot = (state_ == State.Closed);
+          stateLock_.ReleaseReaderLock();
+          // Check that we are not already closed before we wait
+          if (!closedOrNot)
           {
+            // Block until a pulse is received - during which we will receive the monitor
             Monitor.Wait(closeWaitersMonitor_);
           }
         }
