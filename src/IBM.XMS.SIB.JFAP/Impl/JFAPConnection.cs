@@ -391,6 +391,7 @@ namespace IBM.XMS.SIB.JFAP
                         if (value != 0)
                         {
                             heartbeatInterval_ = value;
+                            heartbeatIntervalms_ = value * 1000;
                             livelinessTimer_.Change(timerDueTime_, timerPeriod_);
                         }
                         else
@@ -466,9 +467,15 @@ namespace IBM.XMS.SIB.JFAP
                     if (Tr.isDebugEnabled(tc))
                         Tr.Debug(tc, "NewConversation(IConversationReceiveListener): Waiting for the lock");
                     while (!Monitor.TryEnter(conversations_.SyncRoot, 100)) { }
-                    // conversations_.SyncRoot is always the mutex for conversation_, so take the syncroot before adding to the hashtable.
-                    conversations_.Add(id, entry);
-                    Monitor.Exit(conversations_.SyncRoot);
+                    try
+                    {
+                        // conversations_.SyncRoot is always the mutex for conversation_, so take the syncroot before adding to the hashtable.
+                        conversations_.Add(id, entry);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(conversations_.SyncRoot);
+                    }
 
                     if (Tr.isDebugEnabled(tc))
                         Tr.Debug(tc, "NewConversation(IConversationReceiveListener): Added the conversation id into the table");
@@ -528,9 +535,15 @@ namespace IBM.XMS.SIB.JFAP
                         Tr.Debug(tc, "NewConversation(ushort): Waiting for the lock");
 
                     while (!Monitor.TryEnter(conversations_.SyncRoot, 100)) { }
-                    // conversations_.SyncRoot is always the mutex for conversation_, so take the syncroot before adding to the hashtable.
-                    conversations_.Add(id, entry);
-                    Monitor.Exit(conversations_.SyncRoot);
+                    try
+                    {
+                        // conversations_.SyncRoot is always the mutex for conversation_, so take the syncroot before adding to the hashtable.
+                        conversations_.Add(id, entry);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(conversations_.SyncRoot);
+                    }
 
                     if (Tr.isDebugEnabled(tc))
                         Tr.Debug(tc, "NewConversation(ushort): Added the conversation id into the table");
@@ -1991,7 +2004,8 @@ namespace IBM.XMS.SIB.JFAP
 
         public ConversationImpl GetConversationById(int id)
         {
-            return (ConversationImpl)conversations_[id];
+            ConversationTableEntry entry = (ConversationTableEntry)conversations_[(ushort)id];
+            return (entry == null) ? null : (ConversationImpl)entry.conversation;
         }
 
         internal void RemoveConversationById(ushort id)
