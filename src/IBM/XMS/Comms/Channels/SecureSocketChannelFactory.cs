@@ -115,11 +115,18 @@ namespace IBM.XMS.Comms.Channels
                 FFDCFilter.ProcessException(se,
                                 "IBM.XMS.Comms.Channels.SecureSocketChannelFactory.MakeSecureSocket",
                                 "XMS_COMMS_12", this);
+                socket.Close();
                 throw se;
+            }
+            catch (Exception)
+            {
+                socket.Close();
+                throw;
             }
             // Guard against a Connect that silently failed, so callers never get an unconnected socket
             if (!socket.Connected)
             {
+                socket.Close();
                 throw new System.Exception("Server not found.");
             }
 
