@@ -890,13 +890,13 @@ namespace IBM.XMS.SIB.JFAP
 
       public void SetLayoutToMiddleSegment(int payloadLength, IoPriority priority, PrimaryHeader.FlagSet flags, IByteBuffer[] data, ushort requestNumber, IConversation conversation, int totalLength, SendRequest owningRequest)
       {
-         SetLayoutToConversation(payloadLength + SegmentStartHeader.HeaderLength, priority, flags, JFAPSegmentType.SegmentMiddle, data, requestNumber, conversation, owningRequest);
+         SetLayoutToConversation(payloadLength, priority, flags, JFAPSegmentType.SegmentMiddle, data, requestNumber, conversation, owningRequest);
          layout_ = TransmissionLayout.SegmentMiddle;
       }
 
       public void SetLayoutToEndSegment(int payloadLength, IoPriority priority, PrimaryHeader.FlagSet flags, IByteBuffer[] data, ushort requestNumber, IConversation conversation, int totalLength, SendRequest owningRequest)
       {
-         SetLayoutToConversation(payloadLength + SegmentStartHeader.HeaderLength, priority, flags, JFAPSegmentType.SegmentEnd, data, requestNumber, conversation, owningRequest);
+         SetLayoutToConversation(payloadLength, priority, flags, JFAPSegmentType.SegmentEnd, data, requestNumber, conversation, owningRequest);
          layout_ = TransmissionLayout.SegmentEnd;
       }
 
