@@ -77,7 +77,7 @@ namespace IBM.XMS.Comms.Channels
         IByteBuffer saved = activeReceive.ReceiveBuffer;
         activeReceive.DelegateAsyncResult = receiveDelegate.BeginInvoke(saved.ByteArray,
                                                                         saved.Position,
-                                                                        saved.Limit,
+                                                                        saved.NumberRemaining,
                                                                         new AsyncCallback(ReceiveCompleteCallback),
                                                                         activeReceive);
       }
