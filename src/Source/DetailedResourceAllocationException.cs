@@ -8,7 +8,7 @@ namespace IBM.XMS
     /// resources than the XMS implementation has available.
     /// </summary>
     [Serializable]
-    public class DetailedResourceAllocationException : XMSException, IExceptionDetail
+    public class DetailedResourceAllocationException : ResourceAllocationException, IExceptionDetail
     {
         #region Fields
 
