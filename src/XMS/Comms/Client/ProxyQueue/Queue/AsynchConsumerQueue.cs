@@ -292,14 +292,16 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Queue
       {
         int[] removeArray = new int[queue_.Count];
         int i = 0;
-        bool lastBatchElementFound = false;
         for(int j=0; j<queue_.Count; j++)
         {
           QueueData queueData = (QueueData)queue_[j];
           if (queueData.ProxyQueue.Id == sessionId)
           {
             removeArray[i++] = j;
-            lastBatchElementFound = queueData.LastInBatch;
+            if (queueData.LastInBatch)
+            {
+              batchesReady_--;
+            }
           }
         }
 
@@ -311,10 +313,6 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Queue
         for(int j=i-1;j>=0;j--) // We need to remove the entries in reverse
         {
           queue_.Remove(queue_[removeArray[j]]);
-        }
-        if (lastBatchElementFound)
-        {
-          batchesReady_--;
         }
       }
 
@@ -448,9 +446,10 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Queue
         Tr.Entry(tc, "UnlockAll");
       }
 
-      lock(queue_)
+      lock(this)
       {
         queue_.Clear();
+        batchesReady_ = 0;
       }
 
       if (tc.EntryEnabled)
