@@ -589,6 +589,7 @@ namespace IBM.XMS.Util.Impl
       copy.position_ = this.position_;
       copy.limit_ = this.limit_;
       copy.mark_ = this.mark_;
+      copy.order_ = this.order_;
 
       if (tc.EntryEnabled)
       {
