@@ -298,7 +298,7 @@ namespace IBM.XMS.Comms.Channels
 
         if (value!=null)
         {
-          result = Convert.ToBoolean(value);
+          result = (value.Length==0) || Convert.ToBoolean(value);
           //send handshake only once!!!
           lock(sessionProperties.SyncRoot)
           {
@@ -511,9 +511,9 @@ namespace IBM.XMS.Comms.Channels
                   this.SessionId=id;
                 }
 
-                if ((this.SessionId!=id)&&(tc.DebugEnabled))
+                if (this.SessionId!=id)
                 {
-                  Tr.Debug(tc,"Error: different session ID received!");
+                  if (tc.DebugEnabled) Tr.Debug(tc,"Error: different session ID received!");
                   throw new ArgumentException("Error: different session ID received!");
                 }
                 props = this.ParseProperties(sval,COOKIE_PROP_DELIM, COOKIE_PROP_ASSIGN);
