@@ -126,7 +126,7 @@ namespace IBM.XMS.Comms.Channels {
 
       if (tunnel.Closed == true)
       {
-        this.Dispose();
+        Restart();
       }
 
       if (tc.DebugEnabled) 
