@@ -67,7 +67,7 @@ namespace IBM.XMS.Comms
 		
 		public override int GetHashCode()
 		{			
-			return host.GetHashCode() | chain.GetHashCode();
+			return (host == null ? 0 : host.GetHashCode()) | chain.GetHashCode();
 		}
 		
 		public override bool Equals(object o)
@@ -80,7 +80,7 @@ namespace IBM.XMS.Comms
 			if(ct == null) return false;
 		
 			// Ensure proper transport chain and host details
-			if(!ct.host.Equals(host) || !ct.chain.Equals(chain)) return false;
+			if(!Object.Equals(ct.host, host) || !ct.chain.Equals(chain)) return false;
 			
 			// Take care of the XMSCommsProps now as it may be null!
 			if(ct.xmsCommsProps == null && xmsCommsProps == null) return true;
