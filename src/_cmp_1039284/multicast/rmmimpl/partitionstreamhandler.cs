@@ -356,6 +356,8 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
             {
                 // remove it from that list too so we know we can spawn
                 // when it's gone
+                lock (partitionListeners)
+                {
                 if (partitionListeners.Contains(mmr))
                 {
                     partitionListeners.RemoveAt(partitionListeners
@@ -365,6 +367,7 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
                 {
                     created = true; // done waiting, don't care about
                                     // partitionLabel now
+                }
                 }
             }
 
