@@ -146,13 +146,17 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
             {
                 protocolClass = "none";
             }
-            RMMStreamReceiver receiver = (RMMStreamReceiver) streamReceivers_[protocolClass];
-            if (receiver == null || receiver.UsageCount == 0)
+            RMMStreamReceiver receiver;
+            lock (this)
             {
-                receiver = new RMMStreamReceiver(properties);
-                streamReceivers_[protocolClass] = receiver;
+                receiver = (RMMStreamReceiver) streamReceivers_[protocolClass];
+                if (receiver == null || receiver.UsageCount == 0)
+                {
+                    receiver = new RMMStreamReceiver(properties);
+                    streamReceivers_[protocolClass] = receiver;
+                }
+                receiver.IncrementUsageCount();
             }
-            receiver.IncrementUsageCount();
 
             if (tc.EntryEnabled)
             {
@@ -194,11 +198,14 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
             }
 
             // Close all stream receivers.
-            it = streamReceivers_.Values.GetEnumerator();
-            while (it.MoveNext())
+            lock (this)
             {
-                IMulticastStreamReceiver streamReceiver = (IMulticastStreamReceiver)it.Current;
-                streamReceiver.Close();
+                it = streamReceivers_.Values.GetEnumerator();
+                while (it.MoveNext())
+                {
+                    IMulticastStreamReceiver streamReceiver = (IMulticastStreamReceiver)it.Current;
+                    streamReceiver.Close();
+                }
             }
 
             if (tc.EntryEnabled)
