@@ -127,14 +127,18 @@ namespace IBM.XMS.WMQI
           // Wait till we have a connection to the final server.
           lock (this)
           {
-              while (temporaryTopicPrefix == null) 
+              while (temporaryTopicPrefix == null && lastException == null) 
               {
                   Monitor.Wait(this);
               }
+              if (temporaryTopicPrefix == null)
+                  throw lastException;
           }
 
           // Start delivery to the client thread.
           rttOutgoing.StartDelivery();
+          if (lastException != null)
+              throw lastException;
 
 
           if(baseConfig.multicastEnabled)
@@ -142,6 +146,8 @@ namespace IBM.XMS.WMQI
               // Feature Negotation
               isInFeatureExchange = true;
               rttOutgoing.QueryMulticastFeature();
+              if (lastException != null)
+                  throw lastException;
           }
 
           // Create and start a ConnectionMonitor.
@@ -385,7 +391,7 @@ namespace IBM.XMS.WMQI
           lock(featureLock)
       {
         bool found = false;
-        while(isInFeatureExchange && !found)
+        while(isInFeatureExchange && !found && lastException == null)
         {
           if(multicastFeature != null)
           {
@@ -693,6 +699,13 @@ namespace IBM.XMS.WMQI
               }
             }
             close = true;
+          }
+        }
+        if (firstEx)
+        {
+          lock (featureLock)
+          {
+            Monitor.PulseAll(featureLock);
           }
         }
         if (close)
