@@ -181,7 +181,7 @@ namespace IBM.XMS.SIB.Trm {
     }
 
     public override int GetHashCode() {
-      return base.GetHashCode();
+      return host.GetHashCode() ^ chain.GetHashCode();
     }
 
     public override bool Equals(object o) {
