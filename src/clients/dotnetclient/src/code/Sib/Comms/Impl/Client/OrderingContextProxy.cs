@@ -190,6 +190,7 @@ namespace IBM.XMS.SIB.Comms.Client
                     "IBM.XMS.SIB.Comms.Client.OrderingContextProxy.Create",
                     "XMS_SIBCOMMS_24",
                     this);
+                throw;
             }
             finally
             {
