@@ -137,9 +137,9 @@ namespace IBM.XMS.SIB.Comms.Client
                     closeLock_.ReleaseReaderLock(); 
                 }
             }
-            catch (ThreadInterruptedException)
+            catch (ThreadInterruptedException e)
             {
-                return;
+                throw new SIResourceException(e);
             }
             finally
             {
