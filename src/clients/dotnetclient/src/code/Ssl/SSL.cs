@@ -370,7 +370,11 @@ namespace IBM.XMS.Comms.SSL
 						{
 							Tr.Debug(tc, "Wait for server handshake");
 						}
-						transferred = socket.Receive(receiveBuffer, received, (int)INIT_BUFFER_SIZE-received, SocketFlags.None);
+						if (received == receiveBuffer.Length)
+						{
+							Array.Resize(ref receiveBuffer, receiveBuffer.Length * 2);
+						}
+						transferred = socket.Receive(receiveBuffer, received, receiveBuffer.Length-received, SocketFlags.None);
 						
 						if (transferred <= 0)
 						{
@@ -464,6 +468,7 @@ namespace IBM.XMS.Comms.SSL
 				if(ret == SEC_E_INCOMPLETE_MESSAGE)
 				{
 					// Carry on, we've already allocated enough room.
+					continue;
 				}
 				else if(ret == SEC_E_OK)
 				{
@@ -473,7 +478,7 @@ namespace IBM.XMS.Comms.SSL
 					}
 					if(SecBuffers[1].bufferType == SSPIConstants.SECBUFFER_EXTRA){
 						byte[] extraDataBuffer = new byte[(int)SecBuffers[1].cbBuffer];
-						Marshal.Copy(SecBuffers[1].pvBuffer,extraDataBuffer,0,(int)SecBuffers[1].cbBuffer);
+						Array.Copy(receiveBuffer, received - (int)SecBuffers[1].cbBuffer, extraDataBuffer, 0, (int)SecBuffers[1].cbBuffer);
 						extraData.cbBuffer = SecBuffers[1].cbBuffer;
 						extraData.bufferType = SSPIConstants.SECBUFFER_TOKEN;
 						extraData.pvBuffer = extraDataBuffer;
@@ -503,12 +508,12 @@ namespace IBM.XMS.Comms.SSL
 				// Do we have extra data?
 				if(SecBuffers[1].bufferType == SSPIConstants.SECBUFFER_EXTRA) 
 				{
-					// This bit assumes the data starts at the start..
+					// The extra data is at the end of the received data.
 					if(tc.DebugEnabled)
 					{
 						Tr.Debug(tc, "Save extra data");
 					}
-					Marshal.Copy(SecBuffers[1].pvBuffer,receiveBuffer, 0,(int)SecBuffers[1].cbBuffer);
+					Array.Copy(receiveBuffer, received - (int)SecBuffers[1].cbBuffer, receiveBuffer, 0, (int)SecBuffers[1].cbBuffer);
 					received = (int)SecBuffers[1].cbBuffer;
 				}
 				else
