@@ -49,7 +49,10 @@ namespace IBM.XMS.SIB.JFAP
 			IBM.XMS.Comms.IConnection conn = ConnectionFactory.NewConnection(ChannelFactory.CreateOutboundChannel(target,localAddress));
 			IConversationMetaData convMetaData = new ConversationMetaDataImpl(target.chain, false, encrypted, httpTunnel);
 			JFAPClientConnection jfapConn = new JFAPClientConnection(conn, Sender_InterlockedFactory.Instance, convMetaData);
-			connToTargetTable.Add(jfapConn,target);
+			lock (connToTargetTable)
+			{
+				connToTargetTable.Add(jfapConn,target);
+			}
 			return jfapConn;
 		}
 
