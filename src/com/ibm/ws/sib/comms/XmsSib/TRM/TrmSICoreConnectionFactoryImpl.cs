@@ -135,6 +135,7 @@ namespace IBM.XMS.SIB.Trm
 					{
 						Tr.Exception(tc, e);
 					}
+					throw e;
 				}
 			}
 
@@ -282,6 +283,7 @@ namespace IBM.XMS.SIB.Trm
 						{
 							Tr.Exception(tc, e);
 						}
+						throw e;
 					}
 				}
 			}
