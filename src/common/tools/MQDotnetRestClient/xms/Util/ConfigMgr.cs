@@ -377,7 +377,7 @@ namespace IBM.XMS.Util
                 {
                     IConfigurationSectionHandler secHandler = CreateSectionHandlerClass(GetXmlSectionHandlerClassName(xml_, sectionName));
                     section = GetXmlSectionData(xml_, sectionName, secHandler);
-                    sectionDataCache_[sectionName] = section;
+                    lock (sectionDataCache_) sectionDataCache_[sectionName] = section;
                 }
             }
             catch { }
