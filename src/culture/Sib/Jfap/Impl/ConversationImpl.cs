@@ -1171,7 +1171,6 @@ namespace IBM.XMS.SIB.JFAP
       if (tc.EntryEnabled) Tr.Entry(tc, "WakeupAllWithException()");
       try
       {
-        ThrowIfDisposed();
         if (tc.DebugEnabled)
         {
           Tr.Debug(tc, "WakeupAllWithException(): ex = " + ex.ToString());
