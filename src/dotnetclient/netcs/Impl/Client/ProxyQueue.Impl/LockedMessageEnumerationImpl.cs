@@ -86,7 +86,7 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
                   {
                         for(int i=0; i < messages.Length; i++)
                         {
-                              if (IsRecoverable(messages[i]))
+                              if (messages[i] != null && IsRecoverable(messages[i]))
                               {
                                     consumerSession_.LockMessage(messages[i]);
                               }
@@ -209,8 +209,7 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
 
                         IJsMessage message = messages_[nextIndex_ - 1];
 
-                        if (message.Reliability != Reliability.BestEffortNonPersistent ||
-                              message.Reliability != Reliability.ExpressNonPersistent)
+                        if (IsRecoverable(message))
                         {
                               if (consumerSession_.MulticastEnabled)
                               {
@@ -221,6 +220,8 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
                                     convHelper_.UnlockSet(new SIMessageHandle[] { message.MessageHandle });
                               }
                         }
+
+                        messages_[nextIndex_ - 1] = null;
                   }
             }
             finally { if (tc.EntryEnabled) Tr.Exit(tc, "UnlockCurrent()"); }
@@ -435,6 +436,11 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
                         }
                         messages_[i] = null;
                   }
+            }
+
+            if (count < unseenMessages.Length)
+            {
+                  Array.Resize(ref unseenMessages, count);
             }
 
             if (consumerSession_.MulticastEnabled)
