@@ -312,8 +312,16 @@ namespace IBM.XMS.WMQI
 		   Reliability reliability,
 		   String alternateUser)
 		{
-			return CreateConsumerSession(destAddr, destType, criteria, reliability, false,
-				   false, unrecoverableReliability, false, alternateUser).ReceiveNoWait(tran);
+			IConsumerSession session = CreateConsumerSession(destAddr, destType, criteria, reliability, false,
+				   false, unrecoverableReliability, false, alternateUser);
+			try
+			{
+				return session.ReceiveNoWait(tran);
+			}
+			finally
+			{
+				((ConsumerSession)session).Close();
+			}
 		}
 
 		public ISIBusMessage ReceiveWithWait(ISITransaction tran,
@@ -325,9 +333,17 @@ namespace IBM.XMS.WMQI
 		   int timeout,
 		   String alternateUser)
 		{
-			return CreateConsumerSession(destAddr, destType, criteria,
+			IConsumerSession session = CreateConsumerSession(destAddr, destType, criteria,
 				reliability, false, false, unrecoverableReliability, false,
-				alternateUser).ReceiveWithWait(tran, timeout);
+				alternateUser);
+			try
+			{
+				return session.ReceiveWithWait(tran, timeout);
+			}
+			finally
+			{
+				((ConsumerSession)session).Close();
+			}
 		}
 
 		public IBrowserSession CreateBrowserSession(ISIDestinationAddress destinationAddress,
