@@ -527,7 +527,7 @@ namespace IBM.XMS.WMQI
 		{
 			lock (this)
 			{
-				MessageQueue tempQueue = new MessageQueue(0, enableFlowControl);
+				MessageQueue tempQueue = new MessageQueue(0, false);
 
 				lock (otherQueue)
 				{
