@@ -97,7 +97,8 @@ namespace IBM.XMS.WMQI
       newQueue.queueLen = queueLen;
 
       if (queueLen > 0)
-        Array.Copy(elements, 0, newQueue.elements, 0, queueLen);
+        for (int i = 0; i < queueLen; i++)
+          newQueue.SetElement(new PriorityQueueNode(elements[i].priority, elements[i].val), i);
       else
         newQueue.elements = null;
 
