@@ -789,7 +789,7 @@ namespace IBM.XMS.SIB.Comms.Client
 
               if (supportsMultipleConsumers)
               {
-                flags |= ConsumerFlags.Multicast;
+                flags |= ConsumerFlags.MultiConsumer;
               }
 
               sendBuffer.WriteShort((short)flags);
@@ -955,7 +955,7 @@ namespace IBM.XMS.SIB.Comms.Client
 
               if (supportsMultipleConsumers)
               {
-                flags |= ConsumerFlags.Multicast;
+                flags |= ConsumerFlags.MultiConsumer;
               }
 
               if (bifurcatable)
@@ -2036,6 +2036,12 @@ namespace IBM.XMS.SIB.Comms.Client
       {
         if(tc.DebugEnabled) Tr.Debug(tc, "Disabling multicast for this destination type: " + destinationType.ToString());
         multicastSupported = false;
+      }
+
+      // A multicast session converts its read-ahead proxy queue
+      if (multicastSupported)
+      {
+        enableReadAhead = true;
       }
 
       lock (methodLock_)
