@@ -271,8 +271,8 @@ namespace IBM.XMS.Client.WMQ.Test
                 String received = rcv.GetStringProperty("JMS_IBM_Character_Set");
 
                 Console.WriteLine("received charset=" + received);
-                Console.WriteLine("Unexpected charset=" + received + " expected windows-1252 or UTF-8 or 1208", "windows-1252".Equals(received) || 
-                    "UTF-8".Equals(received) || "1208".Equals(received));
+                Console.WriteLine("Unexpected charset=" + received + " expected windows-1252 or UTF-8 or 1208 " + ("windows-1252".Equals(received) || 
+                    "UTF-8".Equals(received) || "1208".Equals(received)));
 
                 mp.Close();
                 mc.Close();
@@ -671,10 +671,10 @@ namespace IBM.XMS.Client.WMQ.Test
                 String received = rcv.GetStringProperty("JMS_IBM_Character_Set");
 
                 if ("bytes".Equals(type)) {
-                    Console.WriteLine("Received charset="+received+" expected=1208", "1208".Equals(received));
+                    Console.WriteLine("Received charset="+received+" expected=1208 " + "1208".Equals(received));
                 } else {
-                    Console.WriteLine ("Received charset=" + received + " expected IBM500 or IBM-500 or 500", 
-                        "IBM500".Equals(received) || "IBM-500".Equals(received) || "500".Equals(received));
+                    Console.WriteLine ("Received charset=" + received + " expected IBM500 or IBM-500 or 500 " + 
+                        ("IBM500".Equals(received) || "IBM-500".Equals(received) || "500".Equals(received)));
                 }
 
                 mp.Close();
@@ -706,7 +706,7 @@ namespace IBM.XMS.Client.WMQ.Test
                                     
                 Console.WriteLine("Received message: " + rcv);
                 received = rcv.GetStringProperty("JMS_IBM_Character_Set");
-                Console.WriteLine("Received charset=" + received + " expected=1208", "1208".Equals(received));
+                Console.WriteLine("Received charset=" + received + " expected=1208 " + "1208".Equals(received));
 
                 mp.Close();
                 mc.Close();
@@ -749,8 +749,8 @@ namespace IBM.XMS.Client.WMQ.Test
                 String received = rcv.GetStringProperty("JMS_IBM_Character_Set");
                 Console.WriteLine("received charset=" + received);
 
-                 Console.WriteLine ("Unexpected charset=" + received + " expected IBM500 or IBM-500 or 500" , 
-                     "IBM500".Equals(received) || "IBM-500".Equals(received) || "500".Equals(received));
+                 Console.WriteLine ("Unexpected charset=" + received + " expected IBM500 or IBM-500 or 500 " + 
+                     ("IBM500".Equals(received) || "IBM-500".Equals(received) || "500".Equals(received)));
                  mp.Close();
                 mc.Close();
 
@@ -969,10 +969,10 @@ namespace IBM.XMS.Client.WMQ.Test
                 Console.WriteLine("received charset=" + received);
 
                 if ("bytes".Equals(type)) {
-                    Console.WriteLine ("Received charset=" + received + "Expected=1208", "1208".Equals(received));
+                    Console.WriteLine ("Received charset=" + received + "Expected=1208 " + "1208".Equals(received));
                 } else {
-                    Console.WriteLine ("Received charset=" + received + " Expected 500 or IBM500 or IBM-500", 
-                        "IBM500".Equals(received) || "IBM-500".Equals(received) || "500".Equals(received));
+                    Console.WriteLine ("Received charset=" + received + " Expected 500 or IBM500 or IBM-500 " + 
+                        ("IBM500".Equals(received) || "IBM-500".Equals(received) || "500".Equals(received)));
                 }
                 IMessageConsumer mc = s.CreateConsumer(q);
                 rcv = (IMessage) mc.Receive(15000);
@@ -1000,7 +1000,7 @@ namespace IBM.XMS.Client.WMQ.Test
                 rcv = (IMessage)theMessageEnumeration.Current;
                 Console.WriteLine("Browsed message: " + rcv);
                 received = rcv.GetStringProperty("JMS_IBM_Character_Set");
-                Console.WriteLine("Received charset=" + received + " Expected=1208", "1208".Equals(received));
+                Console.WriteLine("Received charset=" + received + " Expected=1208 " + "1208".Equals(received));
                 
   
                 mc = s.CreateConsumer(q);
