@@ -279,7 +279,10 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
         ret = new MulticastReadAheadProxyQueueImpl(this, rse.Id, conversation_,
           multicastReceiver, raq, rse.ExceptionQueue);
 
-        idToProxyQMap_[queue.Id] = ret;
+        lock (this)
+        {
+          idToProxyQMap_[queue.Id] = ret;
+        }
 
       }
 
