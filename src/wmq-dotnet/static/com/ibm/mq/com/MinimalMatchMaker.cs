@@ -231,9 +231,9 @@ namespace IBM.XMS.WMQI
 									result = (bool)evalResult;
 								}
 							}
-							catch (BadMessageFormatMatchingException qfe)
+							catch (BadMessageFormatMatchingException)
 							{
-								throw new SISelectorSyntaxException ( nls.FormatResString("SELECTOR_INVALID_CWSWI0060", new Object[] { qfe.Message }));
+								result = false;
 							}
 						}
 					}
