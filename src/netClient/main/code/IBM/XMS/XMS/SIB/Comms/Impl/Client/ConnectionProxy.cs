@@ -1100,6 +1100,7 @@ namespace IBM.XMS.SIB.Comms.Client
         }
         catch (ThreadInterruptedException e)
         {
+          throw new SIResourceException(e);
         }
       }
 
