@@ -60,7 +60,7 @@ namespace IBM.XMS
         /// <param name="inserts">the inserts of the exception message.</param>
         public DetailedMessageEOFException(string message, string id, string explanation,
             string useraction, IDictionary inserts)
-            : base(message)
+            : base(message, id)
         {
             explanation_ = explanation;
             useraction_ = useraction;

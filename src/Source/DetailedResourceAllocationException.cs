@@ -61,7 +61,7 @@ namespace IBM.XMS
         /// <param name="inserts">the inserts of the exception message.</param>
         public DetailedResourceAllocationException(string message, string id, string explanation,
             string useraction, IDictionary inserts)
-            : base(message)
+            : base(message, id)
         {
             explanation_ = explanation;
             useraction_ = useraction;
