@@ -22,7 +22,16 @@ namespace IBM.XMS.Comms.Channels
     public override IChannel CreateChannel()
     {
       IChannel schannel = channelFactory.CreateChannel();
-      IChannel rchannel = channelFactory.CreateChannel();
+      IChannel rchannel;
+      try
+      {
+        rchannel = channelFactory.CreateChannel();
+      }
+      catch (System.Exception)
+      {
+        schannel.Close();
+        throw;
+      }
 
       HttpChannel channel = new HttpChannel(schannel, rchannel);
 

@@ -136,6 +136,7 @@ namespace IBM.XMS.Comms.Channels
             }
             catch (SocketException se)
             {
+                socket.Close();
                 throw se;
             }
             catch (SecurityException se)
@@ -143,6 +144,7 @@ namespace IBM.XMS.Comms.Channels
                 FFDCFilter.ProcessException(se,
                                 "IBM.XMS.Comms.Channels.SocketChannelFactory.MakeSocket",
                                 "XMS_COMMS_9", this);
+                socket.Close();
                 throw se;
             }
             catch (Exception e)
@@ -150,11 +152,13 @@ namespace IBM.XMS.Comms.Channels
                 FFDCFilter.ProcessException(e,
                                 "IBM.XMS.Comms.Channels.SocketChannelFactory.MakeSocket",
                                 "XMS_COMMS_10", this);
+                socket.Close();
                 throw e;
             }
             // Guard against a Connect that silently failed, so callers never get an unconnected socket
             if (!socket.Connected)
             {
+                socket.Close();
                 throw new System.Exception("Server not found.");
             }
 
