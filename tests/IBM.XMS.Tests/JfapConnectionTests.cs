@@ -275,6 +275,29 @@ namespace IBM.XMS.Tests
         }
 
         [Fact]
+        public void ChangedHeartbeatIntervalSendsHeartbeatRequests()
+        {
+            using (Peer peer = new Peer())
+            {
+                IConversation conv = Connect(peer);
+                conv.HeartbeatInterval = 1;
+                Assert.Equal((byte)JFAPSegmentType.HeartBeatRequest, peer.Read().SegmentType);
+            }
+        }
+
+        [Fact]
+        public void SendQueueClosedAtOnceReleasesTheCloseWaiter()
+        {
+            SendQueue queue = new SendQueue(16);
+            queue.Enqueue(0, new SendRequest());
+            queue.Close(false);
+            Task waiter = Task.Run(() => queue.WaitForCloseToComplete());
+            Assert.False(waiter.Wait(200));
+            queue.Close(true);
+            Assert.True(waiter.Wait(Timeout));
+        }
+
+        [Fact]
         public void OutOfOrderPacketNumberInvalidatesTheLink()
         {
             using (Peer peer = new Peer())
