@@ -59,11 +59,11 @@ namespace IBM.XMS.Tests
             return ConnectionFactoryFactory.GetFactory(3).CreateConnection(SibJobsTests.User, SibJobsTests.Password, siProps);
         }
 
-        private static IConsumerSession Subscribe(ISICoreConnection conn, ISIDestinationAddress topics, string topic)
+        private static IConsumerSession Subscribe(ISICoreConnection conn, ISIDestinationAddress topics, string topic, bool readAhead = true)
         {
             ISelectionCriteria criteria = SelectionCriteriaFactory.Instance.CreateSelectionCriteria(topic, null, SelectorDomain.JMS);
             IConsumerSession consumer = conn.CreateConsumerSession(topics, CoreDestinationType.TopicSpace, criteria, Reliability.ExpressNonPersistent,
-                                                                   true, false, Reliability.NotSpecified, false, null);
+                                                                   readAhead, false, Reliability.NotSpecified, false, null);
             consumer.Start(false);
             return consumer;
         }
@@ -98,6 +98,61 @@ namespace IBM.XMS.Tests
                 Assert.Equal("kick-off", Text(consumer.ReceiveWithWait(null, 5000)));
                 Assert.Equal("goal", Text(consumer.ReceiveWithWait(null, 5000)));
                 Assert.Null(consumer.ReceiveWithWait(null, 300));
+                consumer.Close();
+                conn.Close();
+            });
+        }
+
+        // The XMS API asks for no read-ahead; a multicast consumer gets it all the same.
+        [Fact]
+        public void MulticastConsumerWithoutReadAheadReceives()
+        {
+            Within(Group, engine =>
+            {
+                ISICoreConnection conn = Connect(engine, 1);
+                ISIDestinationAddress topics = SIDestinationAddressFactory.Instance.CreateSIDestinationAddress("Default.Topic.Space", false);
+                IConsumerSession consumer = Subscribe(conn, topics, "news", false);
+                Assert.True(consumer.MulticastEnabled);
+                Publish(conn, topics, "news", "hello");
+                Assert.Equal("hello", Text(consumer.ReceiveWithWait(null, 5000)));
+                consumer.Close();
+                conn.Close();
+            });
+        }
+
+        // Messages a callback leaves unseen are unlocked and come back once.
+        [Fact]
+        public void MulticastMessagesLeftUnseenAreDeliveredAgain()
+        {
+            Within(Group, engine =>
+            {
+                ISICoreConnection conn = Connect(engine, 1);
+                Listener listener = new Listener();
+                conn.AddConnectionListener(listener);
+                ISIDestinationAddress topics = SIDestinationAddressFactory.Instance.CreateSIDestinationAddress("Default.Topic.Space", false);
+                IConsumerSession consumer = Subscribe(conn, topics, "news");
+                BlockingCollection<string> seen = new BlockingCollection<string>();
+                int calls = 0;
+                consumer.Stop();
+                consumer.RegisterAsynchConsumerCallback(locked =>
+                {
+                    if (Interlocked.Increment(ref calls) <= 2)
+                    {
+                        return;
+                    }
+                    ISIBusMessage message;
+                    while ((message = locked.NextLocked()) != null)
+                    {
+                        seen.Add(Text(message));
+                    }
+                    locked.DeleteSeen(null);
+                }, 0, 0, 4, null);
+                consumer.Start(false);
+                Publish(conn, topics, "news", "again");
+                string got;
+                Assert.True(seen.TryTake(out got, 5000), "not delivered again: " + listener.Exception);
+                Assert.Equal("again", got);
+                Assert.Null(listener.Exception);
                 consumer.Close();
                 conn.Close();
             });
