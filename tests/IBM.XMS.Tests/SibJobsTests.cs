@@ -159,6 +159,28 @@ namespace IBM.XMS.Tests
             });
         }
 
+        // A send whose thread is interrupted while it waits fails; it does not return as if the message were sent.
+        [Fact]
+        public void InterruptedSendThrows()
+        {
+            Within(engine =>
+            {
+                ISICoreConnection conn = Connect(EndPoint(engine.Port));
+                IProducerSession producer = conn.CreateProducerSession(Queue("Q.INTERRUPT"), CoreDestinationType.Queue, null, null);
+                ReaderWriterLock closeLock = ((IBM.XMS.SIB.Comms.Client.ConnectionProxy)conn).CloseLock;
+                closeLock.AcquireWriterLock(Timeout.Infinite);
+                Exception thrown = null;
+                Thread sender = new Thread(() => thrown = Record.Exception(() => producer.Send(JsMessageFactory.Instance.CreateNewJsTextMessage("x"), null)));
+                sender.Start();
+                Thread.Sleep(200);
+                sender.Interrupt();
+                Assert.True(sender.Join(10000));
+                closeLock.ReleaseWriterLock();
+                Assert.IsType<SIResourceException>(thrown);
+                conn.Close();
+            });
+        }
+
         [Fact]
         public void EmptyQueueGivesNullOrTimesOut()
         {
@@ -240,6 +262,45 @@ namespace IBM.XMS.Tests
                 IConsumerSession other = Consumer(conn, Queue("Q.ASYNC"), false);
                 Assert.Null(other.ReceiveNoWait(null));
                 other.Close();
+                conn.Close();
+            });
+        }
+
+        // A message that is unlocked goes back on the queue and comes to the consumer again.
+        [Fact]
+        public void UnlockedMessageIsDeliveredAgain()
+        {
+            Within(engine =>
+            {
+                ISICoreConnection conn = Connect(EndPoint(engine.Port));
+                IJsJmsMessage express = JsMessageFactory.Instance.CreateNewJsTextMessage("again");
+                express.Reliability = Reliability.ExpressNonPersistent;
+                conn.CreateProducerSession(Queue("Q.UNLOCK"), CoreDestinationType.Queue, null, null).Send(express, null);
+                IConsumerSession consumer = conn.CreateConsumerSession(Queue("Q.UNLOCK"), CoreDestinationType.Queue, null,
+                                                                       Reliability.AssuredPersistent, false, false,
+                                                                       Reliability.NotSpecified, false, null);
+                List<string> received = new List<string>();
+                ManualResetEvent deleted = new ManualResetEvent(false);
+                consumer.RegisterAsynchConsumerCallback(locked =>
+                {
+                    ISIBusMessage message;
+                    while ((message = locked.NextLocked()) != null)
+                    {
+                        received.Add(Text(message));
+                        if (received.Count == 1)
+                        {
+                            locked.UnlockCurrent();
+                        }
+                        else
+                        {
+                            locked.DeleteCurrent(null);
+                            deleted.Set();
+                        }
+                    }
+                }, 0, 0, 2, null);
+                consumer.Start(false);
+                Assert.True(deleted.WaitOne(10000));
+                Assert.Equal(new[] { "again", "again" }, received);
                 conn.Close();
             });
         }
