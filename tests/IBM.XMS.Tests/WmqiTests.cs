@@ -161,6 +161,26 @@ namespace IBM.XMS.Tests
                 closed.Stop();
                 Assert.Throws<SIConnectionUnavailableException>(() => Connect(closedPort));
                 Assert.Equal(0, broker.Connections);
+
+                // A broker that accepts the credentials, then goes away before it grants the connection.
+                TcpListener leaving = new TcpListener(IPAddress.Loopback, 0);
+                leaving.Start();
+                Task.Run(() =>
+                {
+                    using (TcpClient client = leaving.AcceptTcpClient())
+                    {
+                        NetworkStream stream = client.GetStream();
+                        byte[] request = new byte[1024];
+                        stream.Read(request, 0, 12);
+                        stream.Write(new byte[] { 0x00, 0x01, 0xde, 0xed, 0, 0x63 }, 0, 6);
+                        stream.Read(request, 0, request.Length);
+                        byte[] accepted = { 0x00, 0x01, 0xde, 0xed, 0, 0x6f, 0, 1, (byte)'B', 0, 13 };
+                        stream.Write(accepted, 0, accepted.Length);
+                        stream.Write(System.Text.Encoding.ASCII.GetBytes("[release=1.2]"), 0, 13);
+                    }
+                    leaving.Stop();
+                });
+                Assert.ThrowsAny<SIException>(() => Connect(((IPEndPoint)leaving.LocalEndpoint).Port));
             });
         }
 
