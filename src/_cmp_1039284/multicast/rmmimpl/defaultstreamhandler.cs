@@ -53,7 +53,6 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
         /// result on the proper invokation of ALL receivers connected at the moment when the message arrives,
         /// this solves a critical issue when iterating over an array that may be modified dynamically,
         /// as it happened with applications using subscribers with noLocal flag on.
-        /// see defect d636082.
         /// </summary>
         protected object[] listenersCopy = new object[0];
 
@@ -182,7 +181,7 @@ namespace IBM.XMS.Comms.Multicast.RmmImpl
             {
                 IMulticastStreamReceiveListener mmr = null;
           
-                //This iteration instead of the synchronized is the fix for d636082
+                //This iteration instead of the synchronized avoids iterating over a list that changes
 
                 foreach (var o in listenersCopy)
                 {

@@ -96,7 +96,7 @@ namespace IBM.XMS.Comms.Channels
             method = tokens[0];
             uri = tokens[1];
 
-            // PK52839 Make sure the URI is comming in correctly with / on the start
+            // Make sure the URI is comming in correctly with / on the start
             if (!uri.StartsWith("/"))
             {
                 throw new ArgumentException("Url does not start with /");
@@ -166,7 +166,7 @@ namespace IBM.XMS.Comms.Channels
         }
 
         /// <summary>
-        /// PK72405 - The maximum length of the products we get back from a given
+        /// The maximum length of the products we get back from a given
         /// target. This is controlled by the Range header.
         /// </summary>
         public int MaxLength

@@ -86,7 +86,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.DebugEnabled)
         {
-            Tr.Debug(tc, "@(#)clients/dotnetclient/src/code/Ssl/Crypt.cs, netClient, nn00 1.12", new Object[] { }); //@440085A
+            Tr.Debug(tc, "@(#)clients/dotnetclient/src/code/Ssl/Crypt.cs, netClient, nn00 1.12", new Object[] { });
         }
     }
 
@@ -112,7 +112,7 @@ namespace IBM.XMS.Comms.SSL
     {
         if (tc.EntryEnabled)
         {
-            Tr.Entry(tc, "OpenCertStore"); //@440085A
+            Tr.Entry(tc, "OpenCertStore");
         }
 
         IntPtr retPtr = IntPtr.Zero;
@@ -145,14 +145,14 @@ namespace IBM.XMS.Comms.SSL
             {
                 if (tc.DebugEnabled)
                 {
-                    Tr.Debug(tc, "Opened certificate store " + fileName); //@440085A
+                    Tr.Debug(tc, "Opened certificate store " + fileName);
                 }
             }
         }
 
         if (tc.EntryEnabled)
         {
-            Tr.Exit(tc, "OpenCertStore"); //@440085A
+            Tr.Exit(tc, "OpenCertStore");
         }
 
         return retPtr;
@@ -166,7 +166,7 @@ namespace IBM.XMS.Comms.SSL
     {
         if (tc.EntryEnabled)
         {
-            Tr.Entry(tc, "GetClientCredentials"); //@440085A
+            Tr.Entry(tc, "GetClientCredentials");
         }
 
         SCHANNEL_CRED schannelCred = new SCHANNEL_CRED();
@@ -216,7 +216,7 @@ namespace IBM.XMS.Comms.SSL
 
                 if (tc.DebugEnabled)
                 {
-                    Tr.Debug(tc, "Searching for certificate with friendly name:", new Object[] { friendlyName }); //@440085A
+                    Tr.Debug(tc, "Searching for certificate with friendly name:", new Object[] { friendlyName });
                 }
 
                 while ((sContext = WinCrypt.CertEnumCertificatesInStore(keyStorePtr, sContext)) != IntPtr.Zero)
@@ -229,7 +229,7 @@ namespace IBM.XMS.Comms.SSL
                     {
                         if (tc.DebugEnabled)
                         {
-                            Tr.Debug(tc, "Error retreiving certificate friendly name:", new Object[] { Marshal.GetLastWin32Error() }); //@440085A
+                            Tr.Debug(tc, "Error retreiving certificate friendly name:", new Object[] { Marshal.GetLastWin32Error() });
                         }
                     }
                     else
@@ -240,7 +240,7 @@ namespace IBM.XMS.Comms.SSL
                         {
                             if (tc.DebugEnabled)
                             {
-                                Tr.Debug(tc, "Found certificate matching friendly name in store"); //@440085A
+                                Tr.Debug(tc, "Found certificate matching friendly name in store");
                             }
                             break;
                         }
@@ -248,7 +248,7 @@ namespace IBM.XMS.Comms.SSL
                         {
                             if (tc.DebugEnabled)
                             {
-                                Tr.Debug(tc, "Certificate friendly name did not match: ", new Object[] { str }); //@440085A
+                                Tr.Debug(tc, "Certificate friendly name did not match: ", new Object[] { str });
                             }
                         }
                     }
@@ -279,7 +279,7 @@ namespace IBM.XMS.Comms.SSL
 
             if (tc.DebugEnabled)
             {
-                Tr.Debug(tc, "Found certificate in store ", new Object[] { sContext }); //@440085A
+                Tr.Debug(tc, "Found certificate in store ", new Object[] { sContext });
             }
 
             IntPtr serverCertContext = ssl.StructureToPtr(sContext);
@@ -304,7 +304,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.DebugEnabled)
         {
-            Tr.Debug(tc, "AcquireCredentialsHandleW returned " + status.ToString()); //@440085A
+            Tr.Debug(tc, "AcquireCredentialsHandleW returned " + status.ToString());
         }
 
         Marshal.FreeHGlobal(schannelCredPtr);
@@ -321,7 +321,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.EntryEnabled)
         {
-            Tr.Exit(tc, "GetClientCredentials"); //@440085A
+            Tr.Exit(tc, "GetClientCredentials");
         }
     }
 	/// <summary>
@@ -332,7 +332,7 @@ namespace IBM.XMS.Comms.SSL
     {
         if (tc.EntryEnabled)
         {
-            Tr.Entry(tc, "GetNewClientCredentials"); //@440085A
+            Tr.Entry(tc, "GetNewClientCredentials");
         }
 
         SecPkgContext_IssuerListInfoEx issuerListInfoEx = new SecPkgContext_IssuerListInfoEx();
@@ -396,7 +396,7 @@ namespace IBM.XMS.Comms.SSL
 
                 if (tc.DebugEnabled)
                 {
-                    Tr.Debug(tc, "Found certificate chain"); //@440085A
+                    Tr.Debug(tc, "Found certificate chain");
                 }
 
                 // Certificate context of the first element of the first simple chain
@@ -438,7 +438,7 @@ namespace IBM.XMS.Comms.SSL
                 else
                 {
                     SocketException socEx = new SocketException((int)status);
-                    Tr.ErrorMessage(tc, socEx.Message); //@440085A
+                    Tr.ErrorMessage(tc, socEx.Message);
                 }
             }
 
@@ -452,7 +452,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.EntryEnabled)
         {
-            Tr.Exit(tc, "GetNewClientCredentials"); //@440085A
+            Tr.Exit(tc, "GetNewClientCredentials");
         }
     }
 
@@ -465,7 +465,7 @@ namespace IBM.XMS.Comms.SSL
     {
         if (tc.EntryEnabled)
         {
-            Tr.Entry(tc, "IsTrustedCertificate"); //@440085A
+            Tr.Entry(tc, "IsTrustedCertificate");
         }
 
         IntPtr certChainContext = IntPtr.Zero;
@@ -487,7 +487,7 @@ namespace IBM.XMS.Comms.SSL
         {
             if (tc.EntryEnabled)
             {
-                Tr.Exit(tc, "IsTrustedCertificate"); //@440085A
+                Tr.Exit(tc, "IsTrustedCertificate");
             }
 
             return false;
@@ -524,7 +524,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.EntryEnabled)
         {
-            Tr.Exit(tc, "IsTrustedCertificate"); //@440085A
+            Tr.Exit(tc, "IsTrustedCertificate");
         }
 
         return certStatus;
@@ -537,7 +537,7 @@ namespace IBM.XMS.Comms.SSL
     {
         if (tc.EntryEnabled)
         {
-            Tr.Entry(tc, "ValidateServerCertificate"); //@440085A
+            Tr.Entry(tc, "ValidateServerCertificate");
         }
 
         bool trusted = false;
@@ -582,7 +582,7 @@ namespace IBM.XMS.Comms.SSL
             {
                 if (tc.EntryEnabled)
                 {
-                    Tr.Exit(tc, "ValidateServerCertificate"); //@440085A
+                    Tr.Exit(tc, "ValidateServerCertificate");
                 }
 
                 return;
@@ -630,7 +630,7 @@ namespace IBM.XMS.Comms.SSL
                     {
                         errorValue = Marshal.GetLastWin32Error();
                         SocketException socEx = new SocketException(errorValue);
-                        Tr.ErrorMessage(tc, socEx.Message); //@440085A
+                        Tr.ErrorMessage(tc, socEx.Message);
                     }
                 }
 
@@ -674,7 +674,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.EntryEnabled)
         {
-            Tr.Exit(tc, "ValidateServerCertificate"); //@440085A
+            Tr.Exit(tc, "ValidateServerCertificate");
         }
     }
 
@@ -705,7 +705,7 @@ namespace IBM.XMS.Comms.SSL
             {
                 if (tc.DebugEnabled)
                 {
-                    Tr.Debug(tc, "Could not obtain subject from certificate"); //@440085A
+                    Tr.Debug(tc, "Could not obtain subject from certificate");
                 }
             }
             else
@@ -714,7 +714,7 @@ namespace IBM.XMS.Comms.SSL
                
                 if (tc.DebugEnabled)
                 {
-                    Tr.Debug(tc, "Subject is : " + buf); //@440085A
+                    Tr.Debug(tc, "Subject is : " + buf);
                 }
 
             }
@@ -731,7 +731,7 @@ namespace IBM.XMS.Comms.SSL
             {
                 if (tc.DebugEnabled)
                 {
-                    Tr.Debug(tc, "Could not obtain subject from certificate"); //@440085A
+                    Tr.Debug(tc, "Could not obtain subject from certificate");
                 }
             }
             else
@@ -740,7 +740,7 @@ namespace IBM.XMS.Comms.SSL
 
                 if (tc.DebugEnabled)
                 {
-                    Tr.Debug(tc, "Issuer is : " + buf); //@440085A
+                    Tr.Debug(tc, "Issuer is : " + buf);
                 }
             }
 
@@ -767,7 +767,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.EntryEnabled)
         {
-            Tr.Entry(tc, "GetSupportedProtocols"); //@440085A
+            Tr.Entry(tc, "GetSupportedProtocols");
         }
 
         if (sslProps != null)
@@ -778,7 +778,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.DebugEnabled)
         {
-            Tr.Debug(tc, "Supported protocols = " + supProt.ToString()); //@440085A
+            Tr.Debug(tc, "Supported protocols = " + supProt.ToString());
         }
 
         if (supProt == 0)
@@ -792,7 +792,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.EntryEnabled)
         {
-            Tr.Exit(tc, "GetSupportedProtocols"); //@440085A
+            Tr.Exit(tc, "GetSupportedProtocols");
         }
 
         return supProt;
@@ -807,7 +807,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.EntryEnabled)
         {
-            Tr.Entry(tc, "GetCipherSpecElement"); //@440085A
+            Tr.Entry(tc, "GetCipherSpecElement");
         }
 
         if (cipherSpec == null)
@@ -844,7 +844,7 @@ namespace IBM.XMS.Comms.SSL
 
         if (tc.EntryEnabled)
         {
-            Tr.Exit(tc, "GetCipherSpecAlgorithms"); //@440085A
+            Tr.Exit(tc, "GetCipherSpecAlgorithms");
         }
 
         return i;
