@@ -16,9 +16,9 @@ namespace IBM.XMS.NLS
     public static ResourceManager GetResourceManager(string baseName, Assembly assembly)
     {
       CultureInfo ci = Thread.CurrentThread.CurrentUICulture;
-      String looloo = ci.TwoLetterISOLanguageName;
+      String languageCode = ci.TwoLetterISOLanguageName;
 
-      switch (looloo)
+      switch (languageCode)
       {
         case "cs":
         case "hu":

@@ -53,11 +53,11 @@ namespace IBM.XMS.Util
 
         private static int[] Calculate(byte[] data)
         {
-            int lhv = 0x67452301;
-            int hhv = unchecked((int)0xEFCDAB89);
-            int lhl = unchecked((int)0x98BADCFE);
-            int hhl = 0x10325476;
-            int hhk = unchecked((int)0xC3D2E1F0);
+            int h0 = 0x67452301;
+            int h1 = unchecked((int)0xEFCDAB89);
+            int h2 = unchecked((int)0x98BADCFE);
+            int h3 = 0x10325476;
+            int h4 = unchecked((int)0xC3D2E1F0);
 
             int[] tag = new int[80];
             int length = data.Length;
@@ -65,7 +65,7 @@ namespace IBM.XMS.Util
             int offset = 0;
             int k, t;
             int count = length >> 2;
-            bool done = false, fip = false;
+            bool done = false, paddingAdded = false;
             while (!done)
             {
                 t = 0;
@@ -82,7 +82,7 @@ namespace IBM.XMS.Util
 
                 if (t < 16)
                 {
-                    if (!fip)
+                    if (!paddingAdded)
                     {
                         // set up the 10* padding
                         int pad = length % 4;
@@ -94,7 +94,7 @@ namespace IBM.XMS.Util
                         tag[t++] = apad | (1 << ((31 - pad * 8)));
                         if (t == 15)
                             tag[15] = 0;
-                        fip = true;
+                        paddingAdded = true;
                     }
                     if (t <= 14)
                     {
@@ -117,11 +117,11 @@ namespace IBM.XMS.Util
                     t++;
                 }
 
-                int A = lhv,
-                   B = hhv,
-                   C = lhl,
-                   D = hhl,
-                   E = hhk;
+                int A = h0,
+                   B = h1,
+                   C = h2,
+                   D = h3,
+                   E = h4;
                 t = 0;
                 while (t < 20)
                 {
@@ -176,14 +176,14 @@ namespace IBM.XMS.Util
                 // h2 = h2 + c
                 // h3 = h3 + d
                 // h4 = h4 + e
-                A = lhv += A;
-                B = hhv += B;
-                C = lhl += C;
-                D = hhl += D;
-                E = hhk += E;
+                A = h0 += A;
+                B = h1 += B;
+                C = h2 += C;
+                D = h3 += D;
+                E = h4 += E;
             }
 
-            int[] hash = new int[5] { lhv, hhv, lhl, hhl, hhk };
+            int[] hash = new int[5] { h0, h1, h2, h3, h4 };
 
             return hash;
         }
