@@ -219,7 +219,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 }
 
                 // Get the proxy queue conversation handler
-                IProxyQueueConversationGroup queueConversationGroup = ((ClientConversationState)conversation.Attachment).ProxyQueueConversationHGroup;
+                IProxyQueueConversationGroup queueConversationGroup = ((ClientConversationState)conversation.Attachment).ProxyQueueConversationGroup;
 
                 if (queueConversationGroup == null)
                 {
@@ -317,7 +317,7 @@ namespace IBM.XMS.SIB.Comms.Client
                             CompletionCode s = (CompletionCode)data.ReadShort();
                             data.Position = i;
                             SIException e = (SIException)JFAPCommunicator.GetException(data, s);
-                            IProxyQueueConversationGroup pqcg = ((ClientConversationState)conversation.Attachment).ProxyQueueConversationHGroup;
+                            IProxyQueueConversationGroup pqcg = ((ClientConversationState)conversation.Attachment).ProxyQueueConversationGroup;
 
                             if (pqcg == null)
                             {

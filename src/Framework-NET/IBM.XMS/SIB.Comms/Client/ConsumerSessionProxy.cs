@@ -1056,7 +1056,7 @@ namespace IBM.XMS.SIB.Comms.Client
                                 short index = proxyQueue_.CurrentMessageBatchSequenceNumber;
                                 short proxyQueueId = proxyQueue_.Id;
                                 IProxyQueueConversationGroup pqcg = (IProxyQueueConversationGroup)
-                                  ((ClientConversationState)Conversation.Attachment).ProxyQueueConversationHGroup;
+                                  ((ClientConversationState)Conversation.Attachment).ProxyQueueConversationGroup;
 
                                 index++;
                                 isReadAhead_ = false;
@@ -1076,7 +1076,7 @@ namespace IBM.XMS.SIB.Comms.Client
                         else
                         {
                             ClientConversationState state = (ClientConversationState)this.Conversation.Attachment;
-                            IProxyQueueConversationGroup pqcg = state.ProxyQueueConversationHGroup;
+                            IProxyQueueConversationGroup pqcg = state.ProxyQueueConversationGroup;
                             if (pqcg == null)
                             {
                                 pqcg = ProxyQueueConversationGroupFactory.Instance.Create(Conversation);

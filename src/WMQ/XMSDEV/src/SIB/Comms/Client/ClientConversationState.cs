@@ -90,13 +90,9 @@ namespace IBM.XMS.SIB.Comms.Client
         }
 
 
-        public IProxyQueueConversationGroup ProxyQueueConversationHGroup
-        {
-            get { return proxyQConvGroup_; }
-        }
-
         public IProxyQueueConversationGroup ProxyQueueConversationGroup
         {
+            get { return proxyQConvGroup_; }
             set { proxyQConvGroup_ = value; }
         }
 

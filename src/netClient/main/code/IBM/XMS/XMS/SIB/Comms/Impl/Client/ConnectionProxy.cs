@@ -904,7 +904,7 @@ namespace IBM.XMS.SIB.Comms.Client
 
               if (enableReadAhead)
               {
-                IProxyQueueConversationGroup pqCG = clientConversationState.ProxyQueueConversationHGroup;
+                IProxyQueueConversationGroup pqCG = clientConversationState.ProxyQueueConversationGroup;
                 if (pqCG == null)
                 {
                   pqCG = ProxyQueueConversationGroupFactory.Instance.Create(Conversation);
@@ -992,7 +992,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 {
                   if (proxyQueue != null)
                   {
-                    clientConversationState.ProxyQueueConversationHGroup.Bury(proxyQueue);
+                    clientConversationState.ProxyQueueConversationGroup.Bury(proxyQueue);
                   }
                   throw e;
                 }
@@ -1320,7 +1320,7 @@ namespace IBM.XMS.SIB.Comms.Client
         {
           if (!IsClosed)
           {
-            IProxyQueueConversationGroup convGrp = ((ClientConversationState)Conversation.Attachment).ProxyQueueConversationHGroup;
+            IProxyQueueConversationGroup convGrp = ((ClientConversationState)Conversation.Attachment).ProxyQueueConversationGroup;
             if (convGrp != null)
             {
               convGrp.CloseNotification();
@@ -1642,7 +1642,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 }
                 catch (SIException e) 
                 {
-                  clientConversationState.ProxyQueueConversationHGroup.Bury(proxyQueue);
+                  clientConversationState.ProxyQueueConversationGroup.Bury(proxyQueue);
                   throw e;
                 }
 
@@ -2059,7 +2059,7 @@ namespace IBM.XMS.SIB.Comms.Client
 
             if (enableReadAhead)
             {
-              proxyQueueConversationGroup = clientConversationState.ProxyQueueConversationHGroup;
+              proxyQueueConversationGroup = clientConversationState.ProxyQueueConversationGroup;
               if (proxyQueueConversationGroup == null)
               {
                 proxyQueueConversationGroup = ProxyQueueConversationGroupFactory.Instance.Create(Conversation);
@@ -2142,7 +2142,7 @@ namespace IBM.XMS.SIB.Comms.Client
               {
                 if (proxyQueue != null)
                 {
-                  clientConversationState.ProxyQueueConversationHGroup.Bury(proxyQueue);
+                  clientConversationState.ProxyQueueConversationGroup.Bury(proxyQueue);
                 }
                 throw e;
               }
@@ -2202,7 +2202,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 ClientConversationState ccs = (ClientConversationState)this.Conversation.Attachment;
                 if (proxyQueue != null)
                 {
-                  ccs.ProxyQueueConversationHGroup.Bury(proxyQueue);
+                  ccs.ProxyQueueConversationGroup.Bury(proxyQueue);
                 }
                 throw new SIException(nls_.FormatResString("MULTICAST_NOT_AVAILABLE_SICO2031", 
                   ccs.ISICoreConnection.MEName, null ));
@@ -2393,7 +2393,7 @@ namespace IBM.XMS.SIB.Comms.Client
         if(tc.EntryEnabled) Tr.Entry(tc, "ProxyQueueConversationGroup.get()");
 
         ClientConversationState cs = (ClientConversationState)Conversation.Attachment;
-        IProxyQueueConversationGroup convGrp = cs.ProxyQueueConversationHGroup;
+        IProxyQueueConversationGroup convGrp = cs.ProxyQueueConversationGroup;
         if (convGrp == null)
         {
           convGrp = ProxyQueueConversationGroupFactory.Instance.Create(Conversation);
