@@ -587,7 +587,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 int majorVersion = ((CATHandshakeProperties)(((ClientLinkLevelState)conversation.LinkLevelAttachment).HandshakeProperties)).MajorVersion;
 
                 receiverSingleton =
-                (ICompHandshake)CompHandshakeFactory.GetInstance(ConnectionType.WPM);
+                CompHandshakeFactory.GetInstance(ConnectionType.WPM);
                 receiverSingleton.CompData(comms, majorVersion, schema);
             }
             catch (Exception e)

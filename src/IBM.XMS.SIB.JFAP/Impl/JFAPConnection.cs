@@ -659,7 +659,7 @@ namespace IBM.XMS.SIB.JFAP
             Send(data, priority,
                 pooled, exchange, segmentType,
                 requestNumber, conversation,
-                sendListener, false, (bool)false, state);
+                sendListener, false, false, state);
         }
 
         public void Send(IByteBuffer[] data, IoPriority priority,
@@ -803,7 +803,7 @@ namespace IBM.XMS.SIB.JFAP
                         {
                             if(ex == null)
                             {
-                                sendListener.OnSendComplete((int) bytesTransferred,
+                                sendListener.OnSendComplete(bytesTransferred,
                                     request.JFAPSegmentType, request.RequestNumber,
                                     request.Priority, conv, false,
                                     request.State
@@ -838,7 +838,7 @@ namespace IBM.XMS.SIB.JFAP
                     {
                         if (ex == null)
                         {
-                            sendListener.OnSendComplete((int) bytesTransferred,
+                            sendListener.OnSendComplete(bytesTransferred,
                                 request.JFAPSegmentType,
                                 request.RequestNumber,
                                 request.Priority, null, false, request.State
@@ -1065,7 +1065,7 @@ namespace IBM.XMS.SIB.JFAP
                             return;
                         }
 
-                        payloadBuffer = ByteBufferFactory.Instance.Make((int)currPrimaryHeader_.PayloadLength);
+                        payloadBuffer = ByteBufferFactory.Instance.Make(currPrimaryHeader_.PayloadLength);
                         if (currCompletedBuffer_ == null)
                         {
                             lock (completedReceiveBufferList_)

@@ -694,7 +694,7 @@ namespace IBM.XMS.SIB.Comms.Client {
             data.WriteShort((short)HandshakeProperties.ProductId);
             data.WriteShort(2);
             data.WriteShort((short)ProductId.DotNet);
-            handshakeProperties.ProductId = (ProductId)ProductId.DotNet;
+            handshakeProperties.ProductId = ProductId.DotNet;
 
             data.Flip();
 

@@ -53,8 +53,7 @@ namespace IBM.XMS.Core
     {
       get
       {
-        string[] array = new string[0];
-        return array;
+        return new string[0];
       }
     }
   }

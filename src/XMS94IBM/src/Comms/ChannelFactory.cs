@@ -53,8 +53,7 @@ namespace IBM.XMS.Comms
 		            break;
 		    }
 			//Create the channel
-		    IChannel channel = fac.CreateChannel();
-			return channel;
+			return fac.CreateChannel();
 		}
 
 		/// <summary>

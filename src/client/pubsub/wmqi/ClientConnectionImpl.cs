@@ -119,7 +119,7 @@ namespace IBM.XMS.WMQI
                       new object[] { baseConfig.majorVersion, baseConfig.minorVersion }));
            }
           // Exchange handshakes.
-          ((ICompHandshake) CompHandshakeFactory.GetInstance(ConnectionType.WMQI)).CompStartHandshake(this, serverVersion);
+          CompHandshakeFactory.GetInstance(ConnectionType.WMQI).CompStartHandshake(this, serverVersion);
 
           // Activate the underlying conversation object which relies on MQI.
           conversation.Activate();

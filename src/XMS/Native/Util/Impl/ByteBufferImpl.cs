@@ -769,7 +769,7 @@ namespace IBM.XMS.Util.Impl
       ValidateTransferParams(val, offset, length, 1);
 
       // Read data from the buffer into the array.
-      System.Array.Copy((System.Array)array_, (System.Int32)position_, (System.Array)val, (System.Int32)offset, (System.Int32)length);
+      System.Array.Copy(array_, position_, val, offset, length);
       position_ = position_ + length;
 
       if (tc.EntryEnabled)
@@ -889,7 +889,7 @@ namespace IBM.XMS.Util.Impl
       ValidateTransferParams(val, offset, length, 1);
 
       // Write data from the array into the buffer.
-      System.Array.Copy((System.Array)val, (System.Int32)offset, (System.Array)array_, (System.Int32)position_, (System.Int32)length);
+      System.Array.Copy(val, offset, array_, position_, length);
 
       position_ = position_ + length;
       if (tc.EntryEnabled)

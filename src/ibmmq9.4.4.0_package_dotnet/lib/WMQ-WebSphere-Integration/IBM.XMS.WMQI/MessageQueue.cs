@@ -360,7 +360,7 @@ namespace IBM.XMS.WMQI
 				DateTime current = DateTime.Now;
 
 				long startTime = current.Ticks / 10000;
-				long finishTime = startTime + (long)timeToWait;
+				long finishTime = startTime + timeToWait;
 
 				//
 				// Now do the wait a lot like above in dequeue

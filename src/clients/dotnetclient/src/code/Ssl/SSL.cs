@@ -97,7 +97,7 @@ namespace IBM.XMS.Comms.SSL
 			}
 			// Decrypt the message
 			extraData = null;
-			uint ret = (uint)SSPI.DecryptMessage(ref context, ref message, 0, IntPtr.Zero);
+			uint ret = SSPI.DecryptMessage(ref context, ref message, 0, IntPtr.Zero);
 			if(tc.DebugEnabled)
 			{
 				Tr.Debug(tc, "DecryptMessage returned " + ret);
@@ -211,7 +211,7 @@ namespace IBM.XMS.Comms.SSL
 
 
                 // Encrypt the previously sent data.
-                uint ret = (uint)SSPI.EncryptMessage(ref context, 0, ref message, 0);
+                uint ret = SSPI.EncryptMessage(ref context, 0, ref message, 0);
                 if(tc.DebugEnabled)
                 {
                     Tr.Debug(tc, "EncryptMessage returned " + ret);
@@ -420,7 +420,7 @@ namespace IBM.XMS.Comms.SSL
                 desc.cBuffers = 1;
                 desc.pBuffers = pBuffer;
 
-				ret = (uint)SSPI.InitializeSecurityContextW(
+				ret = SSPI.InitializeSecurityContextW(
 					ref clientCred, 
 					ref context,
 					null,

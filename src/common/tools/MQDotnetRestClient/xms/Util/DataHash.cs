@@ -183,9 +183,7 @@ namespace IBM.XMS.Util
                 E = h4 += E;
             }
 
-            int[] hash = new int[5] { h0, h1, h2, h3, h4 };
-
-            return hash;
+            return new int[5] { h0, h1, h2, h3, h4 };
         }
     }
 }

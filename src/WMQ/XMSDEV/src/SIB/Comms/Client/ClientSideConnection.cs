@@ -125,7 +125,7 @@ namespace IBM.XMS.SIB.Comms.Client
                     int majorVersion = chp.MajorVersion;
                     try
                     {
-                        ICompHandshake compHandshake = (ICompHandshake)CompHandshakeFactory.GetInstance(ConnectionType.WPM);
+                        ICompHandshake compHandshake = CompHandshakeFactory.GetInstance(ConnectionType.WPM);
                         compHandshake.CompStartHandshake(this, majorVersion);
                     }
                     catch (Exception e)
@@ -431,8 +431,7 @@ namespace IBM.XMS.SIB.Comms.Client
         /// <returns>A string representation of this ClientSideConnection</returns>
         override public String ToString()
         {
-            String stringRep = "ClientSideConnection@" + this.GetHashCode() + ": " + connectionInfo_;
-            return stringRep;
+            return "ClientSideConnection@" + this.GetHashCode() + ": " + connectionInfo_;
         }
         #endregion Public methods
 
@@ -441,7 +440,7 @@ namespace IBM.XMS.SIB.Comms.Client
         {
             try
             {
-                ICompHandshake compHandshake = (ICompHandshake)CompHandshakeFactory.GetInstance(ConnectionType.WPM);
+                ICompHandshake compHandshake = CompHandshakeFactory.GetInstance(ConnectionType.WPM);
                 compHandshake.CompClose(this);
             }
             catch (Exception) { }

@@ -309,7 +309,7 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
     {
       lock (this)
       {
-        if (tc.EntryEnabled) Tr.Entry(tc,"Put", new Object[] { msgBuffer, ((Int16) msgBatch).ToString(), ((Boolean) lastInBatch).ToString() });
+        if (tc.EntryEnabled) Tr.Entry(tc,"Put", new Object[] { msgBuffer, msgBatch.ToString(), lastInBatch.ToString() });
 
         // only add the msg to the queue if its the batch we are expecting
         if (msgBatch == currentBatchNumber_)
@@ -594,7 +594,7 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
     public virtual void SetAsynchCallback(AsynchConsumeMessagesCallback callback, int maxActiveMessages, long messageLockExpiry, int maxBatchSize_, IOrderingContext orderContext)
     {
 
-      if (tc.EntryEnabled) Tr.Entry(tc, "SetAsynchCallback", new object[] { callback, ((Int32)maxActiveMessages).ToString(), ((Int64) messageLockExpiry).ToString(), ((Int32) maxBatchSize_).ToString(), orderContext });
+      if (tc.EntryEnabled) Tr.Entry(tc, "SetAsynchCallback", new object[] { callback, maxActiveMessages.ToString(), messageLockExpiry.ToString(), maxBatchSize_.ToString(), orderContext });
 
       // this is now an unset asynch consumer call
       if (callback == null)

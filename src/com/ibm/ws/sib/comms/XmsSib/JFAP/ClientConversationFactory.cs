@@ -45,8 +45,7 @@ namespace IBM.XMS.SIB.JFAP
 				throw new ArgumentException("remoteHost must be an IPEndPoint!");
 			}
 
-			IConversation conv = tracker_.Connect(ipAddr, conversationReceiveListener, transport, siProps);
-			return conv;
+			return tracker_.Connect(ipAddr, conversationReceiveListener, transport, siProps);
 		}
 
 		private static ClientConversationFactory instance_ = new ClientConversationFactory();

@@ -79,7 +79,7 @@ namespace IBM.XMS.SIB.Trm
 			try 
 			{
 				conn.Connect(cp,handler,connectionProperties);
-				ITrmClientAttachReply reply = (ITrmClientAttachReply)handler.Reply.MakeInboundTrmClientAttachReply();
+				ITrmClientAttachReply reply = handler.Reply.MakeInboundTrmClientAttachReply();
 				TrmReturnCode rc = (TrmReturnCode)reply.ReturnCode;
 				
 				if (rc == TrmReturnCode.OK)
@@ -184,7 +184,7 @@ namespace IBM.XMS.SIB.Trm
 						Tr.Debug(tc, "Bootstrap(): Making bootstrap request to " + ep);
 					}
 					conn.Connect(cp,handler,connectionProperties);
-					bootstrapReply = (ITrmClientBootstrapReply)handler.Reply.MakeInboundTrmClientBootstrapReply();
+					bootstrapReply = handler.Reply.MakeInboundTrmClientBootstrapReply();
 					trmReturnCode = (TrmReturnCode)bootstrapReply.ReturnCode;
 
 					if (trmReturnCode == TrmReturnCode.OK || trmReturnCode == TrmReturnCode.Redirect)
@@ -386,7 +386,7 @@ namespace IBM.XMS.SIB.Trm
 			resultProps.MEName = reply.MessageEngineName;
 			resultProps.Subnet = reply.SubnetName;
 
-			TrmEndPoint Ep = new TrmEndPoint( host, port, (TransportChain)resultProps.Transport );
+			TrmEndPoint Ep = new TrmEndPoint( host, port, resultProps.Transport );
 			bootstrapReplyCAP = new ClientAttachProperties( resultProps, Ep );
 			resultProps.BootstrapParameters.TargetTransportChain = targetChain;
 

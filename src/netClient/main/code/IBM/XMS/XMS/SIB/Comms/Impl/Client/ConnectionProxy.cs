@@ -427,7 +427,7 @@ namespace IBM.XMS.SIB.Comms.Client
             destinationAddressAsBytes.Release();
 
             sendBuffer.WriteShort(discrimString.Length);
-            sendBuffer.Write((Byte[])discrimString.Bytes);
+            sendBuffer.Write(discrimString.Bytes);
             alternateUserCS.Encode(sendBuffer);
             sendBuffer.Flip();
 
@@ -1791,7 +1791,7 @@ namespace IBM.XMS.SIB.Comms.Client
 
       sendBuffer.Write(destinationAddressAsBytes);
       destinationAddressAsBytes.Release();
-      sendBuffer.WriteInt((int)reason);
+      sendBuffer.WriteInt(reason);
       alternateUserCS.Encode(sendBuffer);
       sendBuffer.WriteLong((long)messageSize);
       sendBuffer.Flip();
