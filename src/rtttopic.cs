@@ -34,21 +34,21 @@ namespace IBM.XMS.WMQI.Multicast
 		/// </summary>
 		internal RTTMulticastTopic(System.Array atopic)
 		{
-			Topic = (string)atopic.GetValue(0);
+			Topic = (string)atopic.GetValue(WmqiTableOffsets.MulticastTableTopic);
 
-			PartitionLabel = (string)atopic.GetValue(1);
+			PartitionLabel = (string)atopic.GetValue(WmqiTableOffsets.MulticastTablePartitionLabel);
 
-			GroupAddress = (string)atopic.GetValue(2);
+			GroupAddress = (string)atopic.GetValue(WmqiTableOffsets.MulticastTableGroupAddress);
 
-			Enabled = (bool)atopic.GetValue(3);
+			Enabled = (bool)atopic.GetValue(WmqiTableOffsets.MulticastTableEnabled);
 
-			Reliable = (bool)atopic.GetValue(4);
+			Reliable = (bool)atopic.GetValue(WmqiTableOffsets.MulticastTableReliable);
 
-			qop = (byte)atopic.GetValue(5);
+			qop = (byte)atopic.GetValue(WmqiTableOffsets.MulticastTableQop);
 
-			key = (byte[])atopic.GetValue(6);
+			key = (byte[])atopic.GetValue(WmqiTableOffsets.MulticastTableKey);
 
-			timeStamp = (long)atopic.GetValue(7);
+			timeStamp = (long)atopic.GetValue(WmqiTableOffsets.MulticastTableTimeStamp);
 
 			// Set this here to be sure it's false on initialisation
 			rekey = false;

@@ -296,7 +296,7 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Impl
             }
             else
             {
-                sendData.WriteShort(0);
+                sendData.WriteShort(CommsConstants.NO_ORDER_CONTEXT);
             }
             sendData.WriteShort(proxyQueueId_);
 			sendData.WriteInt(maxActiveMessages);

@@ -7,6 +7,7 @@ using System.Text;
 using IBM.XMS.Core;
 using IBM.XMS.Formats.MFP;
 using IBM.XMS.Formats.MFP.SIB.TRM;
+using IBM.XMS.SIB.Comms;
 using IBM.XMS.SIB.JFAP;
 using IBM.XMS.Util;
 
@@ -221,12 +222,12 @@ namespace IBM.XMS.Stubs
         private void Handshake(ushort rn)
         {
             IByteBuffer reply = Buffer(32);
-            reply.Write((byte)1);
+            reply.Write(CommsConstants.HANDSHAKE_CLIENT);
             reply.WriteShort((short)HandshakeProperties.ProductVersion).WriteShort(2);
             reply.Write((byte)6);
             reply.Write((byte)0);
-            reply.WriteShort((short)HandshakeProperties.FAPLevel).WriteShort(2).WriteShort(2);
-            reply.WriteShort((short)HandshakeProperties.Capabilities).WriteShort(2).WriteShort(0x3F);
+            reply.WriteShort((short)HandshakeProperties.FAPLevel).WriteShort(2).WriteShort(VersionDefs.CURRENT_FAP_VERSION);
+            reply.WriteShort((short)HandshakeProperties.Capabilities).WriteShort(2).WriteShort(CapabilityDefs.CAPABILITIES_FAP_VERSION_2);
             reply.WriteShort((short)HandshakeProperties.ProductId).WriteShort(2).WriteShort((short)ProductId.Jetstream);
             SendSegment(reply, JFAPSegmentType.Handshake, rn);
         }
@@ -430,7 +431,7 @@ namespace IBM.XMS.Stubs
             data.ReadShort();
             session.Discriminator = new CommsString(data).String;
             session.Selector = Selection.Parse(new CommsString(data).String);
-            session.ReadAhead = (flags & 0x0001) != 0;
+            session.ReadAhead = (flags & CommsConstants.CF_READAHEAD) != 0;
             store_.AttachConsumer(session);
             store_.AddSession(session);
 
@@ -775,7 +776,7 @@ namespace IBM.XMS.Stubs
         // An ordering context that a producer or consumer names, or that is closed, must be open on this connection (0 is none).
         private void CheckOrderingContext(short id, bool close)
         {
-            if (id != 0 && !(close ? orderingContexts_.Remove(id) : orderingContexts_.Contains(id)))
+            if (id != CommsConstants.NO_ORDER_CONTEXT && !(close ? orderingContexts_.Remove(id) : orderingContexts_.Contains(id)))
             {
                 throw new EngineException(CompletionCode.IncorrectCallException, "Ordering context " + id + " is not open");
             }

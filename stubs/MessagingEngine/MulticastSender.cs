@@ -6,6 +6,8 @@ using System;
 using System.Net;
 using com.ibm.rmm.receiver;
 using IBM.XMS.Formats.MFP;
+using IBM.XMS.SIB.Comms;
+using IBM.XMS.SIB.Comms.Multicast;
 using IBM.XMS.SIB.JFAP;
 using IBM.XMS.Util;
 
@@ -71,21 +73,19 @@ namespace IBM.XMS.Stubs
 
     internal sealed partial class MessageStore
     {
-        private const short MulticastFlag = 0x0010;
-
         public MulticastSender Multicast;
 
         // The create-consumer reply up to the session's inflate data: [i64 id][i16 flags], and when multicast is
         // granted [group][i16 port][stream] (strings as i16 length + UTF-8).
         public IByteBuffer ConsumerReply(ConsumerSession session, short flags)
         {
-            if (Multicast != null && (flags & MulticastFlag) != 0 && session.Destination.IsTopicSpace)
+            if (Multicast != null && (flags & CommsConstants.CF_MULTICAST) != 0 && session.Destination.IsTopicSpace)
             {
                 session.Stream = session.Destination.Name + ":" + session.Id;
             }
             else
             {
-                flags &= ~MulticastFlag;
+                flags &= ~CommsConstants.CF_MULTICAST;
             }
             CommsString group = new CommsString(session.Stream == null ? null : Multicast.Group);
             CommsString stream = new CommsString(session.Stream);
@@ -123,8 +123,6 @@ namespace IBM.XMS.Stubs
     /// </summary>
     internal sealed class MulticastSender
     {
-        private const int HeaderLength = 18;
-
         private readonly StreamSender streams_;
 
         public MulticastSender(IPAddress group, int port, IPAddress multicastInterface)
@@ -144,10 +142,9 @@ namespace IBM.XMS.Stubs
 
         public void Send(string stream, byte[] message)
         {
-            IByteBuffer frame = ByteBufferFactory.Instance.Make(HeaderLength + message.Length);
-            frame.Write(unchecked((byte)0xBE));
-            frame.Write(unchecked((byte)0xEF));
-            frame.WriteInt(HeaderLength + message.Length);
+            IByteBuffer frame = ByteBufferFactory.Instance.Make(SibMulticastConstants.JFAP_PROXY_MESSAGE_HEADER_END + message.Length);
+            frame.Write(SibMulticastConstants.HDR_EYE_CATCHER);
+            frame.WriteInt(SibMulticastConstants.JFAP_PROXY_MESSAGE_HEADER_END + message.Length);
             frame.WriteShort(0);
             frame.Write((byte)0);
             frame.Write((byte)JFAPSegmentType.MulticastMessage);

@@ -50,13 +50,13 @@ namespace IBM.XMS.Tests
         private static ISICoreConnection Connect(MessagingEngine engine, int multicast)
         {
             Hashtable props = new Hashtable();
-            props["XMSC_CONNECTION_TYPE"] = 3;
+            props[XMSC.CONNECTION_TYPE] = XMSC.CT_WPM;
             props["busName"] = "testBus";
             props["XMSC_WPM_PROVIDER_ENDPOINTS"] = "127.0.0.1:" + engine.Port + ":BootstrapBasicMessaging";
             props["XMSC_WPM_MULTICAST_INTERFACE"] = "127.0.0.1";
             props["multicast"] = multicast;
             SICoreConnectionProperties siProps = PropertyMapper.XmsToSIConnectionFactoryProperties(props);
-            return ConnectionFactoryFactory.GetFactory(3).CreateConnection(SibJobsTests.User, SibJobsTests.Password, siProps);
+            return ConnectionFactoryFactory.GetFactory(XMSC.CT_WPM).CreateConnection(SibJobsTests.User, SibJobsTests.Password, siProps);
         }
 
         private static IConsumerSession Subscribe(ISICoreConnection conn, ISIDestinationAddress topics, string topic, bool readAhead = true)

@@ -46,11 +46,11 @@ namespace IBM.XMS.Tests
         internal static ISICoreConnection Connect(string endPoints, string password = Password)
         {
             Hashtable props = new Hashtable();
-            props["XMSC_CONNECTION_TYPE"] = 3;
+            props[XMSC.CONNECTION_TYPE] = XMSC.CT_WPM;
             props["busName"] = Bus;
             props["XMSC_WPM_PROVIDER_ENDPOINTS"] = endPoints;
             SICoreConnectionProperties siProps = PropertyMapper.XmsToSIConnectionFactoryProperties(props);
-            return ConnectionFactoryFactory.GetFactory(3).CreateConnection(User, password, siProps);
+            return ConnectionFactoryFactory.GetFactory(XMSC.CT_WPM).CreateConnection(User, password, siProps);
         }
 
         internal static ISIDestinationAddress Queue(string name)

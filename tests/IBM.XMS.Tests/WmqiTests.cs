@@ -62,7 +62,7 @@ namespace IBM.XMS.Tests
         internal static ISICoreConnection Connect(int port, string password = Password, int pingInterval = 0)
         {
             SICoreConnectionProperties siProps = PropertyMapper.XmsToSIConnectionFactoryProperties(Properties(port, pingInterval));
-            return ConnectionFactoryFactory.GetFactory(2).CreateConnection(User, password, siProps);
+            return ConnectionFactoryFactory.GetFactory(XMSC.CT_RTT).CreateConnection(User, password, siProps);
         }
 
         private static IConnection XmsConnect(int port, string password = Password)

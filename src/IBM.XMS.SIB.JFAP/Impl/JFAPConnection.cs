@@ -21,11 +21,11 @@ namespace IBM.XMS.SIB.JFAP
         // Allow the heartbeat settings to be changed by the user.
         private readonly object connValidStatusLock_ = new object();              // Lock for accessing status of connection.
         private readonly object heartbeatLock_       = new object();              // Lock for controlling changes to heartbeat properties.
-        private int heartbeatInterval_       = 5 * 60;    // The heartbeat interval in seconds.
-        private int heartbeatIntervalms_     = 5 * 60 * 1000;
-        private int heartbeatResponseTimeout_ = 7;        // The heartbeat response timeout in seconds.
-        private TimeSpan heartbeatResponseTimeoutTimeSpan_ = new TimeSpan(0, 0 , 7);
-        private int maxTransmissionSize_ = 1 * 1024 * 1024;
+        private int heartbeatInterval_       = HeartbeatDefs.DEFAULT_HEARTBEAT_INTERVAL;    // The heartbeat interval in seconds.
+        private int heartbeatIntervalms_     = HeartbeatDefs.DEFAULT_HEARTBEAT_INTERVAL * 1000;
+        private int heartbeatResponseTimeout_ = HeartbeatDefs.DEFAULT_HEARTBEAT_TIMEOUT;        // The heartbeat response timeout in seconds.
+        private TimeSpan heartbeatResponseTimeoutTimeSpan_ = new TimeSpan(0, 0 , HeartbeatDefs.DEFAULT_HEARTBEAT_TIMEOUT);
+        private int maxTransmissionSize_ = IoDefaults.DEFAULT_MAX_TRANSMISSION_SIZE;
 
         // Connection timers
         //  Timer is setup when the first conversation is created.
@@ -327,7 +327,7 @@ namespace IBM.XMS.SIB.JFAP
             set
             {
                 ThrowIfDisposed();
-                if( value >= ( 4 * 1024) )
+                if( value >= IoDefaults.MIN_MAX_TRANSMISSION_SIZE )
                 {
                     maxTransmissionSize_ = value;
                 }
@@ -388,7 +388,7 @@ namespace IBM.XMS.SIB.JFAP
                 {
                     lock (heartbeatLock_)
                     {
-                        if (value != 0)
+                        if (value != HEARTBEAT_DISABLED)
                         {
                             heartbeatInterval_ = value;
                             heartbeatIntervalms_ = value * 1000;
@@ -396,7 +396,7 @@ namespace IBM.XMS.SIB.JFAP
                         }
                         else
                         {
-                            heartbeatInterval_ = 0;
+                            heartbeatInterval_ = HEARTBEAT_DISABLED;
                             if (Interlocked.CompareExchange(ref awaitingHeartbeatResponse_, 0, 0) == 0)
                             {
                                 livelinessTimer_.Change(-1, -1);
@@ -1689,12 +1689,12 @@ namespace IBM.XMS.SIB.JFAP
                 {
                     // Cancel the liveliness timer only if heartbeating has been
                     // disabled since we last enabled it...
-                    if (heartbeatInterval_ == 0)
+                    if (heartbeatInterval_ == HEARTBEAT_DISABLED)
                     {
                         lock (heartbeatLock_)
                         {
                             // Test again under the heartbeat settings change lock.
-                            if (heartbeatInterval_ == 0)
+                            if (heartbeatInterval_ == HEARTBEAT_DISABLED)
                             {
                                 // Stop the liveliness timer (disabled hbt).
                                 livelinessTimer_.Change(-1, -1);
@@ -2034,7 +2034,7 @@ namespace IBM.XMS.SIB.JFAP
             ReceiveBuffer ret = (ReceiveBuffer)receiveBufferPoolManager_.Checkout();
             if (ret == null)
             {
-                ret = new ReceiveBuffer(ByteBufferFactory.Instance.Make(32 * 1024));
+                ret = new ReceiveBuffer(ByteBufferFactory.Instance.Make(IoDefaults.DEFAULT_READ_BUFFER_SIZE));
             }
             return ret;
         }

@@ -657,8 +657,8 @@ namespace IBM.XMS.SIB.Comms.Client {
             //3. FAP Level - use version 2.
             data.WriteShort((short)HandshakeProperties.FAPLevel);
             data.WriteShort(2);
-            data.WriteShort(2);
-            handshakeProperties.FAPLevel = 2;
+            data.WriteShort(VersionDefs.CURRENT_FAP_VERSION);
+            handshakeProperties.FAPLevel = VersionDefs.CURRENT_FAP_VERSION;
 
             //4. Message size - use 10K.
             data.WriteShort((short)HandshakeProperties.MaxMessageSize);
@@ -686,9 +686,9 @@ namespace IBM.XMS.SIB.Comms.Client {
             //7. Capabilities - use valid cap set.
             data.WriteShort((short)HandshakeProperties.Capabilities);
             data.WriteShort(2);
-            data.WriteShort(63);
+            data.WriteShort(CapabilityDefs.CAPABILITIES_FAP_VERSION_2);
 
-            handshakeProperties.Capabilities = 63;
+            handshakeProperties.Capabilities = CapabilityDefs.CAPABILITIES_FAP_VERSION_2;
 
             //8. ProductId.
             data.WriteShort((short)HandshakeProperties.ProductId);
@@ -739,7 +739,7 @@ namespace IBM.XMS.SIB.Comms.Client {
                             if (tc.DebugEnabled)
                                 Tr.Debug(tc, "Negotiated FAP Level " + fapVersion);
 
-                            if (fapVersion > 2)
+                            if (fapVersion > VersionDefs.CURRENT_FAP_VERSION)
                             {
                                 throw new SIConnectionLostException(nls.FormatResString("UNABLE_TO_NEGOTIATE_CONNECTION_SICO1023", connectionInfo));
                             }

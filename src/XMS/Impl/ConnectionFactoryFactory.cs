@@ -15,12 +15,12 @@ namespace IBM.XMS.Impl
 
 			switch (connectionType)
 			{
-				case 3:
+				case XMSC.CT_WPM:
 					factory = TrmSICoreConnectionFactory.Instance;
 					break;
-				case 1:
+				case XMSC.CT_WMQ:
 					throw new PlatformNotSupportedException(connectionType.ToString());
-				case 2:
+				case XMSC.CT_RTT:
 					XMSClasses.GetType("IBM.XMS.WMQI", "IBM.XMS.WMQI.WmqiConnectionFactory");
 					factory = WmqiConnectionFactory.Instance;
 					break;

@@ -464,10 +464,10 @@ namespace IBM.XMS.WMQI
                 temp.AddMulticastTopic(new RTTMulticastTopic((Array)((IList)topicTable)[i]));  // add to the hashtable of subInfo
               if(i == 0)
               {
-                  temp.multicastReliable = (bool)(topicTable[i, 4]) 
+                  temp.multicastReliable = (bool)(topicTable[i, WmqiTableOffsets.MulticastTableReliable]) 
                       && temp.multicastReliable;
             }
-              topicTable[i, 4] = temp.multicastReliable;
+              topicTable[i, WmqiTableOffsets.MulticastTableReliable] = temp.multicastReliable;
           }
               multicastSupport.RegisterTopics(temp);
           }
@@ -528,7 +528,7 @@ namespace IBM.XMS.WMQI
 
         for (int i = 0; i < tminTable.Count; i++) 
         {
-            subInfo.tmin.Set((long) tminTable[i, 0], (long) tminTable[i, 1]);
+            subInfo.tmin.Set((long) tminTable[i, WmqiTableOffsets.TminsPubEnd], (long) tminTable[i, WmqiTableOffsets.TminsTmin]);
         }
 
         // Non-durable subscriptions need no further initialization.
@@ -543,8 +543,8 @@ namespace IBM.XMS.WMQI
             for (int i = 0; i < startTimes.Count; i++) 
             {
             subInfo.delivered.Set(
-                (long) startTimes[i, 0],
-                (long) startTimes[i, 1]);
+                (long) startTimes[i, WmqiTableOffsets.StartTimePubEnd],
+                (long) startTimes[i, WmqiTableOffsets.StartTimeStamp]);
           }
         }
       }

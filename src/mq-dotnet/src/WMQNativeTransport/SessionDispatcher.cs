@@ -26,7 +26,7 @@ namespace IBM.XMS.WMQI
     {
       if (tc.EntryEnabled) Tr.Entry(tc, "SessionDispatcher");
 
-      this.messageQueue = new MessageQueue(1000, enableFlowControl);
+      this.messageQueue = new MessageQueue(SessionConfig.MAX_MESSAGE_QUEUE_SIZE, enableFlowControl);
 
       this.alive = true;
 

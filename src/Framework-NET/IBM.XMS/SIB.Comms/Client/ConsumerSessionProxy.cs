@@ -366,7 +366,7 @@ namespace IBM.XMS.SIB.Comms.Client
             if (transaction != null)
                 request.WriteInt(((LocalTransactionProxy)transaction).TransactionId);
             else
-                request.WriteInt(0);
+                request.WriteInt(CommsConstants.NO_TRANSACTION);
 
             request.WriteLong(timeout);
             request.Flip();
@@ -881,7 +881,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 if (transaction != null && transaction is LocalTransactionProxy)
                     request.WriteInt(((LocalTransactionProxy)transaction).TransactionId);
                 else
-                    request.WriteInt(0);
+                    request.WriteInt(CommsConstants.NO_TRANSACTION);
 
                 // Save the array of SIMessageHandles in the buffer
                 AppendHandlesToByteBuffer(msgHandles, request);

@@ -95,7 +95,7 @@ namespace IBM.XMS.Util.Impl
                       "IBM.XMS.CWSIUMessages");
 
     /// <summary>Value of mark.</summary>
-    private int mark_ = -1;
+    private int mark_ = noMark_;
 
     //------------------------------------------------------------------------------
     // Constructor: ByteBufferImpl
@@ -307,7 +307,7 @@ namespace IBM.XMS.Util.Impl
         position_ = value;
         if (mark_ > position_)
         {
-          mark_ = -1;
+          mark_ = noMark_;
         }
 
         if (tc.EntryEnabled)
@@ -349,7 +349,7 @@ namespace IBM.XMS.Util.Impl
 
         if (mark_ > value)
         {
-          mark_ = -1;
+          mark_ = noMark_;
         }
 
         limit_ = value;
@@ -372,7 +372,7 @@ namespace IBM.XMS.Util.Impl
     {
       get
       {
-        if (mark_ == -1)
+        if (mark_ == noMark_)
         {
           throw new InvalidMarkException();
         }
@@ -473,7 +473,7 @@ namespace IBM.XMS.Util.Impl
       }
 
       position_ = 0;
-      mark_ = -1;
+      mark_ = noMark_;
 
       if (tc.EntryEnabled)
       {
@@ -498,7 +498,7 @@ namespace IBM.XMS.Util.Impl
         Tr.Entry(tc, "Reset");
       }
 
-      if (mark_ == -1)
+      if (mark_ == noMark_)
       {
         if (tc.EntryEnabled)
         {
@@ -533,7 +533,7 @@ namespace IBM.XMS.Util.Impl
         Tr.Entry(tc, "Clear");
       }
 
-      mark_ = -1;
+      mark_ = noMark_;
       limit_ = array_.Length;
       position_ = 0;
 
@@ -559,7 +559,7 @@ namespace IBM.XMS.Util.Impl
         Tr.Entry(tc, "Empty");
       }
 
-      mark_ = -1;
+      mark_ = noMark_;
       limit_ = 0;
       position_ = 0;
 
@@ -615,7 +615,7 @@ namespace IBM.XMS.Util.Impl
 
       limit_ = position_;
       position_ = 0;
-      mark_ = -1;
+      mark_ = noMark_;
 
       if (tc.EntryEnabled)
       {

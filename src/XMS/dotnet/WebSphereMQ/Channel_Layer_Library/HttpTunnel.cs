@@ -671,7 +671,7 @@ namespace IBM.XMS.Comms.Channels
       lock(sessionProperties.SyncRoot)
       {
         if (!sessionProperties.ContainsKey(HttpTunnel.PROP_CLIENT_SEQUENCE))
-          this.ClientSequence=1; //sequence numbering starts from 1
+          this.ClientSequence=CSQ_START_NUMBER; //sequence numbering starts from 1
       }
       if (tc.EntryEnabled)
         Tr.Exit(tc, "InitClientSequence");

@@ -37,22 +37,22 @@ namespace IBM.XMS.SIB.Comms.Client.ProxyQueue.Queue
 
     /// HIGH_QUEUE_BYTES = High number of bytes (threshold) to ask the server for more
     /// messages each time.
-    private static int HIGH_QUEUE_BYTES = CATConfig.GetHighQueueBytes(102400);
+    private static int HIGH_QUEUE_BYTES = CATConfig.GetHighQueueBytes(CATConfig.HIGH_QUEUE_BYTES);
 
     // LOW_QUEUE_BYTES is HIGH_QUEUE_BYTES multiplied by LOW_QUEUE_FACTOR, which is expected to be set to 0.5 - so LOW_QUEUE_BYTES
     // is typically 50% of HIGH_QUEUE_BYTES.
-    private static double LOW_QUEUE_FACTOR = CATConfig.GetLowQueueBytesFactor(0.5);
+    private static double LOW_QUEUE_FACTOR = CATConfig.GetLowQueueBytesFactor(CATConfig.LOW_QUEUE_BYTES_FACTOR);
 
     // HIGH_QUEUE_BYTES_THRESHOLD_FACTOR = Factor to set against the HIGH_QUEUE_BYTES to determine when to alter it.
-    private static double HIGH_QUEUE_BYTES_THRESHOLD_FACTOR = CATConfig.GetHighQueueBytesThreshold(0);
+    private static double HIGH_QUEUE_BYTES_THRESHOLD_FACTOR = CATConfig.GetHighQueueBytesThreshold(CATConfig.HIGH_QUEUE_THRESHOLD);
 
     /// HIGH_QUEUE_BYTES_MAX = Maximum number of bytes (threshold) to ask the server for more messages each time
     /// This is only used if the threshold is adjusted to make it bigger than its default.
-    private static int HIGH_QUEUE_BYTES_MAX = CATConfig.GetHighQueueBytesMax(10240000);
+    private static int HIGH_QUEUE_BYTES_MAX = CATConfig.GetHighQueueBytesMax(CATConfig.HIGH_QUEUE_BYTES_MAX);
 
     /// HIGH_QUEUE_BYTES_ALTERATION_TIMEOUT = Timeout for the alteration operation - Customers that have a large number
     /// of synchronous consumers shouldn't experience problems because of this.
-    private static int HIGH_QUEUE_BYTES_ALTERATION_TIMEOUT = CATConfig.GetHighQueueBytesTimeout(2000);
+    private static int HIGH_QUEUE_BYTES_ALTERATION_TIMEOUT = CATConfig.GetHighQueueBytesTimeout(CATConfig.HIGH_QUEUE_BYTES_TIMEOUT);
 
     private static int LOW_QUEUE_BYTES = (int)(HIGH_QUEUE_BYTES * LOW_QUEUE_FACTOR);
     

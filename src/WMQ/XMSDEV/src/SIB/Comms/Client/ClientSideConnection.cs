@@ -146,7 +146,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 }
 
                 // Check whether the server supports the non-Java bootstrap
-                if ((chp.Capabilities & 8) == 8)
+                if ((chp.Capabilities & CapabilityDefs.CAPABILITIY_REQUIRES_NONJAVA_BOOTSTRAP) == CapabilityDefs.CAPABILITIY_REQUIRES_NONJAVA_BOOTSTRAP)
                 {
                     SupportsNonJavaBootstrap = true;
                 }

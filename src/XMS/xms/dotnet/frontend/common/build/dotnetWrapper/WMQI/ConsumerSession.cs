@@ -47,7 +47,7 @@ namespace IBM.XMS.WMQI
       if (sinfo != null)
       {
         sinfo.tsi = this;
-        this.receiveQueue = new MessageQueue(1000, enableFlowControl);
+        this.receiveQueue = new MessageQueue(SessionConfig.MAX_MESSAGE_QUEUE_SIZE, enableFlowControl);
       }
 
       this.nolocal = nolocal;

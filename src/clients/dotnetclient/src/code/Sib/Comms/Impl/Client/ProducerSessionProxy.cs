@@ -279,7 +279,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 }
                 else
                 {
-                    produceMessage.WriteInt(0);
+                    produceMessage.WriteInt(CommsConstants.NO_TRANSACTION);
                 }
 
                 produceMessage.WriteLong(length); // Encoded length.

@@ -20,7 +20,7 @@ namespace IBM.XMS.SIB.Comms.Client
 
     private new NLSHelper nls_ = tc.NLSHelper;
 
-    private static readonly int HIGH_QUEUE_BYTES = ConfigFileDefs.GetHighQueueBytes(102400);
+    private static readonly int HIGH_QUEUE_BYTES = ConfigFileDefs.GetHighQueueBytes(CATConfig.HIGH_QUEUE_BYTES);
     private static readonly bool exchangeTransactedSends = ConfigFileDefs.GetExchangeTransactedSends(false);
     private bool exchangeExpressSends = ConfigFileDefs.GetExchangeTransactedSends(false);   
 
@@ -1179,7 +1179,7 @@ namespace IBM.XMS.SIB.Comms.Client
       }
       else
       {
-        sendBuffer.WriteInt(0);
+        sendBuffer.WriteInt(CommsConstants.NO_TRANSACTION);
       }
       
       sendBuffer.WriteShort((short)destinationType);
@@ -1501,7 +1501,7 @@ namespace IBM.XMS.SIB.Comms.Client
       }
       else
       {
-        sendBuffer.WriteInt(0);
+        sendBuffer.WriteInt(CommsConstants.NO_TRANSACTION);
       }
       sendBuffer.WriteShort((short)((Byte)reliability));
       sendBuffer.WriteLong(timeout);
@@ -1786,7 +1786,7 @@ namespace IBM.XMS.SIB.Comms.Client
       }
       else
       {
-        sendBuffer.WriteInt(0);
+        sendBuffer.WriteInt(CommsConstants.NO_TRANSACTION);
       }
 
       sendBuffer.Write(destinationAddressAsBytes);

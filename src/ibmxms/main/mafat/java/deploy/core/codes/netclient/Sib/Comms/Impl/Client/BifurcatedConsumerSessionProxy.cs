@@ -64,7 +64,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 dsd.WriteShort(ProxyId);
                 if (tran == null)
                 { /* Using container demarcated transactions */
-                    dsd.WriteInt(0);
+                    dsd.WriteInt(CommsConstants.NO_TRANSACTION);
                 }
                 else
                 {
@@ -191,7 +191,7 @@ namespace IBM.XMS.SIB.Comms.Client
                 dsd.WriteShort(ProxyId);
                 if (tran == null)
                 { /* Using container demarcated transactions */
-                    dsd.WriteInt(0);
+                    dsd.WriteInt(CommsConstants.NO_TRANSACTION);
                 }
                 else
                 {
