@@ -275,6 +275,18 @@ namespace IBM.XMS.Tests
         }
 
         [Fact]
+        public void ConnectWithoutPropertiesReachesThePeer()
+        {
+            using (Peer peer = new Peer())
+            {
+                IConversation conv = ClientConversationFactory.Instance.Connect(peer.EndPoint, new Listener(), TransportChain.TCP);
+                peer.Accept();
+                Exchange(conv, new byte[] { 1 }, 2);
+                Assert.Equal(2, peer.Read().RequestNumber);
+            }
+        }
+
+        [Fact]
         public void ChangedHeartbeatIntervalSendsHeartbeatRequests()
         {
             using (Peer peer = new Peer())

@@ -71,7 +71,7 @@ namespace IBM.XMS.SIB.JFAP
 			{
 				target.chain = transportType;
 				target.host = remoteHost;
-				target.xmsCommsProps = siProps.XmsCommsProperties;
+				target.xmsCommsProps = siProps?.XmsCommsProperties;
 				conn = (ConnectionData)connTable[target];
 				if (conn == null)
 				{
@@ -93,10 +93,10 @@ namespace IBM.XMS.SIB.JFAP
 					if (conn.conn == null && conn.except == null)
 					{
 
-						ConnectionTarget newConnTarget = new ConnectionTarget(remoteHost, transportType, siProps.XmsCommsProperties);
+						ConnectionTarget newConnTarget = new ConnectionTarget(remoteHost, transportType, siProps?.XmsCommsProperties);
 						try
 						{  
-						        conn.conn = MakeConnection(newConnTarget,siProps.LocalAddress);
+						        conn.conn = MakeConnection(newConnTarget,siProps?.LocalAddress);
 						}
 						catch (SIConnectionLostException e)
 						{
