@@ -680,8 +680,7 @@ namespace IBM.XMS.Comms.SSL
     internal struct CERT_ENHKEY_USAGE
     {
         public int cUsageIdentifier;
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)]
-        public string rgpszUsageIdentifier;
+        public nint rgpszUsageIdentifier;
     }
 
     internal struct CERT_INFO
