@@ -640,7 +640,7 @@ namespace IBM.XMS.Comms.SSL
     {
         public int cbSize;
 
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)]
+        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]
         public string pszUsageIdentifier;
         public int dwKeySpec;
         public int dwAcquirePrivateKeyFlags;
