@@ -1050,9 +1050,9 @@ namespace IBM.XMS.Comms.SSL
         /// </summary>
         /// <param name="disposing">true to release both managed and unmanaged resources;
         /// false to release unmanaged resources.</param>
-        public void Dispose(bool disposing)
+        protected override void Dispose(bool disposing)
         {
-            if (!disposing)
+            if (sslWrapper != null)
             {
                 bool doClose = false;
 
